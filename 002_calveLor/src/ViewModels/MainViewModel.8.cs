@@ -1,0 +1,5 @@
+namespace calveLor.ViewModels;
+
+public sealed partial class MainViewModel : BaseViewModel
+{
+}
