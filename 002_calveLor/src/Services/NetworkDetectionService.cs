@@ -7,6 +7,43 @@ using System.Text.Json;
 
 namespace calveLor.Services;
 
+/// <summary>一次出口 IP 查询结果。</summary>
+public sealed class NetworkDetectionResult
+{
+    public bool Ok { get; init; }
+    public string Message { get; init; } = string.Empty;
+    public string Ip { get; init; } = string.Empty;
+    public string Isp { get; init; } = string.Empty;
+    public string Location { get; init; } = string.Empty;
+}
+
+/// <summary>当前连接方式：系统代理或直连。</summary>
+public sealed class ConnectionModeResult
+{
+    public bool ViaProxy { get; init; }
+    public string ProxyEndpoint { get; init; } = string.Empty;
+}
+
+/// <summary>一次下行测速结果（Mbps）。</summary>
+public sealed class SpeedTestResult
+{
+    public bool Ok { get; init; }
+    public string Message { get; init; } = string.Empty;
+    public double Mbps { get; init; }
+}
+
+/// <summary>多次探测画面服务器的延迟汇总。</summary>
+public sealed class LatencyProbeResult
+{
+    public bool Ok { get; init; }
+    public int SuccessCount { get; init; }
+    public int TotalCount { get; init; }
+    public double AverageMs { get; init; }
+    public double JitterMs { get; init; }
+    public string Grade { get; init; } = string.Empty;
+    public string Message { get; init; } = string.Empty;
+}
+
 /// <summary>检测本机出口 IP、归属地与运营商。</summary>
 public sealed class NetworkDetectionService
 {
