@@ -102,7 +102,7 @@ namespace calveLor.ViewModels
 
         public MainViewModel(RalteVelApiClient? apiClient = null, DeviceGroupStore? deviceGroupStore = null, DeviceOrderStore? deviceOrderStore = null, WorkspaceViewPreferences? viewPreferences = null, TimeProvider? powerStatusTimeProvider = null, bool automaticPowerStatusQueries = true, bool automaticWorkspacePowerRecovery = true, bool automaticWorkspaceSynchronization = true, IOSConnectionStore? iosConnectionStore = null, bool persistIOSConnections = true)
         {
-            this.apiClient = apiClient ?? new RalteVelApiClient("https://api.workspace.example/");
+            this.apiClient = apiClient ?? new RalteVelApiClient(ClientEnvironment.ApiBaseUrl);
             // When persistence is off and no store is passed in, the field holds null.
             this.iosConnectionStore = iosConnectionStore ?? (persistIOSConnections ? new IOSConnectionStore() : null!);
             this.deviceGroupStore = deviceGroupStore ?? new DeviceGroupStore(null);

@@ -15,7 +15,7 @@ namespace calveLor.Views;
 
 public sealed partial class LoginPage : Page
 {
-    private readonly RalteVelApiClient apiClient = new("https://api.storage-host.example/");
+    private readonly RalteVelApiClient apiClient = new(ClientEnvironment.ApiBaseUrl);
     private readonly ClientSessionService clientSessionService = new();
     private bool isBusy;
 

@@ -7,6 +7,7 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.UI.Xaml.Controls;
+using calveLor.Services;
 
 namespace calveLor.Views;
 
@@ -68,7 +69,7 @@ public sealed partial class MainPage : Page
         {
             Requests++;
             if (request.Method == HttpMethod.Post &&
-                request.RequestUri?.AbsoluteUri == "https://fixture.invalid/api/user/devices/line-quality" &&
+                request.RequestUri?.AbsoluteUri == ClientEnvironment.ApiBaseUrl + "api/user/devices/line-quality" &&
                 Requests > 1 &&
                 pendingLineQuality is null)
             {
@@ -122,7 +123,7 @@ public sealed partial class MainPage : Page
             // Everything other than the line check must be the very first request, a POST to the
             // user-info endpoint; a repeat or any other call throws.
             if (request.Method != HttpMethod.Post ||
-                request.RequestUri?.AbsoluteUri != "https://fixture.invalid/api/user/info" ||
+                request.RequestUri?.AbsoluteUri != ClientEnvironment.ApiBaseUrl + "api/user/info" ||
                 Requests != 1)
             {
                 ForbiddenRequests++;
@@ -185,15 +186,15 @@ public sealed partial class MainPage : Page
                         system_device_id = "offline-selection-4",
                         source = "server_proxy_http",
                         checked_at = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
-                        total = 3,
-                        success = 3,
-                        avg_ms = 100,
-                        min_ms = 180,
-                        max_ms = 210,
+                        sample_count = 3,
+                        success_count = 3,
+                        timeout_count = 0,
+                        success_rate = 100,
+                        median_latency_ms = 180,
+                        p95_latency_ms = 210,
                         jitter_ms = 50,
-                        loss_rate = 0,
-                        rating = "A",
-                        score = 96
+                        quality_grade = "A",
+                        quality_score = 96
                     }
                 })
                 : JsonSerializer.Serialize(new

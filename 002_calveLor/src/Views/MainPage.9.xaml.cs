@@ -510,7 +510,7 @@ public sealed partial class MainPage : Page
         clientSessionService.ClearSavedAccount();
         // The logout request is started before navigating away but awaited afterwards, so the UI
         // does not wait on the network. Its failures are ignored.
-        var logout = new RalteVelApiClient("https://api.cloudservice.example/").LogoutAsync(account);
+        var logout = new RalteVelApiClient(ClientEnvironment.ApiBaseUrl).LogoutAsync(account);
         NavigateToLogin();
         try
         {
