@@ -31,5 +31,9 @@ public enum ViewerPowerOutcome
     Completed,
     Rejected,
     Pending,
-    Superseded
+    Superseded,
+    /// <summary>
+    /// A stop left pending that no status poll took over, so nothing will confirm it.
+    /// </summary>
+    Failed
 }

@@ -386,7 +386,7 @@ public sealed partial class ResizeSmokeWindow : Window
             // Rejected has its own text. In every case the window and lease must survive.
             fixture.Response = () =>
             {
-                if (responseKind == "pending") return Task.FromResult(ViewerPowerOutcome.Unconfirmed);
+                if (responseKind == "pending") return Task.FromResult(ViewerPowerOutcome.Pending);
                 if (responseKind == "rejected") return Task.FromResult(ViewerPowerOutcome.Rejected);
                 throw new InvalidOperationException("Synthetic verifier failure.");
             };
@@ -523,7 +523,7 @@ public sealed partial class ResizeSmokeWindow : Window
         // The stop reports Completed only if revoking lease 86 succeeds. Any other result stays
         // Unconfirmed, so the window closes only after the revocation goes through.
         revoked.Response = async () => await revoked.Device.RevokeDetachedViewerLeaseAsync(86) ?
-            ViewerPowerOutcome.Completed : ViewerPowerOutcome.Unconfirmed;
+            ViewerPowerOutcome.Completed : ViewerPowerOutcome.Pending;
         dialog = await SubmitCloseAsync(revoked);
         await ClickNativeElementAsync(
             revoked.Window, (FrameworkElement)revoked.Window.Content, FindVisual<Button>(dialog, "PrimaryButton"));

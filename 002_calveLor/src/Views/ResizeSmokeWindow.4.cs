@@ -152,9 +152,9 @@ public sealed partial class ResizeSmokeWindow : Window
     private sealed class StopResponse
     { public string responseKind; public ResizeSmokeWindow.CloseScenario scenario;
         /// <summary>
-        /// Any responseKind other than "throws" or "rejected" produces Unknown.
+        /// Any responseKind other than "throws" or "rejected" produces Pending.
         /// </summary>
-        internal Task<ViewerPowerOutcome> RespondAsync() { if (responseKind == "throws") throw new InvalidOperationException("Offline synthetic unknown stop result"); return Task.FromResult(responseKind == "rejected" ? ViewerPowerOutcome.Rejected : ViewerPowerOutcome.Unknown); }
+        internal Task<ViewerPowerOutcome> RespondAsync() { if (responseKind == "throws") throw new InvalidOperationException("Offline synthetic unknown stop result"); return Task.FromResult(responseKind == "rejected" ? ViewerPowerOutcome.Rejected : ViewerPowerOutcome.Pending); }
     }
     private sealed class FailureFeedbackCheck
     { public TextBlock feedback; public string expectedFeedback; public ResizeSmokeWindow.StopResponse response;

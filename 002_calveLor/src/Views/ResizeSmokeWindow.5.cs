@@ -81,7 +81,7 @@ public sealed partial class ResizeSmokeWindow : Window
             () => true,
             endpoint: null,
             onOpened: () => openedReports++,
-            powerActionAsync: () => { powerCalls++; return Task.FromResult(ViewerPowerOutcome.Accepted); });
+            powerActionAsync: () => { powerCalls++; return Task.FromResult(ViewerPowerOutcome.Completed); });
         viewers.Add(viewer);
         WebView2 webView = ViewerField<WebView2>(viewer, "ViewerWebView");
         FrameworkElement content = (FrameworkElement)viewer.Content!;
