@@ -1,3 +1,4 @@
+using System.Security.Cryptography;
 using Microsoft.UI.Composition;
 using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
@@ -12,4 +13,16 @@ internal interface IIOSConnectionProtector
     /// </summary>
     byte[] Protect(byte[] value, byte[] entropy);
     byte[] Unprotect(byte[] value, byte[] entropy);
+}
+
+/// <summary>
+/// Windows data protection for the current user; only this Windows account can read the records.
+/// </summary>
+internal sealed class CurrentUserIOSConnectionProtector : IIOSConnectionProtector
+{
+    public byte[] Protect(byte[] value, byte[] entropy) =>
+        ProtectedData.Protect(value, entropy, DataProtectionScope.CurrentUser);
+
+    public byte[] Unprotect(byte[] value, byte[] entropy) =>
+        ProtectedData.Unprotect(value, entropy, DataProtectionScope.CurrentUser);
 }
