@@ -1,4 +1,5 @@
 using System.Text.Json;
+using Microsoft.Web.WebView2.Core;
 namespace calveLor.Services
 {
     internal sealed class IOSViewerBridge
@@ -9,15 +10,69 @@ namespace calveLor.Services
         /// </summary>
         internal const string BootstrapScript =
             "if (window === window.top) Object.defineProperty(window, '__raltevelNativeViewerV1', { value: true });";
+        /// <summary>
+        /// Reads the nonce the viewer page keeps in its top-level document; ExecuteScriptAsync returns
+        /// it as JSON, or "null" when the current document has none.
+        /// </summary>
+        private const string DocumentNonceScript =
+            "typeof window.__raltevelViewerNonce === 'string' ? window.__raltevelViewerNonce : null";
         private readonly Uri trustedUri;
         private readonly Func<(string Owner, long ExpectedGeneration, long NextGeneration)> allocate;
         private ulong? navigation;
         private string? nonce;
         private string? reply;
+        private Func<(ulong? NavigationId, Uri? ExpectedUri, bool OwnsBrowser)>? browserState;
         internal IOSViewerBridge(Uri trustedUri, Func<(string Owner, long ExpectedGeneration, long NextGeneration)> allocate)
         {
             this.trustedUri = trustedUri;
             this.allocate = allocate;
+        }
+        /// <summary>
+        /// The browser whose messages this bridge answers; null until Attach.
+        /// </summary>
+        internal CoreWebView2? CoreWebView2 { get; private set; }
+        /// <summary>
+        /// Binds the bridge to its browser. The host reports the navigation id it tracks, the
+        /// address it expects the viewer at, and whether it still owns the browser.
+        /// </summary>
+        internal void Attach(CoreWebView2 core, Func<(ulong? NavigationId, Uri? ExpectedUri, bool OwnsBrowser)> state)
+        {
+            CoreWebView2 = core;
+            browserState = state;
+        }
+        /// <summary>
+        /// Answers a viewer-identity request from the attached browser's current document through
+        /// TryReply; other messages, and requests TryReply refuses, get no answer.
+        /// </summary>
+        internal async void HandleMessage(string webMessageAsJson)
+        {
+            if (CoreWebView2 is not { } core || browserState is not { } state || !IsRequest(webMessageAsJson))
+            {
+                return;
+            }
+            try
+            {
+                var before = state();
+                var source = core.Source;
+                var nonceJson = await core.ExecuteScriptAsync(DocumentNonceScript);
+                // The document may have changed during the await, so the facts must still be the
+                // same afterwards.
+                var after = state();
+                if (!ReferenceEquals(CoreWebView2, core) || after != before || core.Source != source ||
+                    after.ExpectedUri is not { } expectedUri || !Uri.TryCreate(source, UriKind.Absolute, out var currentUri))
+                {
+                    return;
+                }
+                if (TryReply(webMessageAsJson, source, after.NavigationId, currentUri, expectedUri, after.OwnsBrowser, nonceJson) is { } answer)
+                {
+                    core.PostWebMessageAsJson(answer);
+                }
+            }
+            catch (Exception)
+            {
+                // A browser closed or replaced during the request leaves it unanswered; the page
+                // may ask again.
+            }
         }
         internal static bool IsRequest(string json)
         {
