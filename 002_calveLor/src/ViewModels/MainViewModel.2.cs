@@ -334,7 +334,7 @@ public sealed partial class MainViewModel
     /// leases, connections and device state. An IOException while releasing iOS connections does
     /// not abort the reset; it only changes the final status message.
     /// </summary>
-    public void ResetForLoggedOut(bool preserveIOSConnections = false)
+    public void ResetForLoggedOut(bool preserveIOSConnections = false, bool clearLogin = true)
     {
         // Must run before anything else; later steps raise property and command notifications, and
         // every CanXxx check compares against this counter.
@@ -409,7 +409,7 @@ public sealed partial class MainViewModel
         WalletBalance = 0;
         LastSyncTime = "未同步";
         IsAuthenticated = false;
-        LoginAccount = string.Empty;
+        if (clearLogin) LoginAccount = string.Empty;
         activeConnectionFilterKey = "all";
         // Exactly one filter, the "all" entry, remains selected, matching
         // activeConnectionFilterKey.

@@ -75,13 +75,13 @@ public sealed partial class MainViewModel : BaseViewModel
                     && preservedDevice.HasSameSessionIdentity(device))
                 {
                     // True only when a remark save completed during this request; then the server
-                    // name is newer than the local one and replaces it, otherwise the local
-                    // display name is kept.
+                    // list may predate the save and the local display name is kept, otherwise the
+                    // server name replaces it.
                     var remarkSaveCompletedAfterRequest = savedRemarkRevisions.GetValueOrDefault(preservedDevice)
                         > remarkRevisionsAtRequest.GetValueOrDefault(preservedDevice);
                     preservedDevice.ApplyServerSnapshot(
                         device,
-                        preserveLocalDisplayName: !remarkSaveCompletedAfterRequest);
+                        updateDisplayName: !remarkSaveCompletedAfterRequest);
                     displayDevice = preservedDevice;
                 }
                 else
@@ -170,9 +170,9 @@ public sealed partial class MainViewModel : BaseViewModel
         {
             return;
         }
-        // When there is no live view yet, the focus change requests one instead of setting the URI
-        // here.
-        SetFocusedDevice(device, requestLiveViewWhenAvailable: !device.HasLiveView);
+        // When there is no live view yet, switching focus clears the previous device's viewer;
+        // otherwise the URI is set here.
+        SetFocusedDevice(device, clearViewer: !device.HasLiveView);
         if (device.HasLiveView)
         {
             FocusWebViewUri = device.RawLiveViewUri ?? device.LiveViewUri;
@@ -279,7 +279,7 @@ public sealed partial class MainViewModel : BaseViewModel
         {
             if (device.RawLiveViewUri is null || device.RequiresFreshSession || !device.IsOnline)
             {
-                await RequestDeviceLiveViewAsync(device, forceRefresh: false);
+                await RequestDeviceLiveViewAsync(device, attachToTile: false);
             }
             return IsCurrentDevice(device, generation) && device.CanEnterSession
                 ? device.RawLiveViewUri
@@ -304,7 +304,7 @@ public sealed partial class MainViewModel : BaseViewModel
                 : null;
         }
 
-        await RequestDeviceLiveViewAsync(device, forceRefresh: false);
+        await RequestDeviceLiveViewAsync(device, attachToTile: false);
         return IsCurrentDevice(device, generation) && device.CanEnterSession
             ? device.RawLiveViewUri
             : null;

@@ -602,6 +602,17 @@ public sealed partial class MainViewModel : BaseViewModel
         return true;
     }
 
+    /// <summary>
+    /// CreateDeviceGroup for the create dialog: a refusal hands back the reason it set as the
+    /// status message, so the dialog can show it and stay open.
+    /// </summary>
+    public bool TryCreateDeviceGroup(string? groupName, out string? validationError)
+    {
+        var created = CreateDeviceGroup(groupName);
+        validationError = created ? null : StatusMessage;
+        return created;
+    }
+
     public void DeleteDeviceGroup(DeviceGroupFilterModel group)
     {
         if (!CanEditAccountGroups()) return;

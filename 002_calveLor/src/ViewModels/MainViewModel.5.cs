@@ -7,7 +7,6 @@ using System.Text.Json;
 using calveLor.Services;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
-using calveLor.FileAccess;
 
 namespace calveLor.ViewModels
 {
@@ -658,7 +657,7 @@ namespace calveLor.ViewModels
                 return;
             }
 
-            await RequestDeviceLiveViewAsync(device, explicitRequest: true);
+            await RequestDeviceLiveViewAsync(device, attachToTile: true);
         }
     }
 }

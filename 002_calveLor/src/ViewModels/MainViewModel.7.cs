@@ -190,5 +190,54 @@ namespace calveLor.ViewModels
             state.Accept(connection, accepted);
             return accepted;
         }
+
+        /// <summary>
+        /// The one entry into a device's live view. An iPhone sends the pending request of its
+        /// connection state; when another customer window holds the device, the page is asked
+        /// before the request is sent again as a takeover. Other devices enter directly.
+        /// </summary>
+        private async Task<DeviceSessionResult> EnterViewerSessionAsync(
+            DevicePreviewModel device,
+            Func<bool> isCurrent)
+        {
+            if (!device.IsIOS)
+            {
+                return await apiClient.EnterDeviceAsync(LoginAccount.Trim(), device.SystemDeviceId);
+            }
+
+            var state = GetIOSConnectionState(device);
+            async Task<DeviceSessionResult> SendAsync(IOSConnectionRequest connection)
+            {
+                try
+                {
+                    return await EstablishAndAcceptIOSConnectionAsync(device, connection, isCurrent, state);
+                }
+                catch (DevicePowerRequestException ex) when (!ex.OutcomeUnknown)
+                {
+                    // A confirmed rejection ends the request, so a refused takeover is never sent
+                    // again unasked; an unknown outcome keeps it pending for the next attempt.
+                    state.Reject(connection);
+                    throw;
+                }
+            }
+
+            try
+            {
+                return await SendAsync(state.Begin());
+            }
+            catch (DevicePowerRequestException ex) when (
+                ex.Code == "IOS_CUSTOMER_SLOT_OCCUPIED" && ConfirmIOSConnectionTakeoverAsync is not null)
+            {
+                if (!await ConfirmIOSConnectionTakeoverAsync(device))
+                {
+                    throw;
+                }
+            }
+            if (!isCurrent())
+            {
+                throw new OperationCanceledException();
+            }
+            return await SendAsync(state.ConfirmTakeover());
+        }
     }
 }
