@@ -132,13 +132,12 @@ public sealed partial class MainPage : Page
     /// <summary>把仍属于当前会话的目标设备移入指定分组；分组为 null 时移出分组。</summary>
     private void AssignDevicesToGroup(DevicePreviewModel[] targets, long generation, string? groupName)
     {
-        foreach (var device in targets)
-        {
-            // Checked per device, so targets from an earlier session are skipped while the rest
-            // are still moved; the false argument goes to AssignDeviceToGroup unchanged.
-            if (ViewModel.IsCurrentDevice(device, generation) && !isWorkspaceClosing)
-                ViewModel.AssignDeviceToGroup(device, groupName, false);
-        }
+        // The targets are the selection, so they move together through the first one still in this
+        // session: one store update and one account save. One call per device would be refused
+        // from the second on, while the first device's save is still running.
+        var first = targets.FirstOrDefault(device => ViewModel.IsCurrentDevice(device, generation));
+        if (first is not null && !isWorkspaceClosing)
+            ViewModel.AssignDeviceToGroup(first, groupName, includeSelection: true);
     }
 
     private static async Task<CoreWebView2Environment> CreateWebViewEnvironmentAsync() =>

@@ -37,11 +37,11 @@ public sealed partial class MainPage : Page
             .OfType<Button>()
             .Where(node => AutomationProperties.GetAutomationId(node) == "CardEditRemarkButton")
             .ToArray();
-        // Each visible device's remark and number offset is captured as a baseline; every
-        // AssertModelUnchanged compares against it to show hover, focus and cancel never write
-        // metadata.
+        // Each visible device's remark (its display name) and number is captured as a baseline;
+        // every AssertModelUnchanged compares against it to show hover, focus and cancel never
+        // write metadata.
         var originalMetadata = ViewModel.VisibleDevices
-            .Select(device => (device, device.PersonRemark, device.NumberOffset))
+            .Select(device => (device, device.DisplayName, device.CustomerDeviceNumber))
             .ToArray();
         var sessionRevision = target.LiveSessionRevision;
         var powerRevision = target.PowerOperationRevision;

@@ -34,9 +34,9 @@ public sealed partial class MainPage : Page
         App.TraceVisualPreview("MainPage.InitializeComponent.begin");
         InitializeComponent();
         App.TraceVisualPreview("MainPage.InitializeComponent.end");
+        // The preview's in-memory preferences do not restore the saved workspace view.
         ViewModel = fixtureViewModel ?? new MainViewModel(
-            preferences: App.IsWorkspaceVisualPreview ? WorkspaceViewPreferences.InMemory() : null,
-            restoreWorkspaceView: !App.IsWorkspaceVisualPreview);
+            viewPreferences: App.IsWorkspaceVisualPreview ? WorkspaceViewPreferences.InMemory() : null);
         // The view model asks the page for confirmation through this delegate before taking over
         // an iOS connection, so it must be set before any command runs.
         ViewModel.ConfirmIOSConnectionTakeoverAsync = ConfirmIOSConnectionTakeoverAsync;
@@ -493,8 +493,8 @@ public sealed partial class MainPage : Page
         {
             return;
         }
-        // Captured before the menu opens so a click handled after an account switch can be
-        // recognised and its result dropped by ShouldApplyOperationResult.
+        // Captured before the menu opens so a click handled after an account switch leaves the
+        // new session's devices untouched.
         long generation = ViewModel.SessionGeneration;
 
         MenuFlyout menu = new();
@@ -503,28 +503,7 @@ public sealed partial class MainPage : Page
             Text = $"修改备注 · {targets.Length} 台",
             Icon = new FontIcon { Glyph = "\uE70F" },
         };
-        remarkItem.Click += async (_, _) =>
-        {
-            // The batch remark payload takes the first selected device's remark as the value for
-            // every target, so the first target's draft is the one sent.
-            Dictionary<string, string> payload = new() { ["mn"] = RemarkMarshal.Text(targets[0].Remark) };
-            string label = $"批量修改 {targets.Length} 台设备备注";
-            System.Collections.Generic.HashSet<long> ids = TargetDeviceIds(targets);
-            bool ok = await ViewModel.PostOperationOnTargetsAsync(
-                "/api/devices/newBatchSetDeviceInfo",
-                payload,
-                label,
-                ids);
-            // 只在确认成功且未切号后关闭备注编辑态，失败或切号后保留状态与备注草稿。
-            foreach (DevicePreviewModel device in targets)
-            {
-                if (ViewModel.ShouldApplyOperationResult(generation, ok, device.DeviceId))
-                {
-                    device.VerifyAndCommitRemark();
-                    device.IsEditingRemark = false;
-                }
-            }
-        };
+        remarkItem.Click += (_, _) => EditDeviceRemarks(targets, generation);
         menu.Items.Add(remarkItem);
         MenuFlyoutSubItem groupRoot = new()
         {
@@ -536,49 +515,13 @@ public sealed partial class MainPage : Page
             // Copies the loop variable so each click handler keeps its own group name.
             string name = groupName;
             MenuFlyoutItem item = new() { Text = name };
-            item.Click += async (_, _) =>
-            {
-                // 没有可提交的设备编号时只在本地标记，不调用远端批量接口。
-                HashSet<long> ids = TargetDeviceIds(targets);
-                // With no device ids, ok is true and the remote call is skipped; the devices are
-                // still moved in the local grouping only.
-                bool ok = ids.Count == 0 || await ViewModel.PostOperationOnTargetsAsync(
-                    "/api/devices/moveDevToGroup",
-                    new { moveGroup = name, devs = ids },
-                    $"{name} · {ids.Count} 台",
-                    ids);
-                // The group change is applied only when the call succeeded and the session
-                // generation is unchanged, so a result arriving after an account switch leaves the
-                // new session's devices untouched.
-                if (!ViewModel.ShouldApplyOperationResult(generation, ok))
-                {
-                    return;
-                }
-
-                foreach (DevicePreviewModel device in targets)
-                {
-                    ViewModel.SetCustomGroup(device, name);
-                }
-                string message = ids.Count == 0 ? $"已将 {targets.Length} 台设备移入「{name}」（仅本地）" : $"已将 {ids.Count} 台设备移动到「{name}」";
-                ViewModel.StatusMessage = message;
-                if (ids.Count > 0)
-                {
-                    ViewModel.SetBanner(message, false);
-                }
-            };
+            item.Click += (_, _) => AssignDevicesToGroup(targets, generation, name);
             groupRoot.Items.Add(item);
         }
         // Removing from a group is enabled only if at least one selected device has a non-blank
-        // custom group. It changes local grouping only and never calls the remote API.
+        // custom group.
         MenuFlyoutItem clearItem = new() { Text = "移出分组", IsEnabled = targets.Any(t => !string.IsNullOrWhiteSpace(t.CustomGroupName)) };
-        clearItem.Click += (_, _) =>
-        {
-            foreach (DevicePreviewModel device in targets)
-            {
-                ViewModel.SetCustomGroup(device, null);
-            }
-            ViewModel.StatusMessage = $"已将 {targets.Length} 台设备移出分组";
-        };
+        clearItem.Click += (_, _) => AssignDevicesToGroup(targets, generation, null);
         groupRoot.Items.Add(clearItem);
         menu.Items.Add(groupRoot);
         menu.ShowAt(control);

@@ -560,8 +560,8 @@ public sealed partial class MainPage : Page
                 () => openingPowerRevision == device.PowerOperationRevision &&
                     ViewModel.IsDetachedViewerLeaseCurrent(device, leaseToken),
                 () => ViewModel.EnsureDetachedLiveViewAsync(device),
-                () => ViewModel.NotifyDetachedViewerTrafficActivity(device),
-                () => ViewModel.PowerDeviceAsync(device, false, isCancelledByUser: true));
+                () => ViewModel.ReportDetachedViewerOpened(device, leaseToken),
+                () => ViewModel.StopDeviceForViewerOutcomeAsync(device, leaseToken));
             if (device.IsIOS && !App.IsIPhoneRadarPreview)
             {
                 viewerWindow.EnableIOSViewerRecovery(ViewModel.CreateIOSViewerBridge(device, browserReadouts));

@@ -520,10 +520,13 @@ public sealed partial class ResizeSmokeWindow : Window
 
         viewers.Remove(fixture.Window);
         var revoked = await CreateCloseFixtureAsync("confirmed-revoke", false);
-        // The stop reports Completed only if revoking lease 86 succeeds. Any other result stays
-        // Unconfirmed, so the window closes only after the revocation goes through.
-        revoked.Response = async () => await revoked.Device.RevokeDetachedViewerLeaseAsync(86) ?
-            ViewerPowerOutcome.Completed : ViewerPowerOutcome.Pending;
+        // The confirmed stop revokes the window's lease, as a verified stop does in the view model
+        // (InvalidateLiveSession), and reports Completed.
+        revoked.Response = () =>
+        {
+            revoked.Device.SetDetachedViewerLease(0);
+            return Task.FromResult(ViewerPowerOutcome.Completed);
+        };
         dialog = await SubmitCloseAsync(revoked);
         await ClickNativeElementAsync(
             revoked.Window, (FrameworkElement)revoked.Window.Content, FindVisual<Button>(dialog, "PrimaryButton"));
