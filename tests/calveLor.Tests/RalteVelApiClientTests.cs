@@ -86,6 +86,26 @@ public sealed class RalteVelApiClientTests
     }
 
     [Fact]
+    public async Task AnIPhoneHeldByAnotherWindowIsARefusalThatOnlyATakeoverOvercomes()
+    {
+        await client.GetUserInfoAsync(Account);
+        using var other = new IOSConnectionState();
+        var held = other.Begin();
+        other.Accept(held, await client.EnterDeviceAsync(Account, "sim-i1", default, held));
+        using var state = new IOSConnectionState();
+        var request = state.Begin();
+
+        var occupied = await Assert.ThrowsAsync<DevicePowerRequestException>(() =>
+            client.EnterDeviceAsync(Account, "sim-i1", default, request));
+
+        Assert.Equal(("IOS_CUSTOMER_SLOT_OCCUPIED", false), (occupied.Code, occupied.OutcomeUnknown));
+        state.Reject(request);
+        var takeover = state.ConfirmTakeover();
+        state.Accept(takeover, await client.EnterDeviceAsync(Account, "sim-i1", default, takeover));
+        Assert.Equal(takeover.OwnerToken, Device("sim-i1").IOSOwner);
+    }
+
+    [Fact]
     public async Task PowerStatusReportsTheVerifiedProviderState()
     {
         await client.GetUserInfoAsync(Account);

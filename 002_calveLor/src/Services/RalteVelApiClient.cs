@@ -75,14 +75,16 @@ public sealed class RalteVelApiClient
 
     /// <summary>
     /// Opens a live-view session; an iPhone passes its connection request, whose echo comes back
-    /// in DeviceSessionResult.IOSConnection.
+    /// in DeviceSessionResult.IOSConnection. That request starts an iOS session, so its refusals
+    /// (an occupied slot among them) are read as those of a start.
     /// </summary>
     public Task<DeviceSessionResult> EnterDeviceAsync(
         string account,
         string systemDeviceId,
         CancellationToken cancellationToken = default,
         IOSConnectionRequest? connection = null) =>
-        RequestSessionAsync("api/user/devices/enter", account, systemDeviceId, DevicePowerRequestKind.Enter, connection, cancellationToken);
+        RequestSessionAsync("api/user/devices/enter", account, systemDeviceId,
+            connection is null ? DevicePowerRequestKind.Enter : DevicePowerRequestKind.Start, connection, cancellationToken);
 
     public async Task StopDeviceAsync(string account, string systemDeviceId)
     {
