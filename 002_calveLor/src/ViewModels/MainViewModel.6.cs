@@ -220,22 +220,11 @@ public sealed partial class MainViewModel : BaseViewModel
     private void ScheduleVisibleLiveViewRefresh()
     {
         // Each call cancels the previous timer, so only the last of a burst of resize events
-        // survives the 180 ms delay.
+        // survives the delay and reloads the resized tiles.
         liveResizeDebounceSource?.Cancel();
         liveResizeDebounceSource?.Dispose();
         liveResizeDebounceSource = new CancellationTokenSource();
-        var token = liveResizeDebounceSource.Token;
-        _ = Task.Run(async () =>
-        {
-            try
-            {
-                await Task.Delay(TimeSpan.FromMilliseconds(180), token);
-            }
-            catch (OperationCanceledException)
-            {
-                return;
-            }
-        }, token);
+        _ = RunInteractiveConnectionsAsync(liveResizeDebounceSource.Token);
     }
 
     private void RefreshVisibleLiveViews()
