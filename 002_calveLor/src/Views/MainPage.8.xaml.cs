@@ -285,18 +285,6 @@ public sealed partial class MainPage : Page
         }
     }
 
-    private async Task<bool> InitializeTileWebViewAsync(WebView2 webView)
-    {
-        var environment = await GetSharedWebViewEnvironmentAsync();
-        await webView.EnsureCoreWebView2Async(environment);
-        // The browser may have been given to another owner while initialization was awaited. In
-        // that case the tile is neither configured nor navigated.
-        if (webView.CoreWebView2 is null || !OwnsTileBrowser(webView)) return false;
-        ApplyWebViewSettings(webView);
-        NavigateDeviceWebView(webView);
-        return true;
-    }
-
     private void OnDeviceWebViewUnloaded(object sender, RoutedEventArgs e)
     {
         if (sender is not WebView2 webView) return;
