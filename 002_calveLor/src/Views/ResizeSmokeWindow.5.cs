@@ -80,8 +80,8 @@ public sealed partial class ResizeSmokeWindow : Window
             environment,
             () => true,
             endpoint: null,
-            onOpened: () => openedReports++,
-            powerActionAsync: () => { powerCalls++; return Task.FromResult(ViewerPowerOutcome.Completed); });
+            recordOpenedRuntime: () => openedReports++,
+            requestStopAsync: () => { powerCalls++; return Task.FromResult(ViewerPowerOutcome.Completed); });
         viewers.Add(viewer);
         WebView2 webView = ViewerField<WebView2>(viewer, "ViewerWebView");
         FrameworkElement content = (FrameworkElement)viewer.Content!;
