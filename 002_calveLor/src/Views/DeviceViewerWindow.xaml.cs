@@ -93,7 +93,7 @@ public sealed partial class DeviceViewerWindow : Window
     private readonly BrateBexSidebarBridge sidebarBridge = new();
     private readonly Microsoft.UI.Dispatching.DispatcherQueueTimer resizeTimer;
     private readonly nint windowHandle;
-    private SubclassProc? windowProc;
+    private readonly SubclassProc? windowProc;
     private Uri? rawLiveViewUri;
     private Uri? navigatedUri;
     private ulong? navigationId;
