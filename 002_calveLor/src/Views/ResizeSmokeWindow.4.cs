@@ -256,4 +256,47 @@ public sealed partial class ResizeSmokeWindow : Window
         internal void OnBrowserSessionReleased(object a, EventArgs b) { released = true; browserGoneAtRelease = viewer.BrowserSessionReleased; if (!tile.owner.tileDevice.HasDetachedViewerLease(1)) return; tile.owner.tileDevice.SetDetachedViewerLease(0); tile.owner.tileDevice.TileLiveActive = true; tile.owner.tileDevice.LiveViewUri = BrateBexLiveViewUriBuilder.BuildTileUri(tile.fixtureUri, latestWidth); }
         internal Task<bool> ReleasedAsync() { return Task.FromResult(released); }
     }
+    private sealed partial class hv
+    {
+        public SidebarFixtureDocument bxi;
+        public CoreWebView2? core;
+    }
+    private sealed class SidebarFixtureDocument
+    {
+        public int interceptedDocuments;
+        public string html;
+        public System.Collections.Generic.List<(MemoryStream, IRandomAccessStream)> resources;
+        public ResizeSmokeWindow bwu;
+    }
+    private sealed class hu
+    {
+        public WebView2 webView;
+        public int phoneDown;
+        public int phoneUp;
+    }
+    /// <summary>
+    /// One offline Android or iPhone viewer under close checks: its window and browser, and the
+    /// stop requests the window sent, answered by Response.
+    /// </summary>
+    private sealed class CloseFixture
+    {
+        public CloseFixture(DevicePreviewModel device) => Device = device;
+        public DevicePreviewModel Device { get; }
+        public DeviceViewerWindow Window { get; set; } = null!;
+        public Window HostWindow => Window;
+        public WebView2 Browser { get; set; } = null!;
+        public int StopCalls { get; set; }
+        public int Navigations { get; set; }
+        public bool Closed { get; set; }
+        public Func<Task<ViewerPowerOutcome>> Response { get; set; } = () => Task.FromResult(ViewerPowerOutcome.Completed);
+    }
+    /// <summary>One sampled row of a capture: its width, 5-95 % contrast, mean neighbour difference and share of near-black/white pixels.</summary>
+    private sealed record DetailMetric(int SourceY, int PixelWidth, double Contrast, double AdjacentDifference, double ExtremeShare);
+    /// <summary>A BGRA desktop capture and its screen origin.</summary>
+    private sealed record DesktopPixels(int Width, int Height, int ScreenX, int ScreenY, byte[] Bgra);
+    private static class oswin
+    {
+        [System.Runtime.InteropServices.DllImport("user32.dll")]
+        internal static extern bool IsWindowVisible(nint hwnd);
+    }
 }
