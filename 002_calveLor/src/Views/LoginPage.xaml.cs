@@ -137,9 +137,9 @@ public sealed partial class LoginPage : Page
         }
 
         var app = (App)Application.Current;
-        // Only the visual preview gets an interactive binding; a normal login page passes
-        // discoverWhenAbsent true, so it reports updates it finds while installing stays available
-        // through the panel's button.
+        // Only the visual preview runs without checks of its own; a normal login page passes
+        // periodicChecks true, so it checks now and every fifteen minutes and reports what it
+        // finds, while installing stays available through the panel's button.
         var passive = !App.IsWorkspaceVisualPreview;
         inlineUpdateBinding = new InlineUpdateBinding(
             app.UpdateCoordinator,
@@ -149,7 +149,7 @@ public sealed partial class LoginPage : Page
             InlineUpdateLabel,
             InlineUpdateDetail,
             InlineUpdateProgress,
-            discoverWhenAbsent: passive);
+            periodicChecks: passive);
     }
 
     private async void OnInlineUpdateClick(object sender, RoutedEventArgs e)
