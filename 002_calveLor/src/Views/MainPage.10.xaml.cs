@@ -53,6 +53,11 @@ public sealed partial class MainPage : Page
         /// Right edge used when comparing control positions, for example X 10 and Width 40 give 50.
         /// </summary>
         public double Right => X + Width;
+
+        /// <summary>
+        /// Bottom edge, for example Y 20 and Height 30 give 50.
+        /// </summary>
+        public double Bottom => Y + Height;
     }
 
     /// <summary>

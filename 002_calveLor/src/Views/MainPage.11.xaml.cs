@@ -1,9 +1,11 @@
 using System;
 using System.Threading.Tasks;
 using Windows.ApplicationModel.DataTransfer;
+using calveLor.Models;
 using calveLor.Services;
 
 using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
 
 namespace calveLor.Views;
@@ -162,13 +164,109 @@ public sealed partial class MainPage : Page
     }
 
     /// <summary>
+    /// Checks one card's line in the single workspace dialog slot. The check starts with the dialog;
+    /// retry runs it again in place and stays disabled while a check is pending, and closing the
+    /// dialog cancels a pending check. Failures show only the view model's safe message.
+    /// </summary>
+    private async void OnCheckDeviceLineQualityClick(object sender, RoutedEventArgs e)
+    {
+        if (App.IsWorkspaceVisualPreview || isWorkspaceClosing
+            || sender is not FrameworkElement { DataContext: DevicePreviewModel device }
+            || !device.CanCheckLineQuality
+            || !IsCurrentWorkspaceDevice(device, ViewModel.SessionGeneration))
+        {
+            return;
+        }
+
+        TextBlock Line(string automationId)
+        {
+            var line = new TextBlock { TextWrapping = TextWrapping.Wrap };
+            AutomationProperties.SetAutomationId(line, automationId);
+            return line;
+        }
+        static string Milliseconds(double? value) => value is { } ms ? $"{ms:0} ms" : "--";
+        var title = Line("LineQualityResultTitle");
+        var median = Line("LineQualityMedian");
+        var successRate = Line("LineQualitySuccessRate");
+        var jitter = Line("LineQualityJitter");
+        var samples = Line("LineQualitySamples");
+        var error = CreateDialogError();
+        AutomationProperties.SetAutomationId(error, "LineQualityErrorText");
+        var progress = new ProgressRing { HorizontalAlignment = HorizontalAlignment.Left };
+        AutomationProperties.SetAutomationId(progress, "LineQualityProgress");
+        var dialog = new ContentDialog
+        {
+            Title = "线路检测 · " + device.DeviceNumberBadge,
+            PrimaryButtonText = "重新检测",
+            CloseButtonText = "关闭",
+            DefaultButton = ContentDialogButton.Close,
+            Content = new StackPanel
+            {
+                Spacing = 8,
+                Children = { MutedText("服务器经云机代理的 HTTP 质量，非画面延迟。"), progress, title, median, successRate, jitter, samples, error }
+            }
+        };
+        AutomationProperties.SetAutomationId(dialog, "LineQualityDialog");
+        CancellationTokenSource? pending = null;
+
+        async Task RunCheckAsync()
+        {
+            using var cancellation = new CancellationTokenSource();
+            pending = cancellation;
+            dialog.IsPrimaryButtonEnabled = false;
+            progress.IsActive = true;
+            progress.Visibility = Visibility.Visible;
+            title.Text = "正在检测…";
+            median.Text = successRate.Text = jitter.Text = samples.Text = string.Empty;
+            SetDialogError(error, null);
+            await ViewModel.CheckDeviceLineQualityAsync(device, cancellation.Token);
+            pending = null;
+            // Closing the dialog cancelled this check: nothing is left to show.
+            if (cancellation.IsCancellationRequested) return;
+            progress.IsActive = false;
+            progress.Visibility = Visibility.Collapsed;
+            if (device.LineQualityResult is { } result)
+            {
+                title.Text = "线路" + device.LineQualitySummary;
+                median.Text = $"中位延迟 {Milliseconds(result.MedianLatencyMs)} · P95 {Milliseconds(result.P95LatencyMs)}";
+                successRate.Text = $"成功率 {result.SuccessRate:0.#}%";
+                jitter.Text = $"抖动 {Milliseconds(result.JitterMs)}";
+                samples.Text = $"样本 {result.SuccessCount}/{result.SampleCount} 成功，{result.TimeoutCount} 次超时";
+            }
+            else
+            {
+                title.Text = "检测未完成";
+                SetDialogError(error, device.LineQualityError.Length > 0
+                    ? device.LineQualityError
+                    : DeviceLineQualityResponse.SafeMessage("LINE_QUALITY_UNCONFIRMED"));
+            }
+            dialog.IsPrimaryButtonEnabled = true;
+        }
+
+        dialog.PrimaryButtonClick += (sender, args) =>
+        {
+            // Retry keeps the dialog open.
+            args.Cancel = true;
+            _ = RunCheckAsync();
+        };
+        var shown = ShowWorkspaceDialogAsync(dialog);
+        // The slot took the dialog only if it holds it now; a refused dialog starts no check.
+        if (workspaceDialog == dialog)
+        {
+            _ = RunCheckAsync();
+        }
+        await shown;
+        pending?.Cancel();
+    }
+
+    /// <summary>
     /// A null home means the page is not available: no copy button is shown and only a message
     /// appears. Otherwise the link is shown in selectable text.
     /// </summary>
-    private async Task ShowCommerceFailureDialog(Uri? home)
+    private async Task ShowCommerceDialogAsync(Uri? home)
     {
-        // Called with no argument, unlike the other dialogs, so the announcement is not counted as
-        // occupying the workspace here.
+        // Called with no argument, unlike the other dialogs, so neither the announcement nor the
+        // commerce opening that shows this dialog counts as occupying the workspace here.
         if (!IsLoaded || XamlRoot is null || IsWorkspaceDialogOccupied() || isWorkspaceClosing || !ViewModel.IsAuthenticated)
         {
             return;

@@ -144,6 +144,13 @@ public sealed partial class MainPage : Page
         await CoreWebView2Environment.CreateAsync();
 
     /// <summary>
+    /// Adds the marker script an iPhone viewer page looks for (IOSViewerBridge.BootstrapScript) to
+    /// every document this browser creates; the task is kept per CoreWebView2 in viewerBootstraps.
+    /// </summary>
+    private static async Task<string> CreateViewerBootstrap(CoreWebView2 core) =>
+        await core.AddScriptToExecuteOnDocumentCreatedAsync(IOSViewerBridge.BootstrapScript);
+
+    /// <summary>
     /// Returns false at once when this WebView2 is already being initialized, so one control never
     /// runs two overlapping setups; the finally block always takes it back out of the set.
     /// </summary>
@@ -223,7 +230,7 @@ public sealed partial class MainPage : Page
         }
     }
 
-    private async void CommerceButton_Click(object sender, RoutedEventArgs e)
+    private async void OnCommerceClick(object sender, RoutedEventArgs e)
     {
         if (App.IsWorkspaceVisualPreview || !IsLoaded || XamlRoot is null || IsWorkspaceDialogOccupied(true) ||
             isWorkspaceClosing || !ViewModel.IsAuthenticated)

@@ -9,6 +9,7 @@ using Microsoft.UI.Xaml.Automation.Peers;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
+using Windows.Foundation;
 using calveLor.Models;
 using calveLor.ViewModels;
 
@@ -76,7 +77,7 @@ public sealed partial class MainPage : Page
         ResizeSmokeWindow.CaptureOfflineClient(owner, Path.Combine(outputDirectory, "card-title-idle.bmp"));
 
         MoveSelectionPointerTo(owner, text);
-        await WaitSelectionCheckAsync(() => IsCardPencilVisible(pencil));
+        await WaitSelectionCheckAsync(() => !IsHiddenThemeButton(pencil));
         await SettleSelectionCheckAsync(this);
         AssertModelUnchanged(transport, originalMetadata, target, sessionRevision, powerRevision, copyBefore);
         AssertCardTitleLayoutStable(stableElements, baseline);
@@ -108,7 +109,7 @@ public sealed partial class MainPage : Page
         RequireSelectionCheck(pencil.Focus(FocusState.Pointer) && pencil.FocusState == FocusState.Pointer,
             "Could not establish pointer focus for the exit regression.");
         MoveSelectionPointerTo(owner, WorkspaceFilterCombo);
-        await WaitSelectionCheckAsync(() => !IsCardPencilVisible(pencil));
+        await WaitSelectionCheckAsync(() => IsHiddenThemeButton(pencil));
         await SettleSelectionCheckAsync(this);
         AssertCardTitleLayoutStable(stableElements, baseline);
         AssertSingleCardPencil(pencils, pencil);
@@ -124,7 +125,7 @@ public sealed partial class MainPage : Page
         // Keyboard focus must reveal the pencil even after the pointer hid it; the later pointer
         // moves must neither hide it nor take focus away.
         RequireSelectionCheck(pencil.Focus(FocusState.Keyboard), "A hidden pencil is not keyboard-accessible.");
-        await WaitSelectionCheckAsync(() => IsCardPencilVisible(pencil));
+        await WaitSelectionCheckAsync(() => !IsHiddenThemeButton(pencil));
         MoveSelectionPointerTo(owner, text);
         await SettleSelectionCheckAsync(this);
         MoveSelectionPointerTo(owner, WorkspaceFilterCombo);
@@ -166,7 +167,7 @@ public sealed partial class MainPage : Page
         // Focus, visibility and opacity are read right after cancelling, before focus is cleared
         // below, so the report holds the state the dialog left behind.
         var restoredFocus = pencil.FocusState.ToString();
-        var visibleAfterCancel = IsCardPencilVisible(pencil);
+        var visibleAfterCancel = !IsHiddenThemeButton(pencil);
         var opacityAfterCancel = pencil.Opacity;
         RequireSelectionCheck(ClearSelectionButton.Focus(FocusState.Programmatic),
             "Could not clear pencil focus after cancelling.");
@@ -198,6 +199,70 @@ public sealed partial class MainPage : Page
         return checks;
     }
 
+    /// <summary>
+    /// The management card surface that shows this device.
+    /// </summary>
+    private FrameworkElement CardForDevice(DevicePreviewModel device) =>
+        SelectionDescendants(ManagementCardsItemsControl)
+            .OfType<Border>()
+            .Single(border => AutomationProperties.GetAutomationId(border) == "ManagementCardSurface"
+                && ReferenceEquals(border.DataContext, device));
+
+    private static Rect GetBounds(FrameworkElement element, UIElement relativeTo) =>
+        element.TransformToVisual(relativeTo).TransformBounds(new Rect(0, 0, element.ActualWidth, element.ActualHeight));
+
+    /// <summary>
+    /// The element still covers its baseline bounds in this page, each edge within half a pixel.
+    /// </summary>
+    private bool AreStable(FrameworkElement element, Rect baseline)
+    {
+        var bounds = GetBounds(element, this);
+        return Math.Abs(bounds.X - baseline.X) <= .5 && Math.Abs(bounds.Y - baseline.Y) <= .5
+            && Math.Abs(bounds.Width - baseline.Width) <= .5 && Math.Abs(bounds.Height - baseline.Height) <= .5;
+    }
+
+    private void AssertCardTitleLayoutStable(FrameworkElement[] elements, Rect[] baseline) =>
+        RequireSelectionCheck(elements.Zip(baseline).All(pair => AreStable(pair.First, pair.Second)),
+            "Showing or hiding the title pencil moved the card layout.");
+
+    /// <summary>
+    /// The pencil is one of the cards' pencils, and no other card shows its own.
+    /// </summary>
+    private static void AssertSingleCardPencil(Button[] pencils, Button pencil) =>
+        RequireSelectionCheck(pencils.Count(item => ReferenceEquals(item, pencil)) == 1
+            && pencils.All(item => ReferenceEquals(item, pencil) || IsHiddenThemeButton(item)),
+            "Another card showed its title pencil.");
+
+    /// <summary>
+    /// Moves the real pointer over the centre of the target through the owner window's client.
+    /// </summary>
+    private void MoveSelectionPointerTo(Window owner, FrameworkElement target)
+    {
+        var centre = target.TransformToVisual(this)
+            .TransformPoint(new Point(target.ActualWidth / 2, target.ActualHeight / 2));
+        ResizeSmokeWindow.MoveOfflinePointer(owner, this, centre.X, centre.Y);
+    }
+
+    /// <summary>
+    /// Hover, focus and a cancelled dialog write nothing: every remark and number as captured, the
+    /// target's session and power revisions, the copied ID, and no request beyond the first sync.
+    /// </summary>
+    private void AssertModelUnchanged(
+        SelectionFixtureTransport transport,
+        (DevicePreviewModel Device, string DisplayName, int Number)[] baseline,
+        DevicePreviewModel target,
+        long sessionRevision,
+        long powerRevision,
+        string? copiedDeviceIdBefore) =>
+        RequireSelectionCheck(
+            baseline.All(item => item.Device.DisplayName == item.DisplayName && item.Device.CustomerDeviceNumber == item.Number)
+            && target.LiveSessionRevision == sessionRevision
+            && target.PowerOperationRevision == powerRevision
+            && fixtureCopiedDeviceId == copiedDeviceIdBefore
+            && transport.Requests == 1
+            && transport.ForbiddenRequests == 0,
+            "Card-title input changed a remark, number, session, power state or copied ID.");
+
     private void OnCommerceUnloaded(object sender, RoutedEventArgs e)
     {
         // Hiding on unload keeps the commerce dialog from staying open after the page is gone.
@@ -205,16 +270,16 @@ public sealed partial class MainPage : Page
     }
 
     /// <summary>
-    /// Any open dialog counts as occupied; a commerce dialog still opening counts too unless
-    /// includeCommerceOpening is false.
+    /// Any open dialog counts as occupied; the announcement dialog and a commerce page still
+    /// opening count only when countAnnouncement is true.
     /// </summary>
-    private bool IsWorkspaceDialogOccupied(bool includeCommerceOpening = true)
+    private bool IsWorkspaceDialogOccupied(bool countAnnouncement = false)
     {
         return workspaceDialog is not null
-            || announcementDialog is not null
+            || (countAnnouncement && announcementDialog is not null)
             || sidebarHelpDialog is not null
             || commerceDialog is not null
-            || (includeCommerceOpening && commerceOpening);
+            || (countAnnouncement && commerceOpening);
     }
 
     private TextBlock CreateDialogError()
@@ -238,6 +303,71 @@ public sealed partial class MainPage : Page
         // error collapsed.
         error.Text = message ?? string.Empty;
         error.Visibility = string.IsNullOrWhiteSpace(message) ? Visibility.Collapsed : Visibility.Visible;
+    }
+
+    /// <summary>
+    /// Clears the error line CreateDialogError put in the dialog's content (the line drawn with
+    /// NetErrBrush) and the error the dialog carries, and lets the dialog be submitted again.
+    /// </summary>
+    private static void ClearDialogError(ContentDialog dialog)
+    {
+        if (dialog.Content is Panel content)
+        {
+            foreach (var error in content.Children.OfType<TextBlock>().Where(text => ReferenceEquals(text.Foreground, NetErrBrush)))
+                SetDialogError(error, null);
+        }
+        dialog.DataContext = null;
+        dialog.IsPrimaryButtonEnabled = true;
+    }
+
+    /// <summary>
+    /// The primary button validates, then submits while the inputs are locked; a validation message
+    /// or a failed submission keeps the dialog open with the message shown. Text inputs validate
+    /// again as they change; the returned action does it for inputs the caller watches itself.
+    /// </summary>
+    private static Action PrepareDialogSubmission(
+        ContentDialog dialog,
+        IReadOnlyList<Control> inputs,
+        TextBlock error,
+        Func<string?> validate,
+        Func<Task<bool>> submit)
+    {
+        void RefreshValidation()
+        {
+            var message = validate();
+            SetDialogError(error, message);
+            dialog.IsPrimaryButtonEnabled = message is null;
+        }
+
+        foreach (var input in inputs.OfType<TextBox>())
+            input.TextChanged += (_, _) => RefreshValidation();
+        dialog.PrimaryButtonClick += async (_, args) =>
+        {
+            var deferral = args.GetDeferral();
+            try
+            {
+                RefreshValidation();
+                if (!dialog.IsPrimaryButtonEnabled)
+                {
+                    args.Cancel = true;
+                    return;
+                }
+                foreach (var input in inputs) input.IsEnabled = false;
+                var saved = await submit();
+                foreach (var input in inputs) input.IsEnabled = true;
+                if (!saved)
+                {
+                    args.Cancel = true;
+                    SetDialogError(error, "保存未完成，请稍后重试。");
+                }
+            }
+            finally
+            {
+                deferral.Complete();
+            }
+        };
+        RefreshValidation();
+        return RefreshValidation;
     }
 
     private async Task<bool> ConfirmIOSConnectionTakeoverAsync(DevicePreviewModel device)

@@ -193,7 +193,7 @@ namespace calveLor.Views
                 var groupItems = SidebarBounds(DeviceGroupItems);
                 var groups = SidebarVisualTree(DeviceGroupItems).OfType<Button>()
                     .Where(button => button.DataContext is VisualPreviewGroup)
-                    .Select(button => (label: button.DataContext.ToString() ?? "", bounds: SidebarBounds(button))).ToArray();
+                    .Select(button => (label: ((VisualPreviewGroup)button.DataContext).Label, bounds: SidebarBounds(button))).ToArray();
                 // The fixture is expected to supply exactly 30 groups, with the named final group
                 // last, and its item stack must be taller than the viewport so that scrolling is
                 // real.

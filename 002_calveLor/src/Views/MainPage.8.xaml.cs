@@ -122,7 +122,7 @@ public sealed partial class MainPage : Page
             {
                 if (!ViewModel.TryCreateDeviceGroup(input.Text, out var validationError))
                 {
-                    error.Text = validationError ?? "分组名称无效";
+                    SetDialogError(error, validationError ?? "分组名称无效");
                     dialog.DataContext = validationError;
                     input.Focus(FocusState.Programmatic);
                     args.Cancel = true;
@@ -468,7 +468,7 @@ public sealed partial class MainPage : Page
             }
 
             bool usedDeferredLaunch = device.IsStartAccepted;
-            int openingPowerRevision = device.PowerOperationRevision;
+            long openingPowerRevision = device.PowerOperationRevision;
             var cachedLiveViewUri = device.RawLiveViewUri;
             Uri? openUri;
             // A cached address is reused only for an online, non-iOS device that has no pending
@@ -547,7 +547,11 @@ public sealed partial class MainPage : Page
                 environment,
                 () => openingPowerRevision == device.PowerOperationRevision &&
                     ViewModel.IsDetachedViewerLeaseCurrent(device, leaseToken),
-                () => ViewModel.EnsureDetachedLiveViewAsync(device),
+                // An iPhone launch ticket is used once, so a retry asks for a fresh session under
+                // this lease.
+                device.IsIOS
+                    ? () => ViewModel.RequestFreshDetachedIOSSessionAsync(device, leaseToken)
+                    : () => ViewModel.EnsureDetachedLiveViewAsync(device),
                 () => ViewModel.ReportDetachedViewerOpened(device, leaseToken),
                 () => ViewModel.StopDeviceForViewerOutcomeAsync(device, leaseToken));
             if (device.IsIOS && !App.IsIPhoneRadarPreview)

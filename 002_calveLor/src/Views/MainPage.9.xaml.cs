@@ -679,6 +679,8 @@ public sealed partial class MainPage : Page
                 // The bridge is created once per binding and kept across later URI changes for the
                 // same device.
                 binding.ViewerBridge ??= ViewModel.CreateIOSViewerBridge(device, source);
+                binding.ViewerBridge.Attach(webView.CoreWebView2, () =>
+                    (binding.IOSNavigationId, binding.ActiveIOSNavigationUri, OwnsTileBrowser(webView)));
                 binding.ActiveIOSNavigationUri = source;
                 tileDocumentOwners[webView] = device;
                 webView.CoreWebView2.Navigate(source.AbsoluteUri);
@@ -721,4 +723,28 @@ public sealed partial class MainPage : Page
 
     private static bool UriEquals(Uri left, Uri right) =>
         string.Equals(left.AbsoluteUri, right.AbsoluteUri, StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>
+    /// Kept in a tile WebView2's Tag: the device whose changes the tile follows, and what the tile
+    /// knows of its current navigation (iPhone and Android live views are tracked apart).
+    /// </summary>
+    private sealed class DeviceWebViewBinding
+    {
+        public DeviceWebViewBinding(DevicePreviewModel device, PropertyChangedEventHandler handler)
+        {
+            Device = device;
+            Handler = handler;
+        }
+
+        public DevicePreviewModel Device { get; }
+        public PropertyChangedEventHandler Handler { get; }
+        public TypedEventHandler<CoreWebView2, CoreWebView2WebMessageReceivedEventArgs>? WebMessageHandler { get; set; }
+        public IOSViewerBridge? ViewerBridge { get; set; }
+        public ulong? IOSNavigationId { get; set; }
+        public TaskCompletionSource<bool>? IOSNavigationCompletion { get; set; }
+        public Uri? ActiveIOSNavigationUri { get; set; }
+        public ulong? BrateBexNavigationId { get; set; }
+        public Uri? ActiveBrateBexNavigationUri { get; set; }
+        public bool BrateBexNavigationFailed { get; set; }
+    }
 }

@@ -248,14 +248,14 @@ public sealed partial class MainPage : Page
             // batch.
             if (IsCurrentWorkspaceDevice(device, observedGeneration) && ViewModel.StartDeviceCommand.CanExecute(device))
             {
-                // Card mode starts the device and opens its management card in one step, with a
-                // receiver-recovery prompt available; screen-wall mode only runs the start
-                // command.
+                // Card mode starts the device and opens its viewer window in one step, as a card's
+                // own start button does, while the session is still in card mode; screen-wall mode
+                // only runs the start command.
                 if (ViewModel.IsCardMode)
                     await DeviceCardWindowActions.StartAndOpenAsync(device,
-                        () => StartDeviceWithReceiverRecoveryAsync(device),
-                        () => ShowReceiverRecoveryPrompt(device),
-                        () => OpenManagementCardAsync(device));
+                        () => ViewModel.StartDeviceAsync(device),
+                        () => IsCurrentCardWorkspaceDevice(device, observedGeneration),
+                        () => OpenDetachedCardViewerAsync(device));
                 else await ViewModel.StartDeviceCommand.ExecuteAsync(device);
             }
         }

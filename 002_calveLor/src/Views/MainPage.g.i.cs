@@ -45,7 +45,7 @@ namespace calveLor.Views
             string userData = global::System.IO.Path.Combine(
                 global::System.Environment.GetFolderPath(global::System.Environment.SpecialFolder.LocalApplicationData),
                 "ralteVel", "WebView2Desktop");
-            return await global::Microsoft.Web.WebView2.Core.CoreWebView2Environment.CreateAsync(
+            return await global::Microsoft.Web.WebView2.Core.CoreWebView2Environment.CreateWithOptionsAsync(
                 null, userData, new global::Microsoft.Web.WebView2.Core.CoreWebView2EnvironmentOptions());
         }
 
@@ -70,7 +70,7 @@ namespace calveLor.Views
             };
         }
 
-        internal static bool IsInsideActionControl(global::Microsoft.UI.Xaml.Controls.TextBlock text)
+        internal static bool IsInvisibleGlyphLigature(global::Microsoft.UI.Xaml.Controls.TextBlock text)
         {
             global::Microsoft.UI.Xaml.DependencyObject current = global::Microsoft.UI.Xaml.Media.VisualTreeHelper.GetParent(text);
             while (current is not null)
