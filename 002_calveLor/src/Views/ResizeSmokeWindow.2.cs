@@ -280,6 +280,9 @@ public sealed partial class ResizeSmokeWindow : Window
         CoreWebView2Environment environment,
         Uri fixtureUri)
     {
+        // Each close fixture is a fresh viewer over this run's environment and fixture page.
+        Task<CloseFixture> CreateCloseFixtureAsync(string suffix, bool isIOS) =>
+            new CloseScenario { owner = this, environment = environment, fixtureUri = fixtureUri }.CreateCloseFixtureAsync(suffix, isIOS);
         var fixture = await CreateCloseFixtureAsync("flow", false);
         var hwnd = WindowNative.GetWindowHandle(fixture.Window);
         // The device is placed in a busy restart state before close is submitted, so the
@@ -623,6 +626,29 @@ public sealed partial class ResizeSmokeWindow : Window
         });
         viewers.Remove(iphone.Window);
     }
+
+    /// <summary>
+    /// Leaves the confirmation through its own cancel button, clicked natively, and waits until
+    /// it is gone, so the next close request opens a fresh one.
+    /// </summary>
+    private static async Task DismissDialogAsync(CloseFixture fixture, ContentDialog dialog)
+    {
+        var root = (FrameworkElement)fixture.Window.Content;
+        await ClickNativeElementAsync(fixture.Window, root, FindVisual<Button>(dialog, "CloseButton")!);
+        await WaitUntilAsync(() => Task.FromResult(FindCloseFixtureDialog(root) is null),
+            "The close confirmation did not go away after its cancel button.");
+    }
+
+    /// <summary>
+    /// A control's bounds inside the dialog, in DIPs.
+    /// </summary>
+    private static Rect CaptureControlGeometry(ContentDialog dialog, FrameworkElement control)
+        => control.TransformToVisual(dialog).TransformBounds(new Rect(0, 0, control.ActualWidth, control.ActualHeight));
+
+    /// <summary>
+    /// What the device's card still offers while its close confirmation is open.
+    /// </summary>
+    private static string ResidualCommandsLabel(DevicePreviewModel device) => device.CardActionHint;
 
     private static void PostNativeSystemClose(Window window)
     {

@@ -54,7 +54,7 @@ public sealed partial class ResizeSmokeWindow : Window
         await AssertStableAndClickAsync(this, root, tileWebView, "tile", "rapid-layout-final-136%", navigationCount, navigationCount - rapidStart, finalWidth);
     }
 
-    private async Task<DetailMetric[]> MeasureDetailAsync(DesktopPixels capture)
+    private async Task<DetailMetric[]> MeasureDetailBandsAsync(DesktopPixels capture)
     {
         var json = await tileWebView.CoreWebView2.ExecuteScriptAsync("(() => {const r=document.getElementById('sourceFrame').getBoundingClientRect();return {x:r.left,y:r.top,width:r.width,height:r.height};})()");
         using var document = JsonDocument.Parse(json);
@@ -112,6 +112,18 @@ public sealed partial class ResizeSmokeWindow : Window
         return metrics.ToArray();
     }
 
+    /// <summary>
+    /// The run needs the laid-out window. Its first activation may come before the layout, so a
+    /// window that is already in front starts the run here.
+    /// </summary>
+    private void OnLoaded(object sender, RoutedEventArgs e)
+    {
+        root.Loaded -= OnLoaded;
+        Activated += OnActivated;
+        if (GetForegroundWindow() == WindowNative.GetWindowHandle(this))
+            OnActivated(this, null!);
+    }
+
     private async void OnActivated(object sender, WindowActivatedEventArgs args)
     {
         // Activation fires again whenever focus returns, so the run must only start once.
@@ -131,12 +143,7 @@ public sealed partial class ResizeSmokeWindow : Window
             {
                 // Records the setup failure in the manual report instead of result.json, because
                 // this mode returns before the shared finally block runs.
-                File.WriteAllText(Path.Combine(outputDirectory, "iphone-reconnect-manual.json"), JsonSerializer.Serialize(new
-                {
-                    automated = "setup-failed",
-                    connectInvoked = false,
-                    productionControlsInvoked = false
-                }));
+                WriteManualState("setup-failed", false);
             }
             return;
         }

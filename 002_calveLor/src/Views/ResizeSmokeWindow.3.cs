@@ -470,7 +470,7 @@ public sealed partial class ResizeSmokeWindow : Window
     /// the captured client is not clipped.
     /// </summary>
     private static SizeInt32 FitDesktop(int width, int height) => new(Math.Min(width, GetSystemMetrics(0)), Math.Min(height, GetSystemMetrics(1) - 40));
-    private static async Task<ContentDialog> RequestNativeCloseDialogAsync(CloseFixture fixture)
+    private static async Task<ContentDialog> SubmitCloseAsync(CloseFixture fixture)
     {
         PostNativeSystemClose(fixture.Window);
         ContentDialog? dialog = null;
@@ -482,5 +482,41 @@ public sealed partial class ResizeSmokeWindow : Window
             MapElementToNative(root, shown).HasValue &&
                 (dialog = shown) != null, "Native system close did not show the Android confirmation.");
         return dialog!;
+    }
+
+    /// <summary>
+    /// A shown ContentDialog lives in one of the window's open popups, not under its content.
+    /// </summary>
+    private static ContentDialog? FindCloseFixtureDialog(FrameworkElement root)
+        => root.XamlRoot is null ? null : VisualTreeHelper.GetOpenPopupsForXamlRoot(root.XamlRoot)
+            .Select(popup => popup.Child).OfType<ContentDialog>().FirstOrDefault();
+
+    /// <summary>
+    /// Visible to automation and, within one DIP of rounding, inside the root's client area.
+    /// </summary>
+    private static bool IsCompletelyVisible(FrameworkElement root, FrameworkElement element)
+    {
+        if (!IsCaptureControlVisible(element)) return false;
+        var bounds = element.TransformToVisual(root).TransformBounds(new Rect(0, 0, element.ActualWidth, element.ActualHeight));
+        return bounds.Left >= -1 && bounds.Top >= -1 && bounds.Right <= root.ActualWidth + 1 && bounds.Bottom <= root.ActualHeight + 1;
+    }
+
+    /// <summary>
+    /// The dialog belongs to the host window and its stop button has been laid out.
+    /// </summary>
+    private static Task<bool> IsCloseFixtureDialogAvailable(ContentDialog dialog, Window hostWindow)
+        => Task.FromResult(dialog.IsLoaded && dialog.XamlRoot == hostWindow.Content.XamlRoot &&
+            FindVisual<Button>(dialog, "PrimaryButton") is { ActualWidth: > 0 });
+
+    /// <summary>
+    /// The element's centre in screen pixels, or null when the window cannot map it.
+    /// </summary>
+    private static NativePoint? MapElementToNative(FrameworkElement root, FrameworkElement element)
+    {
+        var center = element.TransformToVisual(root).TransformPoint(new Point(element.ActualWidth / 2, element.ActualHeight / 2));
+        var scale = root.XamlRoot.RasterizationScale;
+        var point = new NativePoint { X = (int)Math.Round(center.X * scale), Y = (int)Math.Round(center.Y * scale) };
+        var hwnd = Microsoft.UI.Win32Interop.GetWindowFromWindowId(root.XamlRoot.ContentIslandEnvironment.AppWindowId);
+        return ClientToScreen(hwnd, ref point) ? point : null;
     }
 }

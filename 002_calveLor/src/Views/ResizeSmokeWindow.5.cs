@@ -19,7 +19,9 @@ namespace calveLor.Views;
 
 public sealed partial class ResizeSmokeWindow : Window
 {
-    private async Task RunOfflineSidebarFixtureAsync()
+    private static bool IsActive(nint hwnd) => GetForegroundWindow() == hwnd;
+
+    private async Task CheckInlineSidebarAsync(CoreWebView2Environment environment)
     {
         Uri fixtureLiveView = new Uri("https://mobile.bratebex.com/mobile.html?offlineFixture=v88");
         using Stream resource = typeof(ResizeSmokeWindow).Assembly
@@ -214,8 +216,8 @@ public sealed partial class ResizeSmokeWindow : Window
             Uri beforeTopSource = webView.Source!, beforeSurface = ViewerField<Uri>(viewer, "rawLiveViewUri");
             await ClickSidebarSelectorAsync(viewer, content, webView, "#raltevel-sidebar-reconnect");
             await WaitUntilAsync(async () =>
-                    (await ReadSidebarStateAsync(webView)).GetProperty("nativeIdentity").GetString() !=
-                    before.GetProperty("nativeIdentity").GetString(),
+                    (await ReadSidebarStateAsync(webView)).GetProperty("identity").GetString() !=
+                    before.GetProperty("identity").GetString(),
                 "Sidebar reconnect did not replace the current document.");
             await WaitSidebarAsync(webView, "ready");
             await Task.Delay(350);

@@ -14,7 +14,7 @@ using Windows.Storage;
 namespace calveLor.Views;
 
 public sealed partial class ResizeSmokeWindow : Window {
-    private async Task ExerciseViewerOwnershipAsync(Uri fixtureUri, CoreWebView2Environment environment) {
+    private async Task CheckSessionOwnershipAsync(CoreWebView2Environment environment, Uri fixtureUri) {
         // Seed the tile through its observable source, not by painting an image.
         // The native tile owns a genuine WebView2 session that can later be
         // released by handoff and reloaded from the same source.
@@ -22,6 +22,8 @@ public sealed partial class ResizeSmokeWindow : Window {
         // This counter also counts the about:blank navigations started by the handoffs.
         // Comparisons below use snapshots taken after those navigations, never the raw total.
         tileWebView.NavigationStarting += (_, __) => tileNavigationCount++;
+        var tile = new TileScenario { owner = this, fixtureUri = fixtureUri };
+        tileDevice.PropertyChanged += tile.OnTileDevicePropertyChanged;
         int seedWidth = BrateBexLiveViewUriBuilder.PhoneWidthForZoom(81);
         SetTileLayout(seedWidth);
         tileDevice.RawLiveViewUri = fixtureUri;
@@ -152,6 +154,8 @@ public sealed partial class ResizeSmokeWindow : Window {
             released = true;
             browserGoneAtRelease = true;
         };
+        // The window only releases its browser; the tile takes the device back at the latest width.
+        viewer.BrowserSessionReleasedEvent += new DetachedViewerScenario { viewer = viewer, tile = tile, latestWidth = latestWidth }.OnBrowserSessionReleased;
         viewer.CloseForCleanup();
         await WaitUntilAsync(() => Task.FromResult(released),
             "Closed independent browser never released its session.");

@@ -23,7 +23,7 @@ public sealed partial class ResizeSmokeWindow : Microsoft.UI.Xaml.Window
     /// Opens a viewer whose first address fails, then leaves it open so a person can press
     /// reconnect; the window is never closed here.
     /// </summary>
-    async Task MainAsyncOfflineReconnect()
+    async Task OpenManualIPhoneReconnectAsync()
     {
         Title = "RalteVel OFFLINE iPhone reconnect — manual";
         root.Children.Clear();
@@ -72,27 +72,40 @@ public sealed partial class ResizeSmokeWindow : Microsoft.UI.Xaml.Window
         // After the consumed launch page loads, the scripted click runs only when the status panel
         // shows, Retry is enabled and the viewer window is not visible; it then waits for at least
         // one video frame.
-        webView.NavigationCompleted += async (_, _) => { if (webView.Source?.AbsolutePath is "/ios-remote/launch/consumed") { await Task.Delay(500); if (status.Visibility == Microsoft.UI.Xaml.Visibility.Visible && retry.IsEnabled && !oswin.IsWindowVisible(hwnd)) { await webView.ExecuteScriptAsync("window.__iphoneFreshT0=performance.now(),window.smoke=null,document.getElementById('raltevel-sidebar-reconnect').click(),true"); await WaitUntilAsync(async () => await ReadSmokeAsync(webView) is { ValueKind: JsonValueKind.Object } smoke && smoke.GetProperty("frames").GetInt32() > 0, "Manual reconnect did not render video"); await Task.Delay(360); } } };
+        webView.NavigationCompleted += async (_, _) => { if (webView.Source?.AbsolutePath is "/ios-remote/launch/consumed") { await Task.Delay(500); if (status.Visibility == Microsoft.UI.Xaml.Visibility.Visible && retry.IsEnabled && !oswin.IsWindowVisible(hwnd)) { await webView.ExecuteScriptAsync("window.__iphoneFreshT0=performance.now(),window.smoke=null,document.getElementById('raltevel-sidebar-reconnect').click(),true"); await WaitUntilAsync(async () => await ReadStateAsync(webView) is { ValueKind: JsonValueKind.Object } smoke && smoke.GetProperty("frames").GetInt32() > 0, "Manual reconnect did not render video"); await Task.Delay(360); } } };
         // Streams that back the served HTML are kept in a list until the viewer closes so the
         // responses stay readable.
         viewer.Closed += (_, _) => { foreach (var (stream, access) in resources) { access.Dispose(); stream.Dispose(); } };
-        // Succeeds only once Retry is enabled and the viewer's native window is visible.
-        viewer.Activate(); await WaitUntilAsync(async () => retry.IsEnabled && oswin.IsWindowVisible(hwnd), "Manual iPhone failure fixture did not expose Retry.");
+        // Succeeds only once the failure panel shows an enabled Retry and the viewer's native window
+        // is visible (the viewer's Retry starts enabled inside its hidden panel).
+        viewer.Activate(); await WaitUntilAsync(async () => status.Visibility == Microsoft.UI.Xaml.Visibility.Visible && retry.IsEnabled && oswin.IsWindowVisible(hwnd), "Manual iPhone failure fixture did not expose Retry.");
         WriteManualState("awaiting-manual-retry", false);
     }
+
+    /// <summary>
+    /// The manual mode's report: how far the automated part got; production controls are left to
+    /// the person.
+    /// </summary>
+    void WriteManualState(string state, bool connectInvoked)
+        => File.WriteAllText(Path.Combine(outputDirectory, "iphone-reconnect-manual.json"), JsonSerializer.Serialize(new
+        {
+            automated = state,
+            connectInvoked,
+            productionControlsInvoked = false
+        }));
 
     /// <summary>
     /// Returns a cloned snapshot of the sidebar fixture, or a JSON null when window.sidebarFixture
     /// is absent; the script throws if the tool bar is missing.
     /// </summary>
-    static async Task<JsonElement> ReadSidebarFixtureAsync(Microsoft.UI.Xaml.Controls.WebView2 webView)
+    static async Task<JsonElement> ReadSidebarStateAsync(Microsoft.UI.Xaml.Controls.WebView2 webView)
     {
         using var document = JsonDocument.Parse(await webView.CoreWebView2.ExecuteScriptAsync("(()=>{const f=window.sidebarFixture;if(!f)return null;const rect=n=>{const r=n.getBoundingClientRect();return{x:r.x,y:r.y,width:r.width,height:r.height};};\nconst visible=n=>!!n&&n.getBoundingClientRect().width>0&&n.getBoundingClientRect().height>0&&getComputedStyle(n).display!=='none';\nconst rail=document.querySelector('._tool_bar_zoki4_1'),top=rail.querySelector('._top_icon_list_zoki4_319'),r=document.getElementById('raltevel-sidebar-reconnect'),s=document.getElementById('raltevel-sidebar-restart');\nreturn{identity:window.sidebarNativeIdentity,adapter:window.RalteVelAndroidSidebar?.getState(),counters:{...f.state},geometry:{...f.geometry(),signal:rect(top.firstElementChild),more:rect(document.getElementById('fixture-more')),viewport:{width:innerWidth,height:innerHeight}},\nrailCount:document.querySelectorAll('._tool_bar_zoki4_1').length,buttonCount:document.querySelectorAll('#raltevel-android-sidebar-actions button').length,\nreconnectVisible:visible(r),restartVisible:visible(s),reconnectDisabled:r?.disabled,restartDisabled:s?.disabled,\nmenuVisible:visible(document.getElementById('fixture-menu')),confirmationVisible:visible(document.getElementById('fixture-confirmation')),\nphoneInputEnabled:getComputedStyle(document.getElementById('offline-phone')).pointerEvents!=='none'};})()"));
         // Clone is required because the root element is invalid once the document is disposed.
         return document.RootElement.Clone();
     }
 
-    static async Task<JsonElement> ReadSmokeAsync(Microsoft.UI.Xaml.Controls.WebView2 webView)
+    static async Task<JsonElement> ReadStateAsync(Microsoft.UI.Xaml.Controls.WebView2 webView)
     {
         // The "|| null" makes a missing smoke object parse as a JSON null instead of failing.
         using var document = JsonDocument.Parse(await webView.CoreWebView2.ExecuteScriptAsync("window.smoke || null"));
@@ -103,7 +116,7 @@ public sealed partial class ResizeSmokeWindow : Microsoft.UI.Xaml.Window
     /// Finds the centre of the first element matching the selector in CSS pixels and converts it to
     /// screen coordinates; the script throws for a missing or zero-size element.
     /// </summary>
-    static async Task<NativePoint> DocumentPointToScreenAsync(Microsoft.UI.Xaml.Controls.WebView2 webView, string selector, Microsoft.UI.Xaml.Window owner, Microsoft.UI.Xaml.FrameworkElement ownerRoot)
+    static async Task<NativePoint> SidebarPointAsync(Microsoft.UI.Xaml.Window owner, Microsoft.UI.Xaml.FrameworkElement ownerRoot, Microsoft.UI.Xaml.Controls.WebView2 webView, string selector)
     {
         // The selector is JSON-serialized so quotes in it cannot break the injected script.
         using var document = JsonDocument.Parse(await webView.CoreWebView2.ExecuteScriptAsync("(()=>{const e=document.querySelector(" + JsonSerializer.Serialize(selector) + ");if(!e)throw Error('missing target');const r=e.getBoundingClientRect();if(!r.width||!r.height)throw Error('hidden target');return{x:r.x+r.width/2,y:r.y+r.height/2};})()"));

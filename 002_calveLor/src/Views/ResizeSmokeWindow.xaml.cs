@@ -10,6 +10,38 @@ namespace calveLor.Views;
 public sealed partial class ResizeSmokeWindow : Window
 {
     /// <summary>
+    /// The page must be at the expected width and keep its document while each fixture button
+    /// takes one trusted native click and the phone a native drag; the step is then recorded.
+    /// </summary>
+    private async Task AssertStableAndClickAsync(
+        Window owner,
+        FrameworkElement ownerRoot,
+        WebView2 webView,
+        string host,
+        string state,
+        int navigationCount,
+        int navigationDelta,
+        int expectedWidth)
+    {
+        var before = await ReadStateAsync(webView);
+        Assert(before.GetProperty("width").GetDouble() == expectedWidth,
+            $"{host} {state}: the page is not at the expected width {expectedWidth}.");
+        var previousHits = before.GetProperty("hits").GetArrayLength();
+        var buttons = new[] { "a", "b", "c", "d" };
+        foreach (var id in buttons)
+            await ClickSidebarSelectorAsync(owner, ownerRoot, webView, "#" + id);
+        var drag = await ExerciseNativeDragAsync(webView, owner, ownerRoot, host, state);
+        var after = await ReadStateAsync(webView);
+        Assert(after.GetProperty("identity").GetString() == before.GetProperty("identity").GetString(),
+            $"{host} {state}: the page was replaced during native input.");
+        var hits = after.GetProperty("hits").EnumerateArray().Skip(previousHits).Take(buttons.Length).ToArray();
+        Assert(hits.Select(hit => hit.GetProperty("id").GetString()).SequenceEqual(buttons) &&
+               hits.All(hit => hit.GetProperty("trusted").GetBoolean()),
+            $"{host} {state}: native clicks did not reach each fixture button as trusted input.");
+        checks.Add(new { host, action = state, navigationCount, navigationDelta, width = expectedWidth, drag, passed = true });
+    }
+
+    /// <summary>
     /// Drives a real pressed drag across the page's "phone" element along a straight line and
     /// checks what the page recorded; any failed Assert ends the check, so reaching the return
     /// means every gate held.
