@@ -79,6 +79,13 @@ namespace calveLor.Views
     partial class LoginPage
     {
         private bool _contentLoaded;
+        private Grid LoginLayout;
+        private VisualStateGroup WindowWidthStates;
+        private VisualState CompactLayout;
+        private VisualState WideLayout;
+        private ScrollViewer LoginScroll;
+        private Border LoginFormSurface;
+        private Image LoginBrandLogo;
         private ThemeShadow LoginFormShadow;
         private Border LoginShadowReceiver;
         private StackPanel InlineUpdatePanel;
@@ -99,6 +106,13 @@ namespace calveLor.Views
             _contentLoaded = true;
             Application.LoadComponent(this, new System.Uri("ms-appx:///Views/LoginPage.xaml"), ComponentResourceLocation.Application);
             var root = (FrameworkElement)Content;
+            LoginLayout = (Grid)root.FindName(nameof(LoginLayout));
+            WindowWidthStates = (VisualStateGroup)root.FindName(nameof(WindowWidthStates));
+            CompactLayout = (VisualState)root.FindName(nameof(CompactLayout));
+            WideLayout = (VisualState)root.FindName(nameof(WideLayout));
+            LoginScroll = (ScrollViewer)root.FindName(nameof(LoginScroll));
+            LoginFormSurface = (Border)root.FindName(nameof(LoginFormSurface));
+            LoginBrandLogo = (Image)root.FindName(nameof(LoginBrandLogo));
             LoginFormShadow = (ThemeShadow)root.FindName(nameof(LoginFormShadow));
             LoginShadowReceiver = (Border)root.FindName(nameof(LoginShadowReceiver));
             InlineUpdatePanel = (StackPanel)root.FindName(nameof(InlineUpdatePanel));
@@ -110,16 +124,15 @@ namespace calveLor.Views
             LoginButton = (Button)root.FindName(nameof(LoginButton));
             LoginProgressRing = (ProgressRing)root.FindName(nameof(LoginProgressRing));
             StatusTextBlock = (TextBlock)root.FindName(nameof(StatusTextBlock));
-            var brandLogo = (Image)root.FindName("LoginBrandLogo");
             // The handlers the .xaml names.
             InlineUpdateButton.Click += OnInlineUpdateClick;
             AccountTextBox.KeyDown += OnAccountKeyDown;
             LoginButton.Click += OnLoginClick;
-            brandLogo.ImageFailed += OnBrandImageFailed;
-            brandLogo.ImageOpened += OnBrandImageOpened;
+            LoginBrandLogo.ImageFailed += OnBrandImageFailed;
+            LoginBrandLogo.ImageOpened += OnBrandImageOpened;
             // {x:Bind DisplayVersion} is the first line of the scrolled stack; LoginAccount is
             // bound two-way to the account box, written back on every change.
-            var version = (TextBlock)((Panel)((ScrollViewer)root.FindName("LoginScroll")).Content).Children[0];
+            var version = (TextBlock)((Panel)LoginScroll.Content).Children[0];
             Bindings = new LoginPage_Bindings(this, version);
             AccountTextBox.TextChanged += (_, _) => LoginAccount = AccountTextBox.Text;
             Bindings.Update();

@@ -5,7 +5,9 @@ namespace calveLor.Views;
 
 // The fields of Views/MainPage.xaml that Connect in MainPage.g.i.cs assigns. For a Page item the
 // XAML compiler would generate them; MainPage.xaml is loose XAML loaded at run time, so they are
-// kept by hand here, each under its element's x:Name.
+// kept by hand here, each under its element's x:Name. [Bindable] puts the page in the app's XAML
+// type table, which the XAML compiler fills only from compiled XAML, so Frame.Navigate can create it.
+[Microsoft.UI.Xaml.Data.Bindable]
 public sealed partial class MainPage
 {
     private bool _contentLoaded;
