@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Reflection;
 using System.Security.Cryptography;
 using calveLor.Services;
@@ -140,6 +141,63 @@ public sealed class ClientUpdateTests : IDisposable
         await coordinator.CheckAsync();
         Assert.Equal("v0.1.106", coordinator.TargetVersionLabel);
         Assert.Equal("重试更新", coordinator.ButtonText);
+    }
+
+    [Fact]
+    public void TheBrowserDownloadTakesTheNewestSetupBeforeTheFallback()
+    {
+        var update = new ClientUpdateInfo { SetupUrl = "https://updates.example/setup.exe", FallbackSetupUrl = "https://updates.example/fallback.exe" };
+        Assert.Equal("https://updates.example/setup.exe", update.DownloadUrl);
+        update.SetupUrl = string.Empty;
+        Assert.Equal("https://updates.example/fallback.exe", update.DownloadUrl);
+    }
+
+    [Fact]
+    public async Task ALightUpdateStopsAnUpdaterThatWasCancelledBeforeItWasReady()
+    {
+        // The package's updater records its id and never signals ready.
+        var pidFile = Path.Combine(root, "updater.pid");
+        var updater = PackageFile("RalteVelUpdater.exe");
+        File.WriteAllText(updater.Path, $"#!/bin/sh\necho $$ > \"{pidFile}.tmp\" && mv \"{pidFile}.tmp\" \"{pidFile}\"\nexec sleep 30\n");
+        File.SetUnixFileMode(updater.Path, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        feed.Publish("v0.1.106", PackageFile("calveLor.exe"), PackageFile("calveLor.dll"), updater);
+        var service = CreateService(CountingHandoff);
+        var update = (await service.CheckForUpdateAsync(Current))!;
+        // The light path reads its package from its own cache under the temporary folder.
+        update.Version = "v0.1.106-" + Guid.NewGuid().ToString("N");
+        var lightCache = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "CalveLor", "Updates", update.Version)).FullName;
+        File.WriteAllBytes(Path.Combine(lightCache, "app-update.zip"), await new HttpClient(feed).GetByteArrayAsync(update.PackageUrl));
+        using var cancellation = new CancellationTokenSource();
+        _ = Task.Run(async () =>
+        {
+            while (!File.Exists(pidFile)) await Task.Delay(20);
+            cancellation.Cancel();
+        });
+        var pid = 0;
+        bool Stopped()
+        {
+            try
+            {
+                var stat = File.ReadAllText($"/proc/{pid}/stat");
+                return stat[stat.LastIndexOf(')') + 2] == 'Z';
+            }
+            catch (IOException)
+            {
+                return true;
+            }
+        }
+        try
+        {
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => service.StartUpdateAsync(update, null, cancellation.Token));
+            pid = int.Parse(File.ReadAllText(pidFile));
+            for (var wait = 0; wait < 50 && !Stopped(); wait++) await Task.Delay(100);
+            Assert.True(Stopped());
+        }
+        finally
+        {
+            if (pid != 0 && !Stopped()) Process.GetProcessById(pid).Kill();
+            Directory.Delete(lightCache, recursive: true);
+        }
     }
 
     private ClientUpdateService CreateService(

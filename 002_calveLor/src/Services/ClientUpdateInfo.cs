@@ -43,9 +43,9 @@ internal sealed class ClientUpdateInfo
     [JsonPropertyName("packageSize")]
     public long PackageSize { get; set; }
 
-    /// <summary>Returns the explicit recovery URL, then the newest setup URL supplied by the server.</summary>
+    /// <summary>Returns the newest setup URL supplied by the server, then the fallback URL.</summary>
     public string DownloadUrl =>
-        string.IsNullOrWhiteSpace(FallbackSetupUrl) ? SetupUrl : FallbackSetupUrl;
+        string.IsNullOrWhiteSpace(SetupUrl) ? FallbackSetupUrl : SetupUrl;
 
     public bool HasDownload => !string.IsNullOrWhiteSpace(DownloadUrl);
 

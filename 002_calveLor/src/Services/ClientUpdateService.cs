@@ -580,7 +580,17 @@ internal sealed class ClientUpdateService
         using var updaterProcess = Process.Start(processStartInfo)
             ?? throw new InvalidOperationException("The RalteVel updater process did not start.");
 
-        await WaitForUpdaterReadyAsync(updaterProcess, readyFile, cancellationToken);
+        try
+        {
+            await WaitForUpdaterReadyAsync(updaterProcess, readyFile, cancellationToken);
+        }
+        catch
+        {
+            // An updater that is not ready is stopped, so it cannot apply the update while the
+            // caller falls back to the browser download.
+            updaterProcess.Kill(entireProcessTree: true);
+            throw;
+        }
         ReportProgress(progress, "更新器已启动，正在应用更新...", false, 1);
     }
 
