@@ -74,6 +74,23 @@ public sealed class IOSConnectionStateTests
     }
 
     [Fact]
+    public void TheViewerBridgeAnswersOnlyTheNonceOfTheCurrentDocument()
+    {
+        using var state = Connected();
+        var viewer = new Uri("https://h/ios-remote/session/x/rtc");
+        var bridge = state.CreateViewerBridge(viewer);
+        const string nonce = "0123456789abcdef0123456789abcdef";
+        var request = $$"""{"type":"raltevel:viewer-identity","nonce":"{{nonce}}"}""";
+
+        // A document with no injected nonce gets no answer.
+        Assert.Null(bridge.TryReply(request, viewer.AbsoluteUri, 1, viewer, viewer, true, null));
+        Assert.Null(bridge.TryReply(request, viewer.AbsoluteUri, 1, viewer, viewer, true, "\"ffffffffffffffffffffffffffffffff\""));
+
+        var reply = bridge.TryReply(request, viewer.AbsoluteUri, 1, viewer, viewer, true, $"\"{nonce}\"");
+        Assert.Contains("\"expectedGeneration\":1000000", reply);
+    }
+
+    [Fact]
     public void AnUnreadableRecordReleasesItsHold()
     {
         var released = false;

@@ -122,7 +122,7 @@ namespace calveLor.Services
                 var value = item.GetString();
                 // The nonce must equal the one injected into the current document; a parse failure
                 // or a missing nonce JSON ends in null.
-                if (value != JsonSerializer.Deserialize<string>(currentDocumentNonceJson!))
+                if (currentDocumentNonceJson is null || value != JsonSerializer.Deserialize<string>(currentDocumentNonceJson))
                 {
                     return null;
                 }

@@ -88,9 +88,11 @@ public sealed class NetworkTrafficMonitorService : IDisposable
             session.Source.Kernel.TcpIpRecv += OnReceive;
             session.Source.Kernel.TcpIpRecvIPV6 += OnReceive;
             session.Source.Kernel.UdpIpRecv += OnReceive;
+            session.Source.Kernel.UdpIpRecvIPV6 += OnReceive;
             session.Source.Kernel.TcpIpSend += OnSend;
             session.Source.Kernel.TcpIpSendIPV6 += OnSend;
             session.Source.Kernel.UdpIpSend += OnSend;
+            session.Source.Kernel.UdpIpSendIPV6 += OnSend;
 
             // Process() blocks until the session stops, so it runs on a worker thread; disposing
             // the session ends it.

@@ -75,13 +75,13 @@ public sealed partial class MainViewModel : BaseViewModel
                     && preservedDevice.HasSameSessionIdentity(device))
                 {
                     // True only when a remark save completed during this request; then the server
-                    // name is newer than the local one and replaces it, otherwise the local
-                    // display name is kept.
+                    // list may predate the save and the local display name is kept, otherwise the
+                    // server name replaces it.
                     var remarkSaveCompletedAfterRequest = savedRemarkRevisions.GetValueOrDefault(preservedDevice)
                         > remarkRevisionsAtRequest.GetValueOrDefault(preservedDevice);
                     preservedDevice.ApplyServerSnapshot(
                         device,
-                        updateDisplayName: remarkSaveCompletedAfterRequest);
+                        updateDisplayName: !remarkSaveCompletedAfterRequest);
                     displayDevice = preservedDevice;
                 }
                 else

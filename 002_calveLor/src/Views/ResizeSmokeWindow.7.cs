@@ -28,8 +28,8 @@ public sealed partial class ResizeSmokeWindow : Microsoft.UI.Xaml.Window
         Title = "RalteVel OFFLINE iPhone reconnect — manual";
         root.Children.Clear();
         root.Children.Add(new Microsoft.UI.Xaml.Controls.TextBlock { Text = "离线 iPhone 重连验证：请在设备窗口手动点击“重新连接画面”。成功后窗口会保留。", TextWrapping = Microsoft.UI.Xaml.TextWrapping.Wrap, Margin = new Microsoft.UI.Xaml.Thickness(24) });
-        // With the launch flag the first address returns 409 and counts as a launch request, so
-        // the fresh-address factory's first call sees a count of 2 and throws.
+        // With the launch flag the first address returns 409 and counts as a launch request; the
+        // fresh-address factory counts its own calls, so reconnect still gets the fresh address.
         bool startWithLaunch = Environment.GetCommandLineArgs().Contains("--iphone-reconnect-start-launch", StringComparer.Ordinal);
         Uri failedUri = new(startWithLaunch ? "https://fixture.invalid/ios-remote/launch/consumed" : "https://fixture.invalid/ios-remote/session/expired/rtc");
         Uri freshUri = new("https://fixture.invalid/ios-remote/launch/fresh");
@@ -39,9 +39,9 @@ public sealed partial class ResizeSmokeWindow : Microsoft.UI.Xaml.Window
         // Counters are bumped both inside Interlocked calls and with plain ++, and most are only
         // written, never read back in this method.
         device.SetDetachedViewerLease(101); int freshCalls = 0, oldNavigations = 0, launchRequests = 0, readyRequests = 0, deniedRequests = 0, openedReports = 0, powerCalls = 0;
-        // The fresh-address factory returns the fresh launch address only when its increment makes
-        // the launch count exactly 1; any later call throws "fresh instance unavailable".
-        DeviceViewerWindow viewer = new(device, failedUri, environment, () => true, async () => { Interlocked.Increment(ref freshCalls); await Task.Delay(40); return Interlocked.Increment(ref launchRequests) == 1 ? freshUri : throw new InvalidOperationException("fresh instance unavailable"); }, () => Interlocked.Increment(ref openedReports), async () => { Interlocked.Increment(ref powerCalls); await Task.Delay(40); return ViewerPowerOutcome.Completed; });
+        // The fresh-address factory returns the fresh launch address on its first call only; any
+        // later call throws "fresh instance unavailable".
+        DeviceViewerWindow viewer = new(device, failedUri, environment, () => true, async () => { var call = Interlocked.Increment(ref freshCalls); await Task.Delay(40); Interlocked.Increment(ref launchRequests); return call == 1 ? freshUri : throw new InvalidOperationException("fresh instance unavailable"); }, () => Interlocked.Increment(ref openedReports), async () => { Interlocked.Increment(ref powerCalls); await Task.Delay(40); return ViewerPowerOutcome.Completed; });
         viewers.Add(viewer); nint hwnd = WinRT.Interop.WindowNative.GetWindowHandle(viewer);
         var webView = ViewerField<Microsoft.UI.Xaml.Controls.WebView2>(viewer, "ViewerWebView"); var retry = ViewerField<Microsoft.UI.Xaml.Controls.Button>(viewer, "RetryViewerButton"); var status = ViewerField<Microsoft.UI.Xaml.Controls.Grid>(viewer, "ViewerStatusPanel");
         var resources = new List<(System.IO.MemoryStream, Windows.Storage.Streams.IRandomAccessStream)>();
