@@ -172,7 +172,8 @@ namespace calveLor.Models
             }
         }
         public string CardGroupLabel
-            => MetadataValue(CustomGroupName) is { Length: > 0 } customGroup ? customGroup : "未分组";
+            => MetadataValue(CustomGroupName) is { Length: > 0 } customGroup ? customGroup
+                : ProviderGroupName.Length > 0 ? ProviderGroupName : "未分组";
         public string CardTagsLabel
             => deviceTags.Length == 0 ? "--" : string.Join(" · ", deviceTags);
         public string CardTagsTooltip
@@ -972,7 +973,7 @@ namespace calveLor.Models
                 nameof(HasActiveLease), nameof(DefaultDisplayName), nameof(SerialNo), nameof(GroupName),
                 nameof(EffectiveGroupName), nameof(BrandModel), nameof(BoundUser), nameof(HasSerialBadge),
                 nameof(SerialBadgeVisibility), nameof(SerialBadgeText), nameof(SerialSummary),
-                nameof(ResolvedDisplayName), nameof(HeaderTitleText), nameof(PublicSerial), nameof(CardDeviceIdVisibility), nameof(IPhoneIdentityLabel),
+                nameof(ResolvedDisplayName), nameof(HeaderTitleText), nameof(PublicSerial), nameof(CardDeviceIdVisibility), nameof(IPhoneIdentityLabel), nameof(CustomerTitle),
                 nameof(IPhoneDeviceDetail), nameof(HeaderDeviceBadge), nameof(DeviceNumberBadge),
                 nameof(SidebarNumberLabel), nameof(FullDeviceTitle), nameof(WindowTitle),
                 nameof(CustomerRemarkSummary), nameof(CardRemarkLabel), nameof(DeviceSummary), nameof(BoundUserSummary),

@@ -23,8 +23,8 @@ internal static class WorkspaceSyncResponse
     /// </summary>
     internal static JsonDocument Read(HttpStatusCode status,string text){JsonDocument payload=null;try{payload=JsonDocument.Parse(text);}catch(JsonException){} if(status==HttpStatusCode.Conflict&&payload!=null&&Text(payload.RootElement,"code")=="GROUP_REVISION_CONFLICT"){payload.Dispose();throw new WorkspaceSyncException("GROUP_REVISION_CONFLICT");} if(status==HttpStatusCode.MethodNotAllowed||status==HttpStatusCode.NotFound&&(payload==null||Text(payload.RootElement,"code") is null or "WORKSPACE_SYNC_UNSUPPORTED")){payload?.Dispose();throw new WorkspaceSyncException("WORKSPACE_SYNC_UNSUPPORTED");} if((int)status<200||(int)status>=300||payload==null||Text(payload.RootElement,"status")!="ok"){payload?.Dispose();throw new WorkspaceSyncException("WORKSPACE_SYNC_UNAVAILABLE");} return payload;}
     /// <summary>
-    /// Accepts either the group fields directly or wrapped in a "groups" object. Names must be 1 to
-    /// 100 non-blank strings of at most 80 characters, unique ignoring case; non-string entries
+    /// Accepts either the group fields directly or wrapped in a "groups" object. Names must be at
+    /// most 100 non-blank strings of at most 80 characters, unique ignoring case; non-string entries
     /// become "" and so fail. Each assignment must point at a listed name matched exactly by case,
     /// and device keys may not repeat ignoring case.
     /// </summary>

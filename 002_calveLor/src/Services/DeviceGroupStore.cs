@@ -1,6 +1,7 @@
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace calveLor.Services;
 
@@ -229,9 +230,10 @@ public sealed class DeviceGroupStore
     {
         public List<string> Groups { get; set; } = [];
         /// <summary>
-        /// Assignments read from disk use the default case-sensitive comparer, unlike those built
-        /// by ApplyServer.
+        /// Device ids compare ignoring case, as in ApplyServer; assignments read from disk fill
+        /// this dictionary instead of replacing it.
         /// </summary>
-        public Dictionary<string, string> DeviceAssignments { get; set; } = new();
+        [JsonObjectCreationHandling(JsonObjectCreationHandling.Populate)]
+        public Dictionary<string, string> DeviceAssignments { get; set; } = new(StringComparer.OrdinalIgnoreCase);
     }
 }

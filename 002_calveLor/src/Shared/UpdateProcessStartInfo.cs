@@ -58,7 +58,7 @@ internal static class UpdateProcessStartInfo
         {
             FileName = launchExecutable,
             WorkingDirectory =
-                Path.GetDirectoryName(launchExecutable) ??
+                Path.GetDirectoryName(launchExecutable) is { Length: > 0 } launchDirectory ? launchDirectory :
                 targetDirectory,
             UseShellExecute = true
         };

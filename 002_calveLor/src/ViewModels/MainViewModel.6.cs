@@ -437,13 +437,13 @@ public sealed partial class MainViewModel : BaseViewModel
                 lease.Write,
                 lease.Dispose);
         }
-        catch
+        catch (Exception ex)
         {
             // A failed read must release the lease at once, or the record stays locked to this
             // process.
             lease?.Dispose();
             throw new InvalidOperationException(
-                "本机连接记录暂不可用，请关闭重复客户端并检查本地存储；原连接和采集保持不变。");
+                "本机连接记录暂不可用，请关闭重复客户端并检查本地存储；原连接和采集保持不变。", ex);
         }
         iosConnections[(account, id)] = state;
         return state;

@@ -191,6 +191,13 @@ internal static class IPhoneRadarPreviewLauncher
 
         private void OnNavigationStarting(Microsoft.UI.Xaml.Controls.WebView2 sender, CoreWebView2NavigationStartingEventArgs args)
         {
+            // While the preview is owned, a navigation to any other address is cancelled before
+            // anything is cleared, so the loaded document stays live.
+            if (OwnsPreview && !string.Equals(args.Uri, source.AbsoluteUri, StringComparison.Ordinal))
+            {
+                args.Cancel = true;
+                return;
+            }
             // The old token is captured before clearing so the document being left can still be
             // asked to dispose itself, while any late completion for it fails the token check.
             var previousToken = documentToken;

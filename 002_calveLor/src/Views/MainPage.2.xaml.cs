@@ -184,7 +184,7 @@ public sealed partial class MainPage : Page
             metadataChanged = false,
             otherCardNumber = 1,
             cancelled = true,
-            selectedAfterCancel = 0,
+            selectedAfterCancel = ViewModel.SelectedDevices,
             restoredFocus = restoredFocus,
             visibleAfterCancel,
             opacityAfterCancel,

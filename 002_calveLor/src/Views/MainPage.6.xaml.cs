@@ -129,10 +129,9 @@ public sealed partial class MainPage : Page
                     return new[] { "重试查询", "刷新状态", "查询状态" }.Any(word =>
                         caption.Contains(word, StringComparison.Ordinal));
                 });
-                // SingleOrDefault returns null for an empty slot and throws if more than one child
-                // is visible. The null case falls back to empty bounds, which then fail the 20 px
-                // height check.
-                FrameworkElement? slotAction = visibleSlotChildren.SingleOrDefault();
+                // An empty slot, or one with more than one visible child, gives null. The null case
+                // falls back to empty bounds, and the card then fails the checks below.
+                FrameworkElement? slotAction = visibleSlotChildren.Length == 1 ? visibleSlotChildren[0] : null;
                 string slotActionAutomationId = slotAction is null
                     ? string.Empty
                     : AutomationProperties.GetAutomationId(slotAction);

@@ -79,8 +79,8 @@ public sealed partial class MainPage : Page
     }
 
     /// <summary>
-    /// generation is read but never compared here, so a late Create runs against whatever session
-    /// is current at that time.
+    /// As in delete, Create does nothing once the session, sign-in state or workspace has changed
+    /// since the dialog opened.
     /// </summary>
     private async void OnCreateGroupClick(object sender, RoutedEventArgs e)
     {
@@ -117,6 +117,8 @@ public sealed partial class MainPage : Page
         dialog.PrimaryButtonClick += (_, args) =>
         {
             ClearDialogError(dialog);
+            if (generation != ViewModel.SessionGeneration || !ViewModel.IsAuthenticated || isWorkspaceClosing)
+                return;
             var deferral = args.GetDeferral();
             try
             {

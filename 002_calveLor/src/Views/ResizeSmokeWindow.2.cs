@@ -493,7 +493,7 @@ public sealed partial class ResizeSmokeWindow : Window
         {
             Case = "system-close-awaits-delayed-confirmation",
             StopSubmissions = fixture.StopCalls - beforePending,
-            ExpectedStopSubmissions = 2,
+            ExpectedStopSubmissions = 1,
             Closed = false,
             ViewerOpen = true,
             ProgressVisible = pendingProgress.IsActive,

@@ -219,7 +219,7 @@ public sealed partial class ResizeSmokeWindow : Window
             Bands = legacyMetrics,
             CaptureFile = "clarity-legacy-panel-2x.bmp",
             Method = "native desktop BitBlt",
-            RequestedViewportWidth = 320
+            RequestedViewportWidth = 160
         });
 
         tileSurface.RenderTransform = null;

@@ -121,9 +121,9 @@ public sealed partial class ResizeSmokeWindow : Window
         }));
 
         // One pointerdown plus at least eight moves and a pointerup are required, so fewer than
-        // nine samples means events were dropped or the drag never completed.
+        // ten samples means events were dropped or the drag never completed.
         Assert(
-            samples.Length >= 9
+            samples.Length >= 10
                 && samples[0].GetProperty("type").GetString() == "pointerdown"
                 && samples[^1].GetProperty("type").GetString() == "pointerup",
             $"{surface} {state}: native drag trajectory incomplete. Fixture events: {events}");
