@@ -186,7 +186,7 @@ internal sealed class Program
             var launchReadyFile = Path.Combine(
                 stagingRoot,
                 $"client-ready-{Guid.NewGuid():N}.signal");
-            var clientStartInfo = global::calveLor.Shared.UpdateProcessStartInfo.CreateClientLaunch(
+            var clientStartInfo = UpdateProcessStartInfo.CreateClientLaunch(
                 options.LaunchExecutable,
                 options.TargetDirectory,
                 options.UpdatedVersion,
@@ -443,7 +443,7 @@ internal sealed class Program
     private static void ShowError(string message)
     {
         // Shows an error icon with no owner window; the button result is ignored.
-        _ = MessageBoxW(IntPtr.Zero, message, "RalteVel Windows Updater", MbIconError);
+        _ = MessageBoxW(IntPtr.Zero, message, "RalteVel Windows Updater", MbOk | MbIconError);
     }
 
     private static void TryRelaunchExistingClient(UpdateOptions options)
