@@ -1,5 +1,0 @@
-namespace calveLor.ViewModels;
-
-public sealed partial class MainViewModel : BaseViewModel
-{
-}
