@@ -578,7 +578,7 @@ public sealed partial class MainViewModel : BaseViewModel
             }
             // A typed error with a known outcome means the restart did not run; any other
             // exception leaves the result unconfirmed and it is reported as pending.
-            if (ex is DevicePowerRequestException typed && !typed.OutcomeUnknown)
+            if (ex is DevicePowerRequestException powerException && !powerException.OutcomeUnknown)
             {
                 rejected = true;
                 device.RejectPowerAction(powerToken.Value);
@@ -713,7 +713,7 @@ public sealed partial class MainViewModel : BaseViewModel
             {
                 return false;
             }
-            if (ex is DevicePowerRequestException typed && !typed.OutcomeUnknown)
+            if (ex is DevicePowerRequestException powerException && !powerException.OutcomeUnknown)
             {
                 rejected = true;
                 device.RejectPowerAction(powerToken.Value);

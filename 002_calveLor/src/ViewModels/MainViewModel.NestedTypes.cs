@@ -134,7 +134,7 @@ namespace calveLor.ViewModels
             long Revision,
             CancellationTokenSource Cancellation);
 
-        private async Task RunInteractiveConnectionsAsync(CancellationToken cancellationToken)
+        private async Task RefreshVisibleLiveViewsAfterDelayAsync(CancellationToken cancellationToken)
         {
             try
             {

@@ -403,7 +403,7 @@ namespace calveLor.ViewModels
             {
                 // Only the command-backed power database is authoritative for the
                 // Start/Close control. Live/monitor fields are deliberately absent.
-                var bytes = await apiClient.GetDevicePowerStatusAsync(LoginAccount.Trim(),
+                var status = await apiClient.GetDevicePowerStatusAsync(LoginAccount.Trim(),
                     device.SystemDeviceId, linked.Token).WaitAsync(linked.Token);
                 linked.Token.ThrowIfCancellationRequested();
                 // Either revision moving during the request means the answer may predate a new
@@ -412,7 +412,6 @@ namespace calveLor.ViewModels
                     || device.LiveSessionRevision != revision
                     || device.PowerOperationRevision != powerRevision)
                     return new PowerStatusRead(null, string.Empty, false, true);
-                var status = bytes;
                 var state = status.ProviderStatus switch
                 {
                     0 => "online",
@@ -439,13 +438,13 @@ namespace calveLor.ViewModels
                     || device.LiveSessionRevision != revision
                     || device.PowerOperationRevision != powerRevision)
                     return new PowerStatusRead(null, string.Empty, false, true);
-                if (ex is DevicePowerStatusException status)
+                if (ex is DevicePowerStatusException statusException)
                 {
-                    if (status.Code == "DEVICE_POWER_STATUS_UNSUPPORTED")
+                    if (statusException.Code == "DEVICE_POWER_STATUS_UNSUPPORTED")
                         return new PowerStatusRead(null, "状态服务暂不可用", true, false);
                     // Account or device access errors cannot recover by retrying, so they are
                     // terminal.
-                    if (status.Code is "CUSTOMER_AUTH_REQUIRED" or "CUSTOMER_ACCOUNT_MISMATCH"
+                    if (statusException.Code is "CUSTOMER_AUTH_REQUIRED" or "CUSTOMER_ACCOUNT_MISMATCH"
                         or "CUSTOMER_SESSION_INVALID" or "USER_NOT_FOUND"
                         or "USER_FROZEN" or "USER_DELETED" or "DEVICE_NOT_FOUND" or "DEVICE_PROVIDER_MISSING"
                         or "INVALID_REQUEST")

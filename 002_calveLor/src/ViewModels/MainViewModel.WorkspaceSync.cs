@@ -224,7 +224,7 @@ public sealed partial class MainViewModel : BaseViewModel
         liveResizeDebounceSource?.Cancel();
         liveResizeDebounceSource?.Dispose();
         liveResizeDebounceSource = new CancellationTokenSource();
-        _ = RunInteractiveConnectionsAsync(liveResizeDebounceSource.Token);
+        _ = RefreshVisibleLiveViewsAfterDelayAsync(liveResizeDebounceSource.Token);
     }
 
     private void RefreshVisibleLiveViews()
@@ -276,10 +276,10 @@ public sealed partial class MainViewModel : BaseViewModel
 
     private void OnDevicePropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
-        if (sender is DevicePreviewModel cancelledSubmission &&
+        if (sender is DevicePreviewModel reprovisionedDevice &&
             e.PropertyName == nameof(DevicePreviewModel.ProviderDeviceId))
         {
-            CancelLineQualityCheck(cancelledSubmission);
+            CancelLineQualityCheck(reprovisionedDevice);
         }
         if (sender is DevicePreviewModel lostControl &&
             e.PropertyName == nameof(DevicePreviewModel.CanControl) &&
@@ -689,7 +689,7 @@ public sealed partial class MainViewModel : BaseViewModel
         // Facts with a CheckedAt equal to or older than the one already applied are ignored, so
         // replies arriving out of order cannot move the state backward.
         if (workspacePowerFacts.TryGetValue(device, out var previous) &&
-            fact.CheckedAt <= previous.Item1)
+            fact.CheckedAt <= previous.CheckedAt)
         {
             return;
         }
@@ -707,7 +707,7 @@ public sealed partial class MainViewModel : BaseViewModel
             return;
         }
 
-        if (!workspacePowerFacts.TryGetValue(device, out var previous) || fact.CheckedAt > previous.Item1)
+        if (!workspacePowerFacts.TryGetValue(device, out var previous) || fact.CheckedAt > previous.CheckedAt)
         {
             workspacePowerFacts[device] = (fact.CheckedAt, powerStatusTimeProvider.GetUtcNow());
         }
@@ -722,7 +722,7 @@ public sealed partial class MainViewModel : BaseViewModel
         {
             // A device whose last fact arrived 30 seconds or more ago, or that has none, falls
             // back to an unconfirmed state.
-            if (!workspacePowerFacts.TryGetValue(device, out var saved) || now - saved.Item2 >= TimeSpan.FromSeconds(30))
+            if (!workspacePowerFacts.TryGetValue(device, out var saved) || now - saved.ObservedAt >= TimeSpan.FromSeconds(30))
             {
                 device.ExpirePowerObservation();
             }

@@ -97,7 +97,7 @@ namespace calveLor.ViewModels
         private bool accountGroupsSaving;
         private long accountGroupRevision;
         private int fallbackPowerIndex;
-        private readonly Dictionary<DevicePreviewModel, (long Revision, DateTimeOffset ObservedAt)> workspacePowerFacts = new();
+        private readonly Dictionary<DevicePreviewModel, (long CheckedAt, DateTimeOffset ObservedAt)> workspacePowerFacts = new();
         private string groupSyncNotice = string.Empty;
 
         public MainViewModel(RalteVelApiClient? apiClient = null, DeviceGroupStore? deviceGroupStore = null, DeviceOrderStore? deviceOrderStore = null, WorkspaceViewPreferences? viewPreferences = null, TimeProvider? powerStatusTimeProvider = null, bool automaticPowerStatusQueries = true, bool automaticWorkspacePowerRecovery = true, bool automaticWorkspaceSynchronization = true, IOSConnectionStore? iosConnectionStore = null, bool persistIOSConnections = true)
