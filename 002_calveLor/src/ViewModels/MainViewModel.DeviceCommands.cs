@@ -217,9 +217,7 @@ public sealed partial class MainViewModel : BaseViewModel
         {
             device.RawLiveViewUri = previousRawLiveViewUri;
             device.LiveViewUri = previousLiveViewUri;
-            device.LiveStateText = device.IsIOS
-                ? "重连失败，保留上一条画面，可再次重试"
-                : "重连失败，保留上一条画面，可再次重试";
+            device.LiveStateText = "重连失败，保留上一条画面，可再次重试";
             NotifyDeviceControlCommandState();
         }
     }
@@ -728,7 +726,7 @@ public sealed partial class MainViewModel : BaseViewModel
             // cleared until the poll confirms the state.
             device.RawLiveViewUri = null;
             device.LiveViewUri = null;
-            device.LiveStateText = device.IsIOS ? "启动结果未确认" : "启动结果未确认";
+            device.LiveStateText = "启动结果未确认";
             device.PowerStateNotice = "操作结果未确认";
             device.SetPowerOutcomeNotice("启动结果未确认");
             if (ReferenceEquals(FocusedDevice, device))

@@ -254,8 +254,7 @@ public sealed partial class MainViewModel : BaseViewModel
     {
         // Adds a fixed 42 to the viewport height for the card chrome, e.g. viewport 500 gives card
         // 542.
-        var height = device.PhoneViewportHeight + 42;
-        device.CardHeight = height;
+        device.CardHeight = device.PhoneViewportHeight + 42;
     }
 
     private void RefreshDeviceWallItemMetrics()
@@ -530,7 +529,7 @@ public sealed partial class MainViewModel : BaseViewModel
             return;
         }
 
-        var account = authenticatedAccount!;
+        var account = authenticatedAccount;
         // Each device's power revision is captured so a fact is applied only if no local power
         // action happened while the request was out.
         var eligible = devices.Where(CanApplyWorkspacePower)
@@ -831,6 +830,6 @@ public sealed partial class MainViewModel : BaseViewModel
         if (!automaticWorkspaceSynchronization || workspaceSyncUnsupported) return;
         accountGroupsSaving = true;
         SetGroupSyncNotice("正在保存账号分组…");
-        _ = SaveAccountGroupsAsync(sessionGeneration, authenticatedAccount!, deviceGroupStore.Export(accountGroupRevision, ownedDeviceIds));
+        _ = SaveAccountGroupsAsync(sessionGeneration, authenticatedAccount, deviceGroupStore.Export(accountGroupRevision, ownedDeviceIds));
     }
 }

@@ -49,13 +49,13 @@ namespace calveLor.ViewModels
         private bool isRefreshingVisibleDevices;
         private string loginAccount = string.Empty;
         private string searchQuery = string.Empty;
-        private string activeScope = MainViewModel.ScopeMine;
-        private string activeDeviceGroupKey = MainViewModel.DeviceGroupAllKey;
+        private string activeScope = ScopeMine;
+        private string activeDeviceGroupKey = DeviceGroupAllKey;
         private string activeConnectionFilterKey = "all";
-        private string currentMode = MainViewModel.ModeCards;
+        private string currentMode = ModeCards;
         private string statusMessage = "请先登录 RalteVel 账号，然后进入云手机工作台。";
         private long statusMessageRevision;
-        private MainViewModel.PowerStatusMessageOwner powerStatusMessageOwner;
+        private PowerStatusMessageOwner powerStatusMessageOwner;
         private string lastSyncTime = "未同步";
         private int walletBalance;
         private readonly Dictionary<DevicePreviewModel, long> savedRemarkRevisions = new();
