@@ -52,7 +52,7 @@ namespace calveLor.Models
         private int cardWidth = 232;
         private int cardHeight = 660;
         private int requestedPhoneContentWidth = 186;
-        private double stageAspectRatio = 0.525;
+        private double stageAspectRatio = DefaultBrateBexViewportAspectRatio;
         private string durationLabel = "未分配";
         private string statusLabel = "-";
         private string marketLabel = "-";

@@ -453,7 +453,7 @@ public sealed partial class MainViewModel : BaseViewModel
                 return null;
             }
             // Waits at most 15 seconds; a timeout returns null.
-            return await completion.Task.WaitAsync(TimeSpan.FromSeconds(15));
+            return await completion.Task.WaitAsync(TimeSpan.FromMilliseconds(IOSSessionRedirectWaitMs));
         }
         catch (TimeoutException)
         {

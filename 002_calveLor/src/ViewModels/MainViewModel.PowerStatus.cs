@@ -82,8 +82,8 @@ namespace calveLor.ViewModels
                 device.RequestedPhoneContentWidth = phoneWidth;
                 // Card width is at least 168, and otherwise the viewport width plus 8. For
                 // example, a 200 viewport gives 208.
-                device.CardWidth = Math.Max(168,
-                    device.TargetViewportWidth + 8);
+                device.CardWidth = Math.Max(DevicePreviewModel.HeaderProtectedMinCardWidth,
+                    device.TargetViewportWidth + DevicePreviewModel.CardHorizontalChromeWidth);
                 ApplyCardHeight(device);
             }
             RefreshDeviceWallItemMetrics();
@@ -570,7 +570,7 @@ namespace calveLor.ViewModels
             device.IsLiveLoading = false;
             device.MeasuredViewportWidth = 0;
             device.MeasuredViewportHeight = 0;
-            device.StageAspectRatio = 0.525;
+            device.StageAspectRatio = DevicePreviewModel.DefaultBrateBexViewportAspectRatio;
             device.LiveStateText = device.CanEnterSession
                 ? device.IsIOS ? "点击进入 iPhone 远控会话"
                 : device.IsOnline ? "连接画面可能启动云机" : "点击将启动云机并连接画面"
