@@ -376,7 +376,7 @@ public sealed partial class MainViewModel : BaseViewModel
     /// are kept per account regardless of case.
     /// </summary>
     private string IOSConnectionAccountScope =>
-        "https://api.service.example/\n" + LoginAccount.Trim().ToUpperInvariant();
+        ClientEnvironment.ApiBaseUrl + "\n" + LoginAccount.Trim().ToUpperInvariant();
 
     private void ReleaseIOSConnections(bool forgetSaved)
     {
