@@ -308,9 +308,9 @@ namespace calveLor.ViewModels
                 {
                     // The last fact is accepted only if it is no older than one request timeout.
                     // Otherwise it may no longer reflect the device.
-                    var acceptMatureFinalFact = latestFact is not null
+                    var latestFactIsRecent = latestFact is not null
                         && powerStatusTimeProvider.GetUtcNow() - latestFactAt <= PowerStatusRequestTimeout;
-                    if (acceptMatureFinalFact && consecutiveFacts >= 2
+                    if (latestFactIsRecent && consecutiveFacts >= 2
                         && latestFact!.PowerState is "online" or "offline")
                     {
                         ApplyPowerStatusFact(device, poll, latestFact!.PowerState);
@@ -319,7 +319,7 @@ namespace calveLor.ViewModels
                         if (poll.Target.Length > 0 && latestFact.PowerState != poll.Target)
                             device.SetPowerOutcomeNotice(poll.Target == "online" ? "启动未完成" : "关闭未完成");
                     }
-                    else if (acceptMatureFinalFact && latestFact!.PowerState == "starting")
+                    else if (latestFactIsRecent && latestFact!.PowerState == "starting")
                     {
                         device.ApplyVerifiedPowerState("starting", poll.Operation != "stop");
                         // Recovery chains at most three polls in total (attempts 0, 1 and 2) while
