@@ -1,305 +1,530 @@
+using System;
+using System.Linq;
+using System.Collections.Generic;
+using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json;
-using System.Runtime.InteropServices;
-using Windows.ApplicationModel.DataTransfer;
-using Windows.Graphics;
-using Windows.Storage;
-using Windows.System;
-using Windows.UI;
+using System.Threading.Tasks;
+using System.Runtime.CompilerServices;
+using System.Web;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Media;
+using Microsoft.Web.WebView2.Core;
+using Microsoft.UI.Dispatching;
+using Windows.Foundation;
+using Windows.Storage.Pickers;
 using calveLor.Models;
 using calveLor.Services;
 using calveLor.ViewModels;
-using Microsoft.UI;
-using Microsoft.UI.Input;
-using Microsoft.UI.Xaml;
-using Microsoft.UI.Xaml.Controls;
-using Microsoft.UI.Xaml.Controls.Primitives;
-using Microsoft.UI.Xaml.Input;
-using Microsoft.UI.Xaml.Media;
-using Microsoft.UI.Xaml.Media.Imaging;
-using Microsoft.Web.WebView2.Core;
-using WinRT.Interop;
-using Microsoft.UI.Windowing;
 
 namespace calveLor.Views;
 
 public sealed partial class MainPage : Page
 {
-    private CancellationTokenSource? announcementLifetime;
-    private DispatcherTimer? announcementTimer;
-    private ClientAnnouncement? currentAnnouncement;
-    private CancellationTokenSource? announcementLoadingLifetime;
-    private ContentDialog? announcementDialog;
-    private ContentDialog? sidebarHelpDialog;
-    private bool commerceOpening;
-    private ContentDialog? commerceDialog;
-    private ContentDialog? workspaceDialog;
-    private bool isWorkspaceClosing;
-    private readonly bool isWorkspaceSelectionFixture;
-    private string? fixtureCopiedDeviceId;
-    private InlineUpdateBinding? inlineUpdateBinding;
-    private bool visualPreviewInitialized;
-    private Flyout? cardCopyFeedback;
-    private Task<CoreWebView2Environment>? sharedWebViewEnvironmentTask;
-    private bool trafficMonitorStarted;
-    private bool initialized;
-    private bool isSidebarCollapsed;
-    private string? pendingAccount;
-    private DispatcherTimer? latencyTimer;
-
-    private void StartAnnouncements()
+    public MainPage() : this(null)
     {
-        // Idempotent: runs only once while loaded and signed in, until StopAnnouncements clears
-        // the lifetime.
-        if (!IsLoaded || !ViewModel.IsAuthenticated || announcementLifetime is not null)
+    }
+
+    internal MainPage(MainViewModel fixtureViewModel)
+    {
+        // A non-null view model puts the page in fixture mode. Navigation and loading then skip
+        // login, the device refresh and the background timers.
+        isWorkspaceSelectionFixture = fixtureViewModel is not null;
+        App.TraceVisualPreview("MainPage.InitializeComponent.begin");
+        InitializeComponent();
+        App.TraceVisualPreview("MainPage.InitializeComponent.end");
+        // The preview's in-memory preferences do not restore the saved workspace view.
+        ViewModel = fixtureViewModel ?? new MainViewModel(
+            viewPreferences: App.IsWorkspaceVisualPreview ? WorkspaceViewPreferences.InMemory() : null);
+        // The view model asks the page for confirmation through this delegate before taking over
+        // an iOS connection, so it must be set before any command runs.
+        ViewModel.ConfirmIOSConnectionTakeoverAsync = ConfirmIOSConnectionTakeoverAsync;
+        DataContext = ViewModel;
+        App.TraceVisualPreview("MainPage.production-model.constructed");
+
+        Loaded += OnLoaded;
+        Unloaded += (_, _) => StopAnnouncements();
+        Unloaded += OnInlineUpdateUnloaded;
+    }
+
+    public MainViewModel ViewModel { get; }
+
+    private void OnBrandImageOpened(object sender, RoutedEventArgs e)
+    {
+        BrandAssetImageEvents.OnOpened(sender, e);
+    }
+
+    private void OnBrandImageFailed(object sender, ExceptionRoutedEventArgs e)
+    {
+        BrandAssetImageEvents.OnFailed(sender, e);
+    }
+
+    protected override void OnNavigatedTo(Microsoft.UI.Xaml.Navigation.NavigationEventArgs e)
+    {
+        base.OnNavigatedTo(e);
+
+        if (App.IsWorkspaceVisualPreview || isWorkspaceSelectionFixture)
         {
             return;
         }
 
-        announcementLifetime = new CancellationTokenSource();
-        announcementTimer = new DispatcherTimer { Interval = TimeSpan.FromMinutes(1) };
-        announcementTimer.Tick += OnAnnouncementTick;
-        announcementTimer.Start();
-        // Fetches immediately instead of waiting a minute for the first tick.
-        _ = RefreshAnnouncementAsync();
+        // A navigation parameter takes priority over the saved account; a blank one falls back to
+        // the saved account.
+        pendingAccount = e.Parameter as string;
+        if (string.IsNullOrWhiteSpace(pendingAccount))
+        {
+            pendingAccount = clientSessionService.GetSavedAccount();
+        }
     }
 
-    private void OnAnnouncementTick(object? sender, object e)
+    private async void OnLoaded(object sender, RoutedEventArgs e)
     {
-        _ = RefreshAnnouncementAsync();
-    }
-
-    private async Task RefreshAnnouncementAsync()
-    {
-        var lifetime = announcementLifetime;
-        if (lifetime is null || announcementLoadingLifetime == lifetime)
+        if (isWorkspaceSelectionFixture)
         {
             return;
         }
 
-        // Marking this lifetime as loading makes overlapping timer ticks return early, so only one
-        // fetch runs per lifetime; a new lifetime from a restart can start its own fetch.
-        announcementLoadingLifetime = lifetime;
-        try
+        // Loaded can be raised again while the workspace is closing; returning here keeps timers
+        // and announcements from restarting.
+        if (isWorkspaceClosing)
         {
-            var latest = await announcementService.FetchAsync(lifetime.Token);
-            // Stop or restart may have replaced or cancelled the lifetime during the await; a late
-            // result must not overwrite the reset sidebar.
-            if (lifetime.IsCancellationRequested || announcementLifetime != lifetime)
+            return;
+        }
+
+        if (TryShowVisualPreview())
+        {
+            // 预览跳过登录与设备列表，但内置刷新同样需要。
+            AttachInlineUpdates();
+            return;
+        }
+
+        // Inline updates are attached on every load, including reloads after Unloaded, because
+        // Unloaded detaches them.
+        AttachInlineUpdates();
+
+        // Later loads, such as returning to the page, only restart the announcements that Unloaded
+        // stopped. The workspace is not refreshed again.
+        if (initialized)
+        {
+            if (ViewModel.IsAuthenticated)
+            {
+                StartAnnouncements();
+            }
+            return;
+        }
+
+        initialized = true;
+        // The device wall needs its viewport height before the first refresh so it can size its
+        // pages.
+        ViewModel.UpdateDeviceWallViewportHeight(DeviceWallHost.ActualHeight);
+
+        string account = string.IsNullOrWhiteSpace(pendingAccount)
+            ? clientSessionService.GetSavedAccount()
+            : pendingAccount;
+
+        if (string.IsNullOrWhiteSpace(account))
+        {
+            NavigateToLogin();
+            return;
+        }
+
+        ViewModel.SetLoginAccount(account);
+
+        StartLatencyTicker();
+        await ViewModel.RefreshWorkspaceCommand.ExecuteAsync(null);
+        // The refresh is awaited, so the page may have begun closing in the meantime; nothing
+        // after this point may touch the UI once that happens.
+        if (isWorkspaceClosing)
+        {
+            return;
+        }
+
+        // A failed refresh leaves the user unauthenticated. The saved account is cleared so the
+        // next launch goes to login instead of retrying it.
+        if (!ViewModel.IsAuthenticated)
+        {
+            clientSessionService.ClearSavedAccount();
+            NavigateToLogin();
+            return;
+        }
+
+        StartAnnouncements();
+    }
+
+    private void OnDeviceWallHostSizeChanged(object sender, SizeChangedEventArgs e)
+    {
+        ViewModel.UpdateDeviceWallViewportHeight(e.NewSize.Height);
+    }
+
+    private void OnSidebarToggleClick(object sender, RoutedEventArgs e)
+    {
+        isSidebarCollapsed = !isSidebarCollapsed;
+        SidebarColumn.Width = isSidebarCollapsed ? new GridLength(0) : new GridLength(220);
+        SidebarPanel.Visibility = isSidebarCollapsed
+            ? Visibility.Collapsed
+            : Visibility.Visible;
+        SidebarExpandButton.Visibility = isSidebarCollapsed
+            ? Visibility.Visible
+            : Visibility.Collapsed;
+        RefreshCollapsedUpdateHint();
+        (isSidebarCollapsed ? SidebarExpandButton : SidebarCollapseButton).Focus(FocusState.Programmatic);
+    }
+
+    private void OnDeviceGroupButtonClick(object sender, RoutedEventArgs e)
+    {
+        if (sender is FrameworkElement element &&
+            element.DataContext is DeviceGroupFilterModel group)
+        {
+            ViewModel.SelectDeviceGroupCommand.Execute(group);
+        }
+    }
+
+    // 双击另行短暂抑制单击。
+    private DateTime suppressNumberClicksUntil = DateTime.MinValue;
+
+    private void OnSidebarDeviceNumberClick(object sender, RoutedEventArgs e)
+    {
+        if (DateTime.Now < suppressNumberClicksUntil)
+        {
+            return;
+        }
+
+        if (sender is FrameworkElement element &&
+            element.DataContext is DevicePreviewModel device)
+        {
+            ViewModel.SelectVisibleDeviceCommand.Execute(device);
+        }
+    }
+
+    private void OnSidebarDeviceNumberDoubleTapped(object sender, Microsoft.UI.Xaml.Input.DoubleTappedRoutedEventArgs e)
+    {
+        // A double tap also raises the single clicks. For 500 ms afterwards clicks are ignored, so
+        // the select-all is not undone by selecting one device.
+        suppressNumberClicksUntil = DateTime.Now.AddMilliseconds(500);
+        ViewModel.SelectAllVisibleCommand.Execute(null);
+        // Marked handled so the double tap does not reach parent elements.
+        e.Handled = true;
+    }
+
+    private void OnConnectionFilterClick(object sender, RoutedEventArgs e)
+    {
+        if (sender is FrameworkElement element &&
+            element.DataContext is DeviceGroupFilterModel filter)
+        {
+            ViewModel.SelectConnectionFilter(filter);
+        }
+    }
+
+    private readonly ClientAnnouncementService announcementService = new();
+    private readonly Dictionary<string, DeviceViewerWindow> detachedViewerWindows = new(StringComparer.Ordinal);
+    private readonly HashSet<string> openingDetachedDeviceIds = new(StringComparer.Ordinal);
+    private readonly HashSet<WebView2> trackedTileWebViews = new();
+    private readonly Dictionary<WebView2, Task<bool>> pendingTileReleases = new();
+    private readonly Dictionary<WebView2, DevicePreviewModel> tileDocumentOwners = new();
+    private readonly ClientSessionService clientSessionService = new();
+    private readonly NetworkDetectionService networkDetectionService = new();
+    private readonly NetworkTrafficMonitorService trafficMonitorService = new();
+    private readonly HashSet<WebView2> initializingTileWebViews = new();
+    private readonly ConditionalWeakTable<CoreWebView2, Task<string>> viewerBootstraps = new();
+
+    private void OnNetworkCheckClick(object sender, RoutedEventArgs e)
+    {
+        // 点开按钮时自动展开诊断块并滚动到可见位置。
+        NetworkDiagnosticsExpander.IsExpanded = true;
+        DispatcherQueue.TryEnqueue(() =>
+        {
+            NetworkDiagnosticsExpander.StartBringIntoView();
+        });
+
+        RefreshConnectionMode();
+        OnDetectLocalNetworkClick(sender, e);
+    }
+
+    private void RefreshConnectionMode()
+    {
+        ConnectionModeResult result = networkDetectionService.DetectConnectionMode();
+        if (result.ViaProxy)
+        {
+            ConnectionModeLive.Text = "系统代理";
+            ConnectionModeLive.Foreground = NetMutedBrush;
+            ConnectionModeHint.Text = $"当前使用系统代理（{result.ProxyEndpoint}）。网页连通耗时不等于视频延迟。";
+        }
+        else
+        {
+            ConnectionModeLive.Text = "本地直连";
+            ConnectionModeLive.Foreground = NetOkBrush;
+            ConnectionModeHint.Text = "当前使用本地直连。网页连通耗时不等于视频延迟。";
+        }
+    }
+
+    private void StartLatencyTicker()
+    {
+        // Only one timer is created. Repeated calls while it exists do nothing.
+        if (isWorkspaceClosing || latencyTimer is not null)
+        {
+            return;
+        }
+
+        RefreshConnectionMode();
+        latencyTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(2) };
+        // Fires every 2 seconds. The close flag is checked again after the awaited probe because
+        // the page may close while it runs.
+        latencyTimer.Tick += async (_, _) =>
+        {
+            if (isWorkspaceClosing)
             {
                 return;
             }
 
-            // A changed revision, including the announcement becoming null, closes an open reader
-            // dialog so it never shows stale text next to the new sidebar entry.
-            if (latest?.Revision != currentAnnouncement?.Revision)
-            {
-                announcementDialog?.Hide();
-            }
-
-            currentAnnouncement = latest;
-            AnnouncementTitle.Text = latest?.Title ?? "暂无公告";
-            AnnouncementDate.Text = latest?.DateLabel ?? string.Empty;
-            AnnouncementSummary.Text = latest?.Content ?? "管理员发布的通知将显示在这里。";
-            AnnouncementSummary.Visibility = Visibility.Collapsed;
-            AnnouncementReadButton.IsEnabled = latest is not null;
-            AnnouncementFreshness.Visibility = Visibility.Collapsed;
-        }
-        catch (OperationCanceledException) when (lifetime.IsCancellationRequested)
-        {
-        }
-        catch (Exception)
-        {
-            if (lifetime.IsCancellationRequested || announcementLifetime != lifetime)
+            RefreshConnectionMode();
+            double? latency = await networkDetectionService.ProbeScreenOnceAsync();
+            if (isWorkspaceClosing)
             {
                 return;
             }
 
-            // On failure the last good announcement stays on screen; the title changes only when
-            // nothing was ever loaded.
-            if (currentAnnouncement is null)
+            // On timeout the handler returns early and traffic is not sampled on that tick.
+            if (latency is null)
             {
-                AnnouncementTitle.Text = "公告暂时无法更新";
+                ScreenLatencyLive.Text = "超时";
+                ScreenLatencyLive.Foreground = NetErrBrush;
+                return;
+            }
+            else
+            {
+                ScreenLatencyLive.Text = $"{latency.Value:0} ms";
+                // Latency colours: under 120 ms is good, 120 to 259 ms is neutral, and 260 ms or
+                // more is an error (for example 150 ms shows neutral).
+                ScreenLatencyLive.Foreground = latency.Value < 120 ? NetOkBrush
+                    : latency.Value < 260 ? NetMutedBrush
+                    : NetErrBrush;
             }
 
-            AnnouncementFreshness.Text = currentAnnouncement is null
-                ? "稍后自动重试，不影响云机使用"
-                : "暂未更新，显示上次获取的公告";
-            AnnouncementFreshness.Visibility = Visibility.Visible;
-        }
-        finally
-        {
-            // Clears the guard only if it still belongs to this fetch, so a newer lifetime's
-            // in-flight marker is not released early.
-            if (ReferenceEquals(announcementLoadingLifetime, lifetime))
+            TrafficRateSample traffic = trafficMonitorService.SampleRate();
+            if (traffic.Ok)
             {
-                announcementLoadingLifetime = null;
+                TrafficRateLive.Text = $"↓{FormatRate(traffic.DownKBps)} ↑{FormatRate(traffic.UpKBps)}";
+                TrafficRateLive.Foreground = NetOkBrush;
             }
-        }
+            else
+            {
+                TrafficRateLive.Text = traffic.Message;
+                TrafficRateLive.Foreground = NetMutedBrush;
+            }
+        };
+        latencyTimer.Start();
     }
 
-    private void StopAnnouncements()
+    private static string FormatRate(double kbps)
     {
-        if (announcementTimer is not null)
-        {
-            announcementTimer.Stop();
-            announcementTimer.Tick -= OnAnnouncementTick;
-            announcementTimer = null;
-        }
-
-        // Cancelling before clearing the fields lets a pending fetch see the cancellation and skip
-        // its UI updates.
-        announcementLifetime?.Cancel();
-        announcementLifetime?.Dispose();
-        announcementLifetime = null;
-        // Reset so a later StartAnnouncements can fetch at once even if an old fetch has not
-        // finished.
-        announcementLoadingLifetime = null;
-        workspaceDialog?.Hide();
-        announcementDialog?.Hide();
-        sidebarHelpDialog?.Hide();
-        currentAnnouncement = null;
-        AnnouncementTitle.Text = "暂无公告";
-        AnnouncementDate.Text = string.Empty;
-        AnnouncementSummary.Text = "管理员发布的通知将显示在这里。";
-        AnnouncementSummary.Visibility = Visibility.Collapsed;
-        AnnouncementReadButton.IsEnabled = false;
-        AnnouncementFreshness.Text = string.Empty;
-        AnnouncementFreshness.Visibility = Visibility.Collapsed;
+        // Values of 1024 KB/s or more are shown in MB/s with one decimal, so 1536 gives "1.5
+        // MB/s"; lower values show as whole KB/s, so 900 gives "900 KB/s".
+        return kbps >= 1024 ? $"{kbps / 1024.0:0.0} MB/s" : $"{kbps:0} KB/s";
     }
 
-    private async void OnReadAnnouncementClick(object sender, RoutedEventArgs e)
+    private async void OnDetectLocalNetworkClick(object sender, RoutedEventArgs e)
     {
-        if (currentAnnouncement is not { } announcement)
+        LocalNetworkHint.Text = "正在测速（约 8 秒）...";
+        LocalNetworkHint.Foreground = NetMutedBrush;
+        LocalNetworkHint.Visibility = Visibility.Visible;
+        LocalResultPanel.Visibility = Visibility.Collapsed;
+
+        // When the speed test fails, the hint shows its message and the ISP and location lookup is
+        // skipped.
+        SpeedTestResult speed = await networkDetectionService.MeasureDownloadSpeedAsync();
+        if (!speed.Ok)
         {
+            LocalNetworkHint.Text = speed.Message;
+            LocalNetworkHint.Foreground = NetErrBrush;
             return;
         }
 
-        var dialog = new ContentDialog
+        LocalNetworkHint.Visibility = Visibility.Collapsed;
+        LocalResultPanel.Visibility = Visibility.Visible;
+        LocalSpeedValue.Text = $"{speed.Mbps:0.#} Mbps";
+        LocalIspValue.Text = "查询中...";
+        LocalLocationValue.Text = "查询中...";
+        LocalIpValue.Text = "查询中...";
+
+        NetworkDetectionResult result = await networkDetectionService.DetectLocalAsync();
+        if (result.Ok)
         {
-            XamlRoot = XamlRoot,
-            Title = "公告",
-            PrimaryButtonText = "关闭",
-            DefaultButton = ContentDialogButton.Primary
-        };
-        var body = new TextBlock
+            string? carrier = NetworkDetectionService.LocalizeCarrier(result.Isp);
+            LocalIspValue.Text = string.IsNullOrWhiteSpace(carrier) ? "未知" : carrier;
+            LocalLocationValue.Text = string.IsNullOrWhiteSpace(result.Location) ? "未知" : result.Location;
+            LocalIpValue.Text = string.IsNullOrWhiteSpace(result.Ip) ? "未知" : result.Ip;
+        }
+        else
         {
-            Text = announcement.Content,
-            TextWrapping = TextWrapping.Wrap,
-            MaxWidth = 420
-        };
-        dialog.Content = body;
-        announcementDialog = dialog;
-        _ = await dialog.ShowAsync();
-        // Another dialog may have replaced this field while this one was open; only clear it if it
-        // still refers to this dialog.
-        if (ReferenceEquals(announcementDialog, dialog))
-        {
-            announcementDialog = null;
+            LocalIspValue.Text = "查询失败";
+            LocalLocationValue.Text = "查询失败";
+            LocalIpValue.Text = "查询失败";
         }
     }
 
-    private async void OnSidebarHelpClick(object sender, RoutedEventArgs e)
+    private async void OnPlaceholderTapped(object sender, Microsoft.UI.Xaml.Input.TappedRoutedEventArgs e)
     {
-        var dialog = new ContentDialog
+        if (sender is FrameworkElement element &&
+            element.DataContext is DevicePreviewModel device &&
+            (device.IsDetachedViewerOpen || ViewModel.OpenDeviceCommand.CanExecute(device)))
         {
-            XamlRoot = XamlRoot,
-            Title = "侧边栏功能",
-            PrimaryButtonText = "关闭",
-            DefaultButton = ContentDialogButton.Primary
-        };
-        var content = new StackPanel { MaxWidth = 440 };
-        foreach (var (name, detail) in new[]
-        {
-            ("刷新云机", "刷新当前页面数据，并同时刷新设备与订单等聚合状态。"),
-            ("账号管理", "在多个账号间切换，并添加或移除已保存的登录。"),
-            ("内网 IP", "查看当前设备的内网 IP 地址（数字可复制）。修改网络配置需连接开发者分享的专属 WiFi，请查看本应用「一键通联」的接入说明。"),
-            ("工单详情", "联系客服提交真机工单反馈和处理进度。"),
-            ("下载工具", "进入应用市场页安装所需工具，界面底部会显示各项下载进度。")
-        })
-        {
-            var block = new StackPanel();
-            block.Children.Add(new TextBlock { Text = name, FontWeight = Microsoft.UI.Text.FontWeights.SemiBold });
-            block.Children.Add(new TextBlock { Text = detail, TextWrapping = TextWrapping.Wrap });
-            content.Children.Add(block);
-        }
-        dialog.Content = content;
-        sidebarHelpDialog = dialog;
-        _ = await dialog.ShowAsync();
-        // Same ownership check as the announcement dialog, so a newer help dialog is not forgotten
-        // by an older one closing.
-        if (ReferenceEquals(sidebarHelpDialog, dialog))
-        {
-            sidebarHelpDialog = null;
-        }
-    }
-    private void OnCardTitleLoaded(object sender, RoutedEventArgs e)
-    {
-        if (sender is Grid header)
-        {
-            // Loading and rebinding reset hover, so a recycled header does not keep showing the
-            // edit button.
-            UpdateCardTitleEdit(header, pointerOver: false);
-        }
-    }
-
-    private void OnCardTitleDataContextChanged(FrameworkElement sender, DataContextChangedEventArgs e)
-    {
-        if (sender is Grid header)
-        {
-            UpdateCardTitleEdit(header, pointerOver: false);
-        }
-    }
-
-    private void OnCardTitlePointerEntered(object sender, PointerRoutedEventArgs e)
-    {
-        if (sender is Grid header)
-        {
-            UpdateCardTitleEdit(header, pointerOver: true);
-        }
-    }
-
-    private void OnCardTitlePointerExited(object sender, PointerRoutedEventArgs e)
-    {
-        if (sender is Grid header)
-        {
-            UpdateCardTitleEdit(header, pointerOver: false);
-        }
-    }
-
-    private void OnCardTitleEditFocusChanged(object sender, RoutedEventArgs e)
-    {
-        if (sender is Button edit && VisualTreeHelper.GetParent(edit) is Grid header)
-        {
-            UpdateCardTitleEdit(header);
+            e.Handled = true;
+            await OpenTileOrActivateDetachedViewerAsync(device);
         }
     }
 
     /// <summary>
-    /// A null pointerOver keeps the hover state last stored in Tag, so focus changes do not reset
-    /// hover.
+    /// Tags not listed here are always treated as supported.
     /// </summary>
-    private static void UpdateCardTitleEdit(Grid header, bool? pointerOver = null)
+    private static bool IsMenuCommandSupported(DevicePreviewModel device, string? tag)
     {
-        if (pointerOver is bool over)
+        return tag switch
         {
-            // Tag holds the hover flag per header because the handlers are shared by every card
-            // title.
-            header.Tag = over;
-        }
+            "open" or "detach" => device.Capabilities.Enter,
+            "start" => !device.IsIOS,
+            "stop" => !device.IsIOS && device.Capabilities.Stop,
+            "restart" => device.Capabilities.Restart,
+            "reset" => device.Capabilities.Reset,
+            "proxy" => device.Capabilities.Proxy,
+            "energy-saving" => device.Capabilities.EnergySaving,
+            _ => true
+        };
+    }
 
-        // SingleOrDefault expects at most one button in the header; more than one throws.
-        if (header.Children.OfType<Button>().SingleOrDefault() is not Button edit)
+    private static string MenuBaseLabel(string? tag, IReadOnlyCollection<DevicePreviewModel> targets)
+    {
+        return tag switch
+        {
+            "open" => targets.Count > 0 && targets.All(static device => device.IsDetachedViewerOpen)
+                ? "返回独立窗口"
+                : targets.Count == 1
+                    ? targets.First().EnterActionLabel
+                    : "打开画面",
+            "remark" => targets.Count > 1 ? "批量修改备注" : "修改编号与备注",
+            "detach" => "在独立窗口打开",
+            "start" => "开机",
+            "stop" => "关机",
+            _ => string.Empty
+        };
+    }
+
+    private void OnDeviceContextFlyoutOpening(object sender, object e)
+    {
+        if (sender is not MenuFlyout menu ||
+            menu.Target is not FrameworkElement { DataContext: DevicePreviewModel device })
         {
             return;
         }
 
-        // Shown while hovered or keyboard-focused; pointer or programmatic focus alone does not
-        // reveal it.
-        var visible = (header.Tag is true) || edit.FocusState == FocusState.Keyboard;
-        edit.Opacity = visible ? 1 : 0;
-        // Hidden buttons also stop taking clicks, since zero opacity alone would leave them
-        // clickable.
-        edit.IsHitTestVisible = visible;
+        // This menu always acts on the single device under the pointer, so every count is 1 and
+        // the "(n台)" suffix is not added.
+        IReadOnlyList<DevicePreviewModel> targets = [device];
+        int targetCount = targets.Count;
+        foreach (MenuFlyoutItem item in menu.Items.OfType<MenuFlyoutItem>())
+        {
+            item.DataContext = device;
+            string? tag = item.Tag as string;
+            List<DevicePreviewModel> supportedTargets = targets.Where(target => IsMenuCommandSupported(target, tag)).ToList();
+            // The detach item is hidden in card mode and when every supported target already has
+            // its detached window open.
+            item.Visibility = supportedTargets.Count > 0 &&
+                !(tag == "detach" && (ViewModel.IsCardMode || supportedTargets.All(static t => t.IsDetachedViewerOpen)))
+                ? Visibility.Visible
+                : Visibility.Collapsed;
+            item.IsEnabled = tag switch
+            {
+                "open" or "detach" => supportedTargets.Any(static t => t.CanOpenCardAction),
+                "start" => supportedTargets.Any(t => ViewModel.StartDeviceCommand.CanExecute(t)),
+                "stop" => supportedTargets.Any(t => ViewModel.StopDeviceCommand.CanExecute(t)),
+                _ => true
+            };
+            string label = MenuBaseLabel(tag, supportedTargets);
+            if (!string.IsNullOrEmpty(label))
+            {
+                item.Text = supportedTargets.Count > 1 ? $"{label} ({supportedTargets.Count}台)" : label;
+            }
+        }
+
+        foreach (MenuFlyoutSubItem subMenu in menu.Items.OfType<MenuFlyoutSubItem>())
+        {
+            subMenu.Text = targetCount > 1 ? $"移动到分组 ({targetCount}台)" : "移动到分组";
+            subMenu.IsEnabled = true;
+            // The group submenu is rebuilt on each opening so it shows the current group list.
+            RebuildMoveToGroupMenu(subMenu, device);
+        }
     }
+
+    private void OnDeviceMoreClick(object sender, RoutedEventArgs e)
+    {
+        if (sender is not FrameworkElement element
+            || element.DataContext is not DevicePreviewModel device) return;
+
+        MenuFlyout menu = new();
+        MenuFlyoutItem remarkItem = new()
+        {
+            Text = "编号与备注",
+            DataContext = device,
+            Icon = new FontIcon { Glyph = "\uE70F" },
+        };
+        remarkItem.Click += OnDeviceMenuRemarkClick;
+        menu.Items.Add(remarkItem);
+        MenuFlyoutSubItem moveRoot = new()
+        {
+            Text = "移动到分组",
+            Icon = new FontIcon { Glyph = "\uE8F1" },
+        };
+        RebuildMoveToGroupMenu(moveRoot, device);
+        menu.Items.Add(moveRoot);
+        menu.ShowAt(element);
+    }
+
+    private void OnBatchManageClick(object sender, RoutedEventArgs e)
+    {
+        if (sender is not FrameworkElement control)
+        {
+            return;
+        }
+
+        // Only selected devices in the visible list are targets. With none selected, no menu is
+        // shown.
+        DevicePreviewModel[] targets = ViewModel.VisibleDevices.Where(device => device.IsSelected).ToArray();
+        if (targets.Length == 0)
+        {
+            return;
+        }
+        // Captured before the menu opens so a click handled after an account switch leaves the
+        // new session's devices untouched.
+        long generation = ViewModel.SessionGeneration;
+
+        MenuFlyout menu = new();
+        MenuFlyoutItem remarkItem = new()
+        {
+            Text = $"修改备注 · {targets.Length} 台",
+            Icon = new FontIcon { Glyph = "\uE70F" },
+        };
+        remarkItem.Click += (_, _) => EditDeviceRemarks(targets, generation);
+        menu.Items.Add(remarkItem);
+        MenuFlyoutSubItem groupRoot = new()
+        {
+            Text = $"移动到分组 · {targets.Length} 台",
+            Icon = new FontIcon { Glyph = "\uE8F1" },
+        };
+        foreach (string groupName in ViewModel.CustomGroupNames)
+        {
+            // Copies the loop variable so each click handler keeps its own group name.
+            string name = groupName;
+            MenuFlyoutItem item = new() { Text = name };
+            item.Click += (_, _) => AssignDevicesToGroup(targets, generation, name);
+            groupRoot.Items.Add(item);
+        }
+        // Removing from a group is enabled only if at least one selected device has a non-blank
+        // custom group.
+        MenuFlyoutItem clearItem = new() { Text = "移出分组", IsEnabled = targets.Any(t => !string.IsNullOrWhiteSpace(t.CustomGroupName)) };
+        clearItem.Click += (_, _) => AssignDevicesToGroup(targets, generation, null);
+        groupRoot.Items.Add(clearItem);
+        menu.Items.Add(groupRoot);
+        menu.ShowAt(control);
+    }
+
 }
