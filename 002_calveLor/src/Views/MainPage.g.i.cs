@@ -127,32 +127,32 @@ namespace calveLor.Views
                 ((global::Microsoft.UI.Xaml.Controls.Grid)target).Tapped += this.OnCardBarTapped;
                 break;
             case 8:
-                global::Microsoft.UI.Xaml.Controls.Button element614 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
-                ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element614).Click += this.OnOpenDetachedViewerClick;
-                ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element614).Tapped += this.OnCardActionTapped;
+                global::Microsoft.UI.Xaml.Controls.Button element8 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
+                ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element8).Click += this.OnOpenDetachedViewerClick;
+                ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element8).Tapped += this.OnCardActionTapped;
                 break;
             case 9:
-                global::Microsoft.UI.Xaml.Controls.Button element615 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
-                ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element615).Click += this.OnDeviceMoreClick;
-                ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element615).Tapped += this.OnCardActionTapped;
+                global::Microsoft.UI.Xaml.Controls.Button element9 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
+                ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element9).Click += this.OnDeviceMoreClick;
+                ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element9).Tapped += this.OnCardActionTapped;
                 break;
             case 10:
-                global::Microsoft.UI.Xaml.Controls.Button element616 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
-                ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element616).Click += this.OnStartDeviceClick;
-                ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element616).Tapped += this.OnCardActionTapped;
+                global::Microsoft.UI.Xaml.Controls.Button element10 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
+                ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element10).Click += this.OnStartDeviceClick;
+                ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element10).Tapped += this.OnCardActionTapped;
                 break;
             case 11:
-                global::Microsoft.UI.Xaml.Controls.Button element617 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
-                ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element617).Click += this.OnStopDeviceClick;
-                ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element617).Tapped += this.OnCardActionTapped;
+                global::Microsoft.UI.Xaml.Controls.Button element11 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
+                ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element11).Click += this.OnStopDeviceClick;
+                ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element11).Tapped += this.OnCardActionTapped;
                 break;
             case 12:
-                global::Microsoft.UI.Xaml.Controls.WebView2 element618 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.WebView2>(target);
-                ((global::Microsoft.UI.Xaml.FrameworkElement)element618).Loaded += this.OnDeviceWebViewLoaded;
-                ((global::Microsoft.UI.Xaml.FrameworkElement)element618).DataContextChanged += this.OnDeviceWebViewDataContextChanged;
-                ((global::Microsoft.UI.Xaml.FrameworkElement)element618).Unloaded += this.OnDeviceWebViewUnloaded;
-                element618.NavigationStarting += this.OnDeviceWebViewNavigationStarting;
-                element618.NavigationCompleted += this.OnDeviceWebViewNavigationCompleted;
+                global::Microsoft.UI.Xaml.Controls.WebView2 element12 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.WebView2>(target);
+                ((global::Microsoft.UI.Xaml.FrameworkElement)element12).Loaded += this.OnDeviceWebViewLoaded;
+                ((global::Microsoft.UI.Xaml.FrameworkElement)element12).DataContextChanged += this.OnDeviceWebViewDataContextChanged;
+                ((global::Microsoft.UI.Xaml.FrameworkElement)element12).Unloaded += this.OnDeviceWebViewUnloaded;
+                element12.NavigationStarting += this.OnDeviceWebViewNavigationStarting;
+                element12.NavigationCompleted += this.OnDeviceWebViewNavigationCompleted;
                 break;
             case 13:
                 ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)target).Click += this.OnWallPrimaryClick;
@@ -182,17 +182,17 @@ namespace calveLor.Views
                 ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)target).Click += this.OnCopyDeviceIdClick;
                 break;
             case 22:
-                global::Microsoft.UI.Xaml.Controls.Grid element639 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Grid>(target);
-                ((global::Microsoft.UI.Xaml.UIElement)element639).PointerEntered += this.OnCardTitlePointerEntered;
-                ((global::Microsoft.UI.Xaml.UIElement)element639).PointerExited += this.OnCardTitlePointerExited;
-                ((global::Microsoft.UI.Xaml.FrameworkElement)element639).Loaded += this.OnCardTitleLoaded;
-                ((global::Microsoft.UI.Xaml.FrameworkElement)element639).DataContextChanged += this.OnCardTitleDataContextChanged;
+                global::Microsoft.UI.Xaml.Controls.Grid element22 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Grid>(target);
+                ((global::Microsoft.UI.Xaml.UIElement)element22).PointerEntered += this.OnCardTitlePointerEntered;
+                ((global::Microsoft.UI.Xaml.UIElement)element22).PointerExited += this.OnCardTitlePointerExited;
+                ((global::Microsoft.UI.Xaml.FrameworkElement)element22).Loaded += this.OnCardTitleLoaded;
+                ((global::Microsoft.UI.Xaml.FrameworkElement)element22).DataContextChanged += this.OnCardTitleDataContextChanged;
                 break;
             case 23:
-                global::Microsoft.UI.Xaml.Controls.Button element640 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
-                ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element640).Click += this.OnEditDeviceRemarkClick;
-                ((global::Microsoft.UI.Xaml.UIElement)element640).GotFocus += this.OnCardTitleEditFocusChanged;
-                ((global::Microsoft.UI.Xaml.UIElement)element640).LostFocus += this.OnCardTitleEditFocusChanged;
+                global::Microsoft.UI.Xaml.Controls.Button element23 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
+                ((global::Microsoft.UI.Xaml.Controls.Primitives.ButtonBase)element23).Click += this.OnEditDeviceRemarkClick;
+                ((global::Microsoft.UI.Xaml.UIElement)element23).GotFocus += this.OnCardTitleEditFocusChanged;
+                ((global::Microsoft.UI.Xaml.UIElement)element23).LostFocus += this.OnCardTitleEditFocusChanged;
                 break;
             case 24:
                 this.SidebarColumn = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.ColumnDefinition>(target);
