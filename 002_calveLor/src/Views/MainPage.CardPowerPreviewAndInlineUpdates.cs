@@ -113,7 +113,7 @@ public sealed partial class MainPage : Page
                 // Counts visible elements (effective opacity at least 0.8) whose text, string
                 // content or automation name contains any of the three query-style captions. Any
                 // hit fails Ready, so these words must not appear on a power card.
-                int existingWindowActions = controls.Count(element =>
+                int queryActions = controls.Count(element =>
                 {
                     if (SidebarEffectiveOpacity(element) < 0.8)
                     {
@@ -218,7 +218,7 @@ public sealed partial class MainPage : Page
                 // and no query-style action is visible anywhere on the card.
                 bool evidenceReady = powerLabelVisible &&
                                      slotActionReserved &&
-                                     existingWindowActions == 0 &&
+                                     queryActions == 0 &&
                                      powerToggle.Visibility == Visibility.Collapsed &&
                                      showWindowGeometryReady &&
                                      slotActionAutomationId == (device.PowerToggleShowsStop
@@ -235,7 +235,7 @@ public sealed partial class MainPage : Page
                     device.SidebarNumberLabel,
                     device.IsPowerStatusPolling,
                     PowerPending = powerPending,
-                    ExistingWindowActions = existingWindowActions,
+                    ExistingWindowActions = queryActions,
                     PowerStateLabel = powerLabel.Text,
                     PowerStateLabelBounds = powerLabelBounds,
                     PowerStateDetail = powerDetail.Text,

@@ -25,16 +25,16 @@ namespace calveLor.Views
             // Containers are only realized once the dropdown has opened, so ContainerFromItem
             // stays null until then; the wait throws TimeoutException after five seconds.
             await WaitSelectionCheckAsync(() => combo.ContainerFromItem(item) is ComboBoxItem { IsLoaded: true });
-            var root = combo.ContainerFromItem(item) as ComboBoxItem;
-            var manager = peer.GetChildren();
-            var boundaryPeer = FrameworkElementAutomationPeer.CreatePeerForElement(root!)
+            var container = combo.ContainerFromItem(item) as ComboBoxItem;
+            var selectorChildren = peer.GetChildren();
+            var containerPeer = FrameworkElementAutomationPeer.CreatePeerForElement(container!)
                 ?? throw new InvalidOperationException("Native selection container peer is missing.");
-            var itemPeer = boundaryPeer.EventsSource
+            var itemPeer = containerPeer.EventsSource
                 ?? throw new InvalidOperationException("Native selection data peer is missing.");
             // The peer is taken from the container's EventsSource and must also appear among the
             // selector's own automation children, so Select is never invoked on a peer that
             // belongs to some other control.
-            RequireSelectionCheck(manager.Any(child => Equals(child, itemPeer)), "Native selection data peer does not belong to this selector.");
+            RequireSelectionCheck(selectorChildren.Any(child => Equals(child, itemPeer)), "Native selection data peer does not belong to this selector.");
             var select = itemPeer.GetPattern(PatternInterface.SelectionItem) as ISelectionItemProvider
                 ?? throw new InvalidOperationException("Native selection provider is missing.");
             select.Select();

@@ -538,14 +538,14 @@ public sealed partial class MainPage : Page
             }
 
             // Re-read the live view address at the presentation boundary.
-            if (device.RawLiveViewUri is not { } browserReadouts)
+            if (device.RawLiveViewUri is not { } liveViewUri)
             {
                 return;
             }
 
             var viewerWindow = new DeviceViewerWindow(
                 device,
-                browserReadouts,
+                liveViewUri,
                 environment,
                 () => openingPowerRevision == device.PowerOperationRevision &&
                     ViewModel.IsDetachedViewerLeaseCurrent(device, leaseToken),
@@ -558,7 +558,7 @@ public sealed partial class MainPage : Page
                 () => ViewModel.StopDeviceForViewerOutcomeAsync(device, leaseToken));
             if (device.IsIOS && !App.IsIPhoneRadarPreview)
             {
-                viewerWindow.EnableIOSViewerRecovery(ViewModel.CreateIOSViewerBridge(device, browserReadouts));
+                viewerWindow.EnableIOSViewerRecovery(ViewModel.CreateIOSViewerBridge(device, liveViewUri));
                 viewerWindow.EnableIPhoneDualViewer();
             }
             openedWindow = viewerWindow;

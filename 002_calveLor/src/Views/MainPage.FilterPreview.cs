@@ -25,11 +25,11 @@ public sealed partial class MainPage : Page
         var argumentIndex = Array.IndexOf(arguments, "--ui-preview-filter-report");
         if (argumentIndex < 0 || argumentIndex + 1 >= arguments.Length) return;
         var reportPath = Path.GetFullPath(arguments[argumentIndex + 1]);
-        var ownerOnlyProbeDirectory = Path.GetFullPath(Path.Combine(Path.GetTempPath(), "CalveLorUpdater")) + Path.DirectorySeparatorChar;
+        var dedicatedRoot = Path.GetFullPath(Path.Combine(Path.GetTempPath(), "CalveLorUpdater")) + Path.DirectorySeparatorChar;
         // The report must sit in a "ui-preview-" folder under the updater temp directory. The
         // trailing separator stops a sibling such as "CalveLorUpdaterX" from passing the
         // prefix test.
-        if (!reportPath.StartsWith(ownerOnlyProbeDirectory, StringComparison.OrdinalIgnoreCase) || !Path.GetFileName(Path.GetDirectoryName(reportPath))!.StartsWith("ui-preview-", StringComparison.Ordinal)) return;
+        if (!reportPath.StartsWith(dedicatedRoot, StringComparison.OrdinalIgnoreCase) || !Path.GetFileName(Path.GetDirectoryName(reportPath))!.StartsWith("ui-preview-", StringComparison.Ordinal)) return;
 
         try
         {

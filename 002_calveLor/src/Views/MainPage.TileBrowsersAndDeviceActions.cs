@@ -606,10 +606,10 @@ public sealed partial class MainPage : Page
         // Messages are acted on only while the WebView is tracked, the sender is the bridge's
         // CoreWebView2, and the tile still shows the same device. Stale handlers on reused
         // browsers are ignored.
-        TypedEventHandler<CoreWebView2, CoreWebView2WebMessageReceivedEventArgs> handler = (_, args) =>
+        TypedEventHandler<CoreWebView2, CoreWebView2WebMessageReceivedEventArgs> handler = (sender, args) =>
         {
             if (!trackedTileWebViews.Contains(webView)
-                || !ReferenceEquals(binding.ViewerBridge?.CoreWebView2, _)
+                || !ReferenceEquals(binding.ViewerBridge?.CoreWebView2, sender)
                 || !ReferenceEquals(webView.DataContext, device))
             {
                 return;
