@@ -185,7 +185,7 @@ public sealed partial class MainPage : Page
             otherCardNumber = 1,
             cancelled = true,
             selectedAfterCancel = ViewModel.SelectedDevices,
-            restoredFocus = restoredFocus,
+            restoredFocus,
             visibleAfterCancel,
             opacityAfterCancel,
             accessibility = "native-automation-providers",

@@ -233,7 +233,7 @@ namespace calveLor.Views
                     expansionAttempts, stableExpandedSamples, indicatorMode = bar.IndicatorMode.ToString(),
                     fileVersion = FileVersionInfo.GetVersionInfo(Path.Combine(AppContext.BaseDirectory, "Microsoft.ui.xaml.dll")).FileVersion,
                     rasterizationScale = XamlRoot!.RasterizationScale,
-                    reason = passed ? (string?)null : "Sidebar native geometry, expanded scrollbar, or end reachability failed.",
+                    reason = passed ? null : "Sidebar native geometry, expanded scrollbar, or end reachability failed.",
                 });
                 // The method waits up to ten seconds for an outside tool to create the ".captured"
                 // marker, so the Rendering handler keeps the scrollbar expanded during the
@@ -309,7 +309,7 @@ namespace calveLor.Views
                     name = peer.GetName(), offscreen = peer.IsOffscreen(),
                     x = bounds.X, y = bounds.Y, width = bounds.Width, height = bounds.Height,
                     minimum = slider.Minimum, maximum = slider.Maximum, value = slider.Value, initialZoom,
-                    rootHitTestVisible = IsHitTestVisible, reason = passed ? (string?)null : "Native zoom flyout slider is absent, clipped or changed its bound fixture value.",
+                    rootHitTestVisible = IsHitTestVisible, reason = passed ? null : "Native zoom flyout slider is absent, clipped or changed its bound fixture value.",
                 });
                 var captureDeadline = DateTime.UtcNow.AddSeconds(10);
                 while (!File.Exists(reportPath + ".captured") && DateTime.UtcNow < captureDeadline) await Task.Delay(50);

@@ -623,12 +623,11 @@ public sealed partial class MainPage : Page
 
     private void NavigateDeviceWebView(WebView2 webView)
     {
-        if (!webView.IsLoaded || webView.DataContext is not DevicePreviewModel { } dataDevice)
+        if (!webView.IsLoaded || webView.DataContext is not DevicePreviewModel device)
         {
             return;
         }
 
-        var device = dataDevice;
         var source = device.LiveViewUri;
         // A missing live URI or lost ownership ends the tile session. Pending iOS waiters get
         // false, the navigation state is cleared so a later activation navigates again, and the

@@ -512,10 +512,8 @@ public sealed partial class MainPage : Page
         };
         foreach (string groupName in ViewModel.CustomGroupNames)
         {
-            // Copies the loop variable so each click handler keeps its own group name.
-            string name = groupName;
-            MenuFlyoutItem item = new() { Text = name };
-            item.Click += (_, _) => AssignDevicesToGroup(targets, generation, name);
+            MenuFlyoutItem item = new() { Text = groupName };
+            item.Click += (_, _) => AssignDevicesToGroup(targets, generation, groupName);
             groupRoot.Items.Add(item);
         }
         // Removing from a group is enabled only if at least one selected device has a non-blank
