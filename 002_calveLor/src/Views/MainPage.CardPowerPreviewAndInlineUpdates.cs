@@ -23,8 +23,8 @@ public sealed partial class MainPage : Page
 {
     private object[] ReadCardPowerPreviewEvidence()
     {
-        SidebarPreviewBounds scrollerBounds = SidebarBounds(CardsScrollViewer);
-        return SidebarVisualTree(ManagementCardsItemsControl).OfType<Border>()
+        PreviewBounds scrollerBounds = BoundsInPage(CardsScrollViewer);
+        return PreviewVisualTree(ManagementCardsItemsControl).OfType<Border>()
             .Where(element => AutomationProperties.GetAutomationId(element) == "ManagementCardSurface")
             .Select(cardSurface =>
             {
@@ -35,7 +35,7 @@ public sealed partial class MainPage : Page
                     return null;
                 }
 
-                SidebarPreviewBounds cardBounds = SidebarBounds(cardSurface);
+                PreviewBounds cardBounds = BoundsInPage(cardSurface);
                 // Cards partly scrolled out of the viewer are skipped, not reported as failures,
                 // because their clipped bounds would fail every geometry check below. The left
                 // edge is not compared.
@@ -48,7 +48,7 @@ public sealed partial class MainPage : Page
 
                 // Materialized once, because the visual tree is walked lazily and is queried many
                 // times below.
-                IEnumerable<FrameworkElement> controls = SidebarVisualTree(cardSurface)
+                IEnumerable<FrameworkElement> controls = PreviewVisualTree(cardSurface)
                     .OfType<FrameworkElement>()
                     .ToArray();
                 // Single throws if a card template lacks, or duplicates, any of these automation
@@ -77,16 +77,16 @@ public sealed partial class MainPage : Page
                 Grid powerSlot = controls.OfType<Grid>()
                     .Single(element => AutomationProperties.GetAutomationId(element) ==
                                        "CardPowerSlot");
-                SidebarPreviewBounds powerLabelBounds = SidebarBounds(powerLabel);
-                SidebarPreviewBounds powerSlotBounds = SidebarBounds(powerSlot);
-                SidebarPreviewBounds powerDetailBounds = SidebarBounds(powerDetail);
+                PreviewBounds powerLabelBounds = BoundsInPage(powerLabel);
+                PreviewBounds powerSlotBounds = BoundsInPage(powerSlot);
+                PreviewBounds powerDetailBounds = BoundsInPage(powerDetail);
                 bool powerDetailUsable = powerDetail.Text.Length > 0;
                 // When the detail text is empty it must be collapsed rather than merely hidden.
                 // When it has text, it must be loaded, at least 80% opaque, not clipped below its
                 // desired height (0.5 px rounding slack), at least 15.5 px tall, inside the card
                 // horizontally, and stacked between the state label and the power slot.
                 bool powerDetailVisible = powerDetailUsable
-                    ? powerDetail.IsLoaded && SidebarEffectiveOpacity(powerDetail) >= 0.8 &&
+                    ? powerDetail.IsLoaded && PreviewEffectiveOpacity(powerDetail) >= 0.8 &&
                       powerDetailBounds.Width > 0 &&
                       powerDetailBounds.Height >= powerDetail.DesiredSize.Height - 0.5 &&
                       powerDetailBounds.Height >= 15.5 &&
@@ -98,7 +98,7 @@ public sealed partial class MainPage : Page
                 // The label only counts as visible when the detail check also passed, so a failed
                 // detail fails the label too. This makes Ready depend on both lines.
                 bool powerLabelVisible = powerDetailVisible && powerLabel.IsLoaded &&
-                                         SidebarEffectiveOpacity(powerLabel) >= 0.8 &&
+                                         PreviewEffectiveOpacity(powerLabel) >= 0.8 &&
                                          powerLabelBounds.Height >= 15.5 &&
                                          powerLabelBounds.X >= cardBounds.X &&
                                          powerLabelBounds.Right <= cardBounds.Right &&
@@ -115,7 +115,7 @@ public sealed partial class MainPage : Page
                 // hit fails Ready, so these words must not appear on a power card.
                 int queryActions = controls.Count(element =>
                 {
-                    if (SidebarEffectiveOpacity(element) < 0.8)
+                    if (PreviewEffectiveOpacity(element) < 0.8)
                     {
                         return false;
                     }
@@ -135,9 +135,9 @@ public sealed partial class MainPage : Page
                 string slotActionAutomationId = slotAction is null
                     ? string.Empty
                     : AutomationProperties.GetAutomationId(slotAction);
-                SidebarPreviewBounds slotActionBounds = slotAction is null
-                    ? new SidebarPreviewBounds(0, 0, 0, 0)
-                    : SidebarBounds(slotAction);
+                PreviewBounds slotActionBounds = slotAction is null
+                    ? new PreviewBounds(0, 0, 0, 0)
+                    : BoundsInPage(slotAction);
                 // The single visible slot child must be at least 20 px tall and sit inside the
                 // slot, with 0.5 px vertical slack for layout rounding.
                 bool slotActionReserved = visibleSlotChildren.Length == 1 &&
@@ -151,16 +151,16 @@ public sealed partial class MainPage : Page
                 // Any active ring with non-zero effective opacity counts, so either the start or
                 // the stop ring can satisfy the pending check.
                 bool powerPendingVisible = pendingRings.Any(element => element.IsActive &&
-                                                                       SidebarEffectiveOpacity(element) >
+                                                                       PreviewEffectiveOpacity(element) >
                                                                        0);
                 bool showWindowActive = showWindowButton.Visibility == Visibility.Visible;
-                SidebarPreviewBounds showWindowBounds = SidebarBounds(showWindowButton);
+                PreviewBounds showWindowBounds = BoundsInPage(showWindowButton);
                 string showWindowTip = Microsoft.UI.Xaml.Controls.ToolTipService
                     .GetToolTip(showWindowButton)?.ToString() ?? string.Empty;
                 string showWindowName = AutomationProperties.GetName(showWindowButton);
                 // Icon-font TextBlocks judged invisible by IsInvisibleGlyphLigature are ignored,
                 // so only real caption text counts.
-                int showWindowTextCount = SidebarVisualTree(showWindowButton)
+                int showWindowTextCount = PreviewVisualTree(showWindowButton)
                     .OfType<TextBlock>()
                     .Count(text => text.Visibility == Visibility.Visible &&
                                    !string.IsNullOrWhiteSpace(text.Text) &&
@@ -171,7 +171,7 @@ public sealed partial class MainPage : Page
                       string.Empty;
                 int slotActionTextCount = slotAction is null
                     ? 0
-                    : SidebarVisualTree(slotAction)
+                    : PreviewVisualTree(slotAction)
                         .OfType<TextBlock>()
                         .Count(text => text.Visibility == Visibility.Visible &&
                                        !string.IsNullOrWhiteSpace(text.Text) &&
@@ -243,7 +243,7 @@ public sealed partial class MainPage : Page
                     PowerStateDetailBounds = powerDetailBounds,
                     PowerSlotBounds = powerSlotBounds,
                     PowerStateDetailLoaded = powerDetail.IsLoaded,
-                    PowerStateDetailEffectiveOpacity = SidebarEffectiveOpacity(powerDetail),
+                    PowerStateDetailEffectiveOpacity = PreviewEffectiveOpacity(powerDetail),
                     PowerStateDetailDesiredHeight = powerDetail.DesiredSize.Height,
                     PowerToggleVisible = powerToggle.Visibility == Visibility.Visible,
                     PowerToggleEnabled = powerToggle.IsEnabled,
@@ -274,26 +274,26 @@ public sealed partial class MainPage : Page
     }
 
     /// <summary>将只读辅助点位映射到本页坐标，不缓存控件引用。</summary>
-    private SidebarPreviewBounds SidebarBounds(FrameworkElement element)
+    private PreviewBounds BoundsInPage(FrameworkElement element)
     {
         // Bounds are in this page's coordinates, so cards, slots and the scroller are comparable
         // regardless of nesting or scroll offset.
         GeneralTransform transform = element.TransformToVisual(this);
         Windows.Foundation.Rect bounds = transform.TransformBounds(
             new Windows.Foundation.Rect(0, 0, element.ActualWidth, element.ActualHeight));
-        return new SidebarPreviewBounds(bounds.X, bounds.Y, bounds.Width, bounds.Height);
+        return new PreviewBounds(bounds.X, bounds.Y, bounds.Width, bounds.Height);
     }
 
     /// <summary>
     /// Depth-first, pre-order, lazy walk that includes the root itself. It is recursive, so cost
     /// grows with tree size on each enumeration.
     /// </summary>
-    private static IEnumerable<DependencyObject> SidebarVisualTree(DependencyObject element)
+    private static IEnumerable<DependencyObject> PreviewVisualTree(DependencyObject element)
     {
         yield return element;
         for (int index = 0; index < VisualTreeHelper.GetChildrenCount(element); index++)
         {
-            foreach (DependencyObject child in SidebarVisualTree(VisualTreeHelper.GetChild(element, index)))
+            foreach (DependencyObject child in PreviewVisualTree(VisualTreeHelper.GetChild(element, index)))
             {
                 yield return child;
             }
@@ -304,7 +304,7 @@ public sealed partial class MainPage : Page
     /// Multiplies opacities up to the root and returns 0 as soon as any ancestor is not Visible.
     /// For example, 0.9 inside 0.8 gives 0.72, which fails the 0.8 threshold.
     /// </summary>
-    private static double SidebarEffectiveOpacity(DependencyObject element)
+    private static double PreviewEffectiveOpacity(DependencyObject element)
     {
         double opacity = 1;
         for (DependencyObject? current = element; current is not null; current = VisualTreeHelper.GetParent(current))

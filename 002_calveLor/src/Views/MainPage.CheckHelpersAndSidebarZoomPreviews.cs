@@ -113,7 +113,7 @@ namespace calveLor.Views
                 UpdateLayout();
                 // 等待 native 布局稳定后再读取外观，避免把瞬时状态误当成最终行为。
                 await Task.Delay(700);
-                var owners = SidebarVisualTree(SidebarPanel).OfType<ScrollViewer>()
+                var owners = PreviewVisualTree(SidebarPanel).OfType<ScrollViewer>()
                     .Where(viewer => viewer.VerticalScrollMode != ScrollMode.Disabled && viewer.VerticalScrollBarVisibility != ScrollBarVisibility.Disabled).ToArray();
                 // Exactly one enabled vertical scroller may exist under the panel, and it must be
                 // SidebarScrollViewer itself; a nested scroller would take the wheel and make the
@@ -131,7 +131,7 @@ namespace calveLor.Views
                 SidebarScrollViewer.ChangeView(null, expectedOffset, null, true);
                 await Task.Delay(250);
                 UpdateLayout();
-                var bar = SidebarVisualTree(SidebarScrollViewer).OfType<ScrollBar>().Single(element => element.Orientation == Orientation.Vertical);
+                var bar = PreviewVisualTree(SidebarScrollViewer).OfType<ScrollBar>().Single(element => element.Orientation == Orientation.Vertical);
                 bar.ApplyTemplate();
                 // The visual state groups are attached to the template root, the first visual
                 // child, which is why ApplyTemplate runs first.
@@ -144,7 +144,7 @@ namespace calveLor.Views
                 // The result is recorded in the report and is required for a pass.
                 var mouseState = VisualStateManager.GoToState(SidebarScrollViewer, "MouseIndicatorFull", false);
                 bar.IndicatorMode = ScrollingIndicatorMode.MouseIndicator;
-                var thumb = SidebarVisualTree(bar).OfType<FrameworkElement>().Single(element => element.Name == "VerticalThumb");
+                var thumb = PreviewVisualTree(bar).OfType<FrameworkElement>().Single(element => element.Name == "VerticalThumb");
                 var expandDeadline = DateTime.UtcNow.AddSeconds(3);
                 var expansionAttempts = 0;
                 var stableExpandedSamples = 0;
@@ -182,18 +182,18 @@ namespace calveLor.Views
                     // samples are needed, roughly 150 ms apart. The thumb counts as expanded once
                     // its width reaches the bar's width within half a pixel.
                     stableExpandedSamples = expansionGroup.CurrentState?.Name == "ExpandedWithoutAnimation"
-                        && thumb.ActualWidth >= bar.ActualWidth - .5 && SidebarEffectiveOpacity(thumb) >= .8
+                        && thumb.ActualWidth >= bar.ActualWidth - .5 && PreviewEffectiveOpacity(thumb) >= .8
                         ? stableExpandedSamples + 1 : 0;
                 }
-                var bounds = SidebarBounds(SidebarScrollViewer);
-                var content = SidebarBounds(SidebarContent);
-                var scrollbar = SidebarBounds(bar);
-                var thumbBounds = SidebarBounds(thumb);
-                var footer = SidebarBounds(SidebarFooter);
-                var groupItems = SidebarBounds(DeviceGroupItems);
-                var groups = SidebarVisualTree(DeviceGroupItems).OfType<Button>()
+                var bounds = BoundsInPage(SidebarScrollViewer);
+                var content = BoundsInPage(SidebarContent);
+                var scrollbar = BoundsInPage(bar);
+                var thumbBounds = BoundsInPage(thumb);
+                var footer = BoundsInPage(SidebarFooter);
+                var groupItems = BoundsInPage(DeviceGroupItems);
+                var groups = PreviewVisualTree(DeviceGroupItems).OfType<Button>()
                     .Where(button => button.DataContext is VisualPreviewGroup)
-                    .Select(button => (label: ((VisualPreviewGroup)button.DataContext).Label, bounds: SidebarBounds(button))).ToArray();
+                    .Select(button => (label: ((VisualPreviewGroup)button.DataContext).Label, bounds: BoundsInPage(button))).ToArray();
                 // The fixture is expected to supply exactly 30 groups, with the named final group
                 // last, and its item stack must be taller than the viewport so that scrolling is
                 // real.
@@ -204,7 +204,7 @@ namespace calveLor.Views
                 var lastGroupReachable = groups.Length > 0 && groups[^1].bounds.Y >= bounds.Y - 1 && groups[^1].bounds.Bottom <= bounds.Bottom + 1;
                 var selectedGroupMarkerAligned = groups.Length == 30 && groups.Select(item => item.label).Distinct().Count() == 30
                     && groups.All(item => item.bounds.X >= content.X - .5 && item.bounds.Right <= scrollbar.X + .5);
-                var visualOpacity = SidebarEffectiveOpacity(thumb);
+                var visualOpacity = PreviewEffectiveOpacity(thumb);
                 var contentGap = scrollbar.X - content.Right;
                 var footerGap = footer.Y - bounds.Bottom;
                 var offsetError = Math.Abs(SidebarScrollViewer.VerticalOffset - expectedOffset);
@@ -217,7 +217,7 @@ namespace calveLor.Views
                     && contentGap >= -.5 && scrollbar.Bottom <= footer.Y + .5 && footerGap >= 0 && offsetError <= 1
                     && scrollbar.X >= bounds.X && scrollbar.Right <= bounds.Right + 1
                     && allGroupsPresent && selectedGroupMarkerAligned && (position != "bottom" || lastGroupReachable);
-                WriteSidebarPreviewReport(reportPath, new
+                WritePreviewReport(reportPath, new
                 {
                     passed, position, note = "offline ChangeView with native expanded mouse scrollbar; not physical input",
                     ownerNames = owners.Select(viewer => viewer.Name).ToArray(),
@@ -242,7 +242,7 @@ namespace calveLor.Views
             }
             catch (Exception error)
             {
-                WriteSidebarPreviewReport(reportPath, new { passed = false, position, reason = error.ToString() });
+                WritePreviewReport(reportPath, new { passed = false, position, reason = error.ToString() });
             }
             finally
             {
@@ -253,7 +253,7 @@ namespace calveLor.Views
         }
 
         /// <summary>以 UTF-8 写入 native 证据。</summary>
-        private static void WriteSidebarPreviewReport(string reportPath, object evidence)
+        private static void WritePreviewReport(string reportPath, object evidence)
         {
             // The file is written to ".pending" and then moved into place, so a reader polling for
             // reportPath never sees a partly written file.
@@ -295,7 +295,7 @@ namespace calveLor.Views
                 await Task.Delay(400);
                 // Single throws if the flyout produces no slider or more than one, and that is
                 // reported as a failure.
-                var slider = SidebarVisualTree(PreviewToolbar).OfType<Slider>().Single();
+                var slider = PreviewVisualTree(PreviewToolbar).OfType<Slider>().Single();
                 var peer = FrameworkElementAutomationPeer.CreatePeerForElement(slider)
                     ?? throw new InvalidOperationException("Native zoom slider has no automation peer.");
                 var deadline = DateTime.UtcNow.AddSeconds(5);
@@ -303,7 +303,7 @@ namespace calveLor.Views
                 var bounds = peer.GetBoundingRectangle();
                 var passed = slider.IsLoaded && !peer.IsOffscreen() && bounds.Width >= 100 && bounds.Height >= 20
                     && slider.Minimum == 20 && slider.Maximum == 150 && slider.Value == initialZoom && workspace.ZoomPercent == initialZoom;
-                WriteSidebarPreviewReport(reportPath, new
+                WritePreviewReport(reportPath, new
                 {
                     passed, note = "offline native Flyout.ShowAt; not physical input",
                     name = peer.GetName(), offscreen = peer.IsOffscreen(),
@@ -319,7 +319,7 @@ namespace calveLor.Views
                 flyout.Hide();
                 await Task.Delay(250);
                 // 收起后再独立采样。
-                WriteSidebarPreviewReport(reportPath + ".closed", new
+                WritePreviewReport(reportPath + ".closed", new
                 {
                     passed = workspace.ZoomPercent == initialZoom && (!slider.IsLoaded || peer.IsOffscreen()),
                     zoomStable = workspace.ZoomPercent == initialZoom,
@@ -328,7 +328,7 @@ namespace calveLor.Views
             }
             catch (Exception error)
             {
-                WriteSidebarPreviewReport(reportPath, new { passed = false, reason = error.ToString() });
+                WritePreviewReport(reportPath, new { passed = false, reason = error.ToString() });
             }
             finally
             {

@@ -44,25 +44,25 @@ public sealed partial class MainPage : Page
             var deadline = DateTime.UtcNow.AddSeconds(5);
             var stableSamples = 0;
             FilterPreviewText[] labels = [];
-            var combo = SidebarBounds(WorkspaceFilterCombo);
+            var combo = BoundsInPage(WorkspaceFilterCombo);
             // The closed filter must pass three checks in a row, 50 ms apart. Any failing sample
             // resets the count, so a brief valid frame during layout or animation is not enough.
             // The loop gives up after 5 seconds.
             do
             {
                 await Task.Delay(50);
-                combo = SidebarBounds(WorkspaceFilterCombo);
+                combo = BoundsInPage(WorkspaceFilterCombo);
                 // Counts "全部" text blocks that are loaded, at least 80% opaque, at least 15.5
                 // units tall, and inside the combo bounds with 0.5 units of slack. Exactly one
                 // must qualify.
-                labels = SidebarVisualTree(WorkspaceFilterCombo).OfType<TextBlock>().Where(item => item.Text == "全部").Select(item =>
+                labels = PreviewVisualTree(WorkspaceFilterCombo).OfType<TextBlock>().Where(item => item.Text == "全部").Select(item =>
                 {
                     var foreground = item.Foreground;
                     // Visible alpha is brush opacity times colour alpha, for example 0.5 × 204 /
                     // 255 = 0.4. Brushes other than a solid colour count as 0, so their text never
                     // qualifies.
                     var foregroundOpacity = foreground is SolidColorBrush brush ? brush.Opacity * brush.Color.A / 255d : 0d;
-                    return new FilterPreviewText(item.Text, item.IsLoaded, SidebarEffectiveOpacity(item), SidebarBounds(item), foregroundOpacity);
+                    return new FilterPreviewText(item.Text, item.IsLoaded, PreviewEffectiveOpacity(item), BoundsInPage(item), foregroundOpacity);
                 }).Where(item => item.Loaded && item.Opacity >= 0.8 && item.ForegroundOpacity > 0 && item.Bounds.Width > 0 && item.Bounds.Height >= 15.5 && item.Bounds.X >= combo.X - 0.5 && item.Bounds.Right <= combo.Right + 0.5 && item.Bounds.Y >= combo.Y - 0.5 && item.Bounds.Bottom <= combo.Bottom + 0.5).ToArray();
                 // Requires five filter items, the first one selected, and that item being the same
                 // object as the fixture's selected filter.
@@ -77,7 +77,7 @@ public sealed partial class MainPage : Page
             // Success requires all four checks: the stable filter, the group combo, the mode combo
             // and the layout. Card evidence is recorded in card mode only and does not affect
             // success.
-            WriteSidebarPreviewReport(reportPath, new
+            WritePreviewReport(reportPath, new
             {
                 success = stableSamples >= 3 && groupPreview.Success && modePreview.Success && layoutPreview.Success,
                 controlName = WorkspaceFilterCombo.Name,
@@ -99,17 +99,17 @@ public sealed partial class MainPage : Page
                 failure = stableSamples >= 3 ? null : "Closed filter did not render one complete visible 全部 TextBlock inside its own native bounds."
             });
         }
-        catch (Exception ex) { WriteSidebarPreviewReport(reportPath, new { success = false, failure = ex.ToString() }); }
+        catch (Exception ex) { WritePreviewReport(reportPath, new { success = false, failure = ex.ToString() }); }
     }
 
     private object[] ReadCardLayoutPreviewEvidence()
     {
         var records = new List<object>();
-        var viewport = SidebarBounds(CardsScrollViewer);
-        foreach (var surface in SidebarVisualTree(ManagementCardsItemsControl).OfType<Border>().Where(item => AutomationProperties.GetAutomationId(item) == "ManagementCardSurface"))
+        var viewport = BoundsInPage(CardsScrollViewer);
+        foreach (var surface in PreviewVisualTree(ManagementCardsItemsControl).OfType<Border>().Where(item => AutomationProperties.GetAutomationId(item) == "ManagementCardSurface"))
         {
             if (surface.DataContext is not VisualPreviewDevice device) continue;
-            var bounds = SidebarBounds(surface);
+            var bounds = BoundsInPage(surface);
             // Cards outside the scroll viewport on the top, bottom or right are skipped rather
             // than reported as failures.
             if (bounds.Y < viewport.Y || bounds.Bottom > viewport.Bottom || bounds.Right > viewport.Right) continue;
@@ -117,7 +117,7 @@ public sealed partial class MainPage : Page
             {
                 sidebarNumber = device.SidebarNumberLabel,
                 bounds,
-                rendered = surface.IsLoaded && SidebarEffectiveOpacity(surface) >= 0.8
+                rendered = surface.IsLoaded && PreviewEffectiveOpacity(surface) >= 0.8
                            && Math.Abs(bounds.Width - 226) <= 0.5
                            && Math.Abs(bounds.Height - 306) <= 0.5
                            && bounds.X >= viewport.X
@@ -129,8 +129,8 @@ public sealed partial class MainPage : Page
 
     private ComboPreview ReadClosedComboPreview(ComboBox control, string expectedLabel, int expectedItems, bool selectionMatches)
     {
-        var bounds = SidebarBounds(control);
-        var labels = SidebarVisualTree(control)
+        var bounds = BoundsInPage(control);
+        var labels = PreviewVisualTree(control)
             .OfType<TextBlock>()
             .Where(text => text.Text == expectedLabel)
             .Select(text =>
@@ -142,8 +142,8 @@ public sealed partial class MainPage : Page
                 return new FilterPreviewText(
                     text.Text,
                     text.IsLoaded,
-                    SidebarEffectiveOpacity(text),
-                    SidebarBounds(text),
+                    PreviewEffectiveOpacity(text),
+                    BoundsInPage(text),
                     foregroundOpacity);
             })
             .Where(text => text.Loaded
@@ -172,12 +172,12 @@ public sealed partial class MainPage : Page
     private WorkspaceLayoutPreview ReadWorkspaceLayoutPreview()
     {
         var controls = new FrameworkElement[] { WorkspaceGroupCombo, SearchInput, WorkspaceFilterCombo, WorkspaceModeCombo }
-            .Select(SidebarBounds)
+            .Select(BoundsInPage)
             .ToArray();
-        var filterBar = SidebarBounds(WorkspaceFilterBar);
-        var commands = SidebarBounds(SelectionCommands);
-        var wall = SidebarBounds(DeviceWallHost);
-        var footer = SidebarBounds(WorkspaceFooter);
+        var filterBar = BoundsInPage(WorkspaceFilterBar);
+        var commands = BoundsInPage(SelectionCommands);
+        var wall = BoundsInPage(DeviceWallHost);
+        var footer = BoundsInPage(WorkspaceFooter);
         var controlFit = controls.All(bounds => bounds.Width >= 100
                                                 && bounds.Height >= 30
                                                 && bounds.X >= filterBar.X - .5
@@ -196,7 +196,7 @@ public sealed partial class MainPage : Page
         // The command bar must stay visible and at least 30 units tall even with nothing selected,
         // so its space is kept.
         var emptyCommandBarReserved = SelectionCommands.Visibility == Visibility.Visible
-                                      && SidebarEffectiveOpacity(SelectionCommands) >= .8
+                                      && PreviewEffectiveOpacity(SelectionCommands) >= .8
                                       && commands.Height >= 30;
         var verticalFlow = filterBar.Bottom <= commands.Y + .5 && commands.Bottom <= wall.Y + .5 && wall.Bottom <= footer.Y + .5;
         // The command bar may start up to 8 units to the right of the wall, but at most 0.5 units

@@ -17,7 +17,7 @@ public sealed partial class MainPage : Page
         string Text,
         bool Loaded,
         double Opacity,
-        SidebarPreviewBounds Bounds,
+        PreviewBounds Bounds,
         double ForegroundOpacity);
 
     private sealed record ComboPreview(
@@ -27,23 +27,23 @@ public sealed partial class MainPage : Page
         int Items,
         int SelectedIndex,
         bool SelectionMatches,
-        SidebarPreviewBounds Bounds,
+        PreviewBounds Bounds,
         FilterPreviewText[] Labels);
 
     private sealed record WorkspaceLayoutPreview(
         bool Success,
-        SidebarPreviewBounds[] Controls,
-        SidebarPreviewBounds FilterBar,
-        SidebarPreviewBounds Commands,
-        SidebarPreviewBounds Viewport,
-        SidebarPreviewBounds Footer,
+        PreviewBounds[] Controls,
+        PreviewBounds FilterBar,
+        PreviewBounds Commands,
+        PreviewBounds Viewport,
+        PreviewBounds Footer,
         bool NonOverlapping,
         bool FixedRows,
         bool BatchVisible,
         bool NoViewportOverlap,
         bool CommandsLeftAligned);
 
-    private sealed partial record SidebarPreviewBounds(
+    private sealed partial record PreviewBounds(
         double X,
         double Y,
         double Width,
