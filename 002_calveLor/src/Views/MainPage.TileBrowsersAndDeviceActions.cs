@@ -606,10 +606,10 @@ public sealed partial class MainPage : Page
         // Messages are acted on only while the WebView is tracked, the sender is the bridge's
         // CoreWebView2, and the tile still shows the same device. Stale handlers on reused
         // browsers are ignored.
-        TypedEventHandler<CoreWebView2, CoreWebView2WebMessageReceivedEventArgs> handler = (_, args) =>
+        TypedEventHandler<CoreWebView2, CoreWebView2WebMessageReceivedEventArgs> handler = (sender, args) =>
         {
             if (!trackedTileWebViews.Contains(webView)
-                || !ReferenceEquals(binding.ViewerBridge?.CoreWebView2, _)
+                || !ReferenceEquals(binding.ViewerBridge?.CoreWebView2, sender)
                 || !ReferenceEquals(webView.DataContext, device))
             {
                 return;
@@ -623,12 +623,11 @@ public sealed partial class MainPage : Page
 
     private void NavigateDeviceWebView(WebView2 webView)
     {
-        if (!webView.IsLoaded || webView.DataContext is not DevicePreviewModel { } dataDevice)
+        if (!webView.IsLoaded || webView.DataContext is not DevicePreviewModel device)
         {
             return;
         }
 
-        var device = dataDevice;
         var source = device.LiveViewUri;
         // A missing live URI or lost ownership ends the tile session. Pending iOS waiters get
         // false, the navigation state is cleared so a later activation navigates again, and the
