@@ -72,13 +72,13 @@ public sealed partial class ResizeSmokeWindow : Microsoft.UI.Xaml.Window
         // After the consumed launch page loads, the scripted click runs only when the status panel
         // shows, Retry is enabled and the viewer window is not visible; it then waits for at least
         // one video frame.
-        webView.NavigationCompleted += async (_, _) => { if (webView.Source?.AbsolutePath is "/ios-remote/launch/consumed") { await Task.Delay(500); if (status.Visibility == Microsoft.UI.Xaml.Visibility.Visible && retry.IsEnabled && !oswin.IsWindowVisible(hwnd)) { await webView.ExecuteScriptAsync("window.__iphoneFreshT0=performance.now(),window.smoke=null,document.getElementById('raltevel-sidebar-reconnect').click(),true"); await WaitUntilAsync(async () => await ReadStateAsync(webView) is { ValueKind: JsonValueKind.Object } smoke && smoke.GetProperty("frames").GetInt32() > 0, "Manual reconnect did not render video"); await Task.Delay(360); } } };
+        webView.NavigationCompleted += async (_, _) => { if (webView.Source?.AbsolutePath is "/ios-remote/launch/consumed") { await Task.Delay(500); if (status.Visibility == Microsoft.UI.Xaml.Visibility.Visible && retry.IsEnabled && !User32.IsWindowVisible(hwnd)) { await webView.ExecuteScriptAsync("window.__iphoneFreshT0=performance.now(),window.smoke=null,document.getElementById('raltevel-sidebar-reconnect').click(),true"); await WaitUntilAsync(async () => await ReadStateAsync(webView) is { ValueKind: JsonValueKind.Object } smoke && smoke.GetProperty("frames").GetInt32() > 0, "Manual reconnect did not render video"); await Task.Delay(360); } } };
         // Streams that back the served HTML are kept in a list until the viewer closes so the
         // responses stay readable.
         viewer.Closed += (_, _) => { foreach (var (stream, access) in resources) { access.Dispose(); stream.Dispose(); } };
         // Succeeds only once the failure panel shows an enabled Retry and the viewer's native window
         // is visible (the viewer's Retry starts enabled inside its hidden panel).
-        viewer.Activate(); await WaitUntilAsync(async () => status.Visibility == Microsoft.UI.Xaml.Visibility.Visible && retry.IsEnabled && oswin.IsWindowVisible(hwnd), "Manual iPhone failure fixture did not expose Retry.");
+        viewer.Activate(); await WaitUntilAsync(async () => status.Visibility == Microsoft.UI.Xaml.Visibility.Visible && retry.IsEnabled && User32.IsWindowVisible(hwnd), "Manual iPhone failure fixture did not expose Retry.");
         WriteManualState("awaiting-manual-retry", false);
     }
 

@@ -17,27 +17,27 @@ namespace calveLor.Views;
 
 public sealed partial class ResizeSmokeWindow : Window
 {
-    private sealed partial class hv
+    private sealed partial class SidebarFixtureResponder
     {
-        internal void OnWebResourceRequested(CoreWebView2 a, CoreWebView2WebResourceRequestedEventArgs args)
+        internal void OnWebResourceRequested(CoreWebView2 sender, CoreWebView2WebResourceRequestedEventArgs args)
         {
             // Only the top-level document of the sidebar fixture URI gets the in-memory HTML.
             // Every other request, including subresources of that page, is logged and answered
             // with 403, so nothing reaches the network.
             if (args.ResourceContext == CoreWebView2WebResourceContext.Document && IsSidebarFixtureUri(args.Request.Uri))
             {
-                bxi.interceptedDocuments++;
-                var bodyStream = new MemoryStream(Encoding.UTF8.GetBytes(bxi.html));
+                document.interceptedDocuments++;
+                var bodyStream = new MemoryStream(Encoding.UTF8.GetBytes(document.html));
                 IRandomAccessStream stream = bodyStream.AsRandomAccessStream();
-                // Both the MemoryStream and its random-access wrapper are kept in bxi.resources
+                // Both the MemoryStream and its random-access wrapper are kept in document.resources
                 // because the response reads the body after this handler returns.
-                bxi.resources.Add((bodyStream, stream));
+                document.resources.Add((bodyStream, stream));
                 // no-store keeps WebView2 from caching the fixture, so each navigation comes back
                 // through this handler and is counted in interceptedDocuments.
                 args.Response = core!.Environment.CreateWebResourceResponse(stream, 200, "Offline fixture", "Content-Type: text/html; charset=utf-8\r\nCache-Control: no-store");
                 return;
             }
-            bxi.bwu.blockedRequests.Add("sidebar-resource:" + args.Request.Uri);
+            document.owner.blockedRequests.Add("sidebar-resource:" + args.Request.Uri);
             args.Response = core!.Environment.CreateWebResourceResponse(null, 403, "Offline fixture forbids networking", "");
         }
     }
@@ -46,17 +46,17 @@ public sealed partial class ResizeSmokeWindow : Window
         public JsonElement before;
         public int beforeRestoredPhoneDown;
         public int beforeRestoredPhoneUp;
-        public ResizeSmokeWindow.hu owner;
+        public ResizeSmokeWindow.SidebarPhoneInput sidebar;
         /// <summary>
         /// Any failure while reading or parsing the sidebar state counts as "identity not changed"
         /// rather than throwing.
         /// </summary>
-        internal async Task<bool> IdentityChangedAsync() { try { return (await ReadSidebarStateAsync(owner.webView)).GetProperty("identity").GetString() != before.GetProperty("identity").GetString(); } catch { return false; } }
+        internal async Task<bool> IdentityChangedAsync() { try { return (await ReadSidebarStateAsync(sidebar.webView)).GetProperty("identity").GetString() != before.GetProperty("identity").GetString(); } catch { return false; } }
         /// <summary>
         /// Restoring the viewer must forward exactly one key-down and one key-up. Extra repeats or
         /// a missing release both fail the check.
         /// </summary>
-        internal Task<bool> PhoneKeysForwardedAsync() { return Task.FromResult(owner.phoneDown == beforeRestoredPhoneDown + 1 && owner.phoneUp == beforeRestoredPhoneUp + 1); }
+        internal Task<bool> PhoneKeysForwardedAsync() { return Task.FromResult(sidebar.phoneDown == beforeRestoredPhoneDown + 1 && sidebar.phoneUp == beforeRestoredPhoneUp + 1); }
     }
     private sealed class CloseScenario
     {
@@ -133,13 +133,13 @@ public sealed partial class ResizeSmokeWindow : Window
         /// Remote-resource denial is reattached on every navigation start once CoreWebView2 exists,
         /// because it may not exist yet when the handler is first wired.
         /// </summary>
-        internal void OnNavigationStarting(Microsoft.UI.Xaml.Controls.WebView2 a, Microsoft.Web.WebView2.Core.CoreWebView2NavigationStartingEventArgs args) { if (scenario.owner.GuardNavigation(args, scenario.fixtureUri)) fixture.Navigations++; if (fixture.Browser.CoreWebView2 is not null) scenario.owner.DenyRemoteResources(fixture.Browser.CoreWebView2); }
+        internal void OnNavigationStarting(Microsoft.UI.Xaml.Controls.WebView2 sender, Microsoft.Web.WebView2.Core.CoreWebView2NavigationStartingEventArgs args) { if (scenario.owner.GuardNavigation(args, scenario.fixtureUri)) fixture.Navigations++; if (fixture.Browser.CoreWebView2 is not null) scenario.owner.DenyRemoteResources(fixture.Browser.CoreWebView2); }
         /// <summary>
         /// A closed viewer drops lease 85 only if its browser session was actually released. A
         /// window that closes while its browser session is still held keeps the lease, so that case
         /// stays visible to the checks.
         /// </summary>
-        internal void OnClosed(object a, Microsoft.UI.Xaml.WindowEventArgs b) { fixture.Closed = true; if (viewer.BrowserSessionReleased && device.HasDetachedViewerLease(85)) device.SetDetachedViewerLease(0); }
+        internal void OnClosed(object sender, Microsoft.UI.Xaml.WindowEventArgs args) { fixture.Closed = true; if (viewer.BrowserSessionReleased && device.HasDetachedViewerLease(85)) device.SetDetachedViewerLease(0); }
     }
     private sealed class ConfirmationDialogProbe
     { public ContentDialog dialog; public CloseFixture fixture;
@@ -231,11 +231,11 @@ public sealed partial class ResizeSmokeWindow : Window
         public ResizeSmokeWindow owner;
         public Uri fixtureUri;
         public int tileNavigationCount;
-        internal void OnTileNavigationStarting(Microsoft.UI.Xaml.Controls.WebView2 a, Microsoft.Web.WebView2.Core.CoreWebView2NavigationStartingEventArgs args) { if (owner.GuardNavigation(args, fixtureUri)) tileNavigationCount++; }
+        internal void OnTileNavigationStarting(Microsoft.UI.Xaml.Controls.WebView2 sender, Microsoft.Web.WebView2.Core.CoreWebView2NavigationStartingEventArgs args) { if (owner.GuardNavigation(args, fixtureUri)) tileNavigationCount++; }
         /// <summary>
         /// Clearing LiveViewUri (setting it to null) does not navigate the tile.
         /// </summary>
-        internal void OnTileDevicePropertyChanged(object a, System.ComponentModel.PropertyChangedEventArgs args) { if (args.PropertyName == nameof(DevicePreviewModel.LiveViewUri) && owner.tileDevice.LiveViewUri is { } uri) owner.tileWebView.CoreWebView2.Navigate(uri.AbsoluteUri); }
+        internal void OnTileDevicePropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs args) { if (args.PropertyName == nameof(DevicePreviewModel.LiveViewUri) && owner.tileDevice.LiveViewUri is { } uri) owner.tileWebView.CoreWebView2.Navigate(uri.AbsoluteUri); }
         internal bool HoldsTileLease() { return owner.tileDevice.HasDetachedViewerLease(1); }
     }
     private sealed class DetachedViewerScenario
@@ -247,18 +247,18 @@ public sealed partial class ResizeSmokeWindow : Window
         public DeviceViewerWindow viewer;
         public int latestWidth;
         public ResizeSmokeWindow.TileScenario tile;
-        internal void OnNavigationStarting(WebView2 a, CoreWebView2NavigationStartingEventArgs args) { if (tile.owner.GuardNavigation(args, tile.fixtureUri)) detachedNavigationCount++; if (webView.CoreWebView2 is not null) tile.owner.DenyRemoteResources(webView.CoreWebView2); }
+        internal void OnNavigationStarting(WebView2 sender, CoreWebView2NavigationStartingEventArgs args) { if (tile.owner.GuardNavigation(args, tile.fixtureUri)) detachedNavigationCount++; if (webView.CoreWebView2 is not null) tile.owner.DenyRemoteResources(webView.CoreWebView2); }
         /// <summary>
         /// Order matters here: the lease is cleared before the tile is reactivated and given a new
         /// LiveViewUri, and that URI change makes the tile navigate. If the tile lease (id 1) is
         /// already gone, the tile is left untouched, so a second release does not navigate twice.
         /// </summary>
-        internal void OnBrowserSessionReleased(object a, EventArgs b) { released = true; browserGoneAtRelease = viewer.BrowserSessionReleased; if (!tile.owner.tileDevice.HasDetachedViewerLease(1)) return; tile.owner.tileDevice.SetDetachedViewerLease(0); tile.owner.tileDevice.TileLiveActive = true; tile.owner.tileDevice.LiveViewUri = BrateBexLiveViewUriBuilder.BuildTileUri(tile.fixtureUri, latestWidth); }
+        internal void OnBrowserSessionReleased(object sender, EventArgs args) { released = true; browserGoneAtRelease = viewer.BrowserSessionReleased; if (!tile.owner.tileDevice.HasDetachedViewerLease(1)) return; tile.owner.tileDevice.SetDetachedViewerLease(0); tile.owner.tileDevice.TileLiveActive = true; tile.owner.tileDevice.LiveViewUri = BrateBexLiveViewUriBuilder.BuildTileUri(tile.fixtureUri, latestWidth); }
         internal Task<bool> ReleasedAsync() { return Task.FromResult(released); }
     }
-    private sealed partial class hv
+    private sealed partial class SidebarFixtureResponder
     {
-        public SidebarFixtureDocument bxi;
+        public SidebarFixtureDocument document;
         public CoreWebView2? core;
     }
     private sealed class SidebarFixtureDocument
@@ -266,9 +266,9 @@ public sealed partial class ResizeSmokeWindow : Window
         public int interceptedDocuments;
         public string html;
         public System.Collections.Generic.List<(MemoryStream, IRandomAccessStream)> resources;
-        public ResizeSmokeWindow bwu;
+        public ResizeSmokeWindow owner;
     }
-    private sealed class hu
+    private sealed class SidebarPhoneInput
     {
         public WebView2 webView;
         public int phoneDown;
@@ -294,7 +294,7 @@ public sealed partial class ResizeSmokeWindow : Window
     private sealed record DetailMetric(int SourceY, int PixelWidth, double Contrast, double AdjacentDifference, double ExtremeShare);
     /// <summary>A BGRA desktop capture and its screen origin.</summary>
     private sealed record DesktopPixels(int Width, int Height, int ScreenX, int ScreenY, byte[] Bgra);
-    private static class oswin
+    private static class User32
     {
         [System.Runtime.InteropServices.DllImport("user32.dll")]
         internal static extern bool IsWindowVisible(nint hwnd);
