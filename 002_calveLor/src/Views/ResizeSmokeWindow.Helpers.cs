@@ -234,9 +234,9 @@ public sealed partial class ResizeSmokeWindow : Window
         Assert(final.GetProperty("sourceWidth").GetInt32() == 1280 && final.GetProperty("sourceHeight").GetInt32() == 2560,
             "Clarity source frame was replaced with a low-resolution bitmap.");
         var current = CaptureClientDesktop(this, Path.Combine(outputDirectory, "clarity-v71-navigation-2x.bmp"));
-        var v63Metrics = await MeasureDetailBandsAsync(current);
+        var candidateMetrics = await MeasureDetailBandsAsync(current);
         var legacyFine = legacyMetrics[0];
-        var candidateFine = v63Metrics[0];
+        var candidateFine = candidateMetrics[0];
         var gain = candidateFine.Contrast - legacyFine.Contrast;
         // Compare like with like: the fine band must be within 3 px wide of the upscaled control,
         // otherwise a contrast gain could come from a size change.
@@ -247,7 +247,7 @@ public sealed partial class ResizeSmokeWindow : Window
         clarityChecks.Add(new
         {
             Name = "production-v71-navigation",
-            Bands = v63Metrics,
+            Bands = candidateMetrics,
             CaptureFile = "clarity-v71-navigation-2x.bmp",
             Method = "native desktop BitBlt",
             FineContrastGain = gain,

@@ -104,23 +104,23 @@ public sealed partial class ResizeSmokeWindow : Window
             // each stream is kept so the finally block can dispose it after the run. The check
             // interceptedDocuments == navigationCount depends on this handler and
             // NavigationStarting both firing once per load.
-            core.WebResourceRequested += (_, event_) =>
+            core.WebResourceRequested += (_, args) =>
             {
                 interceptedDocuments++;
                 MemoryStream inputStream = new(Encoding.UTF8.GetBytes(html));
                 IRandomAccessStream reference = inputStream.AsRandomAccessStream();
                 resources.Add((inputStream, reference));
-                event_.Response = core.Environment.CreateWebResourceResponse(
+                args.Response = core.Environment.CreateWebResourceResponse(
                     reference, 200, "OK", "Content-Type: text/html; charset=utf-8");
             };
-            core.WebMessageReceived += (_, event_) =>
+            core.WebMessageReceived += (_, args) =>
             {
                 // The raw JSON form is checked first so that non-string messages, which have no
                 // string form, are dropped before TryGetWebMessageAsString is called. The opening
                 // quote in the prefix is the JSON string delimiter.
-                if (!event_.WebMessageAsJson.StartsWith("\"raltevel:sidebar-fixture:", StringComparison.Ordinal))
+                if (!args.WebMessageAsJson.StartsWith("\"raltevel:sidebar-fixture:", StringComparison.Ordinal))
                     return;
-                string message = event_.TryGetWebMessageAsString();
+                string message = args.TryGetWebMessageAsString();
                 // Any synthetic event is counted and never reaches the trusted counters, so a
                 // script-dispatched click cannot pass as a user click on the phone or the inline
                 // controls. The run then fails because syntheticInputs must stay zero.
@@ -142,18 +142,18 @@ public sealed partial class ResizeSmokeWindow : Window
                     trustedAddonClicks++;
             };
         };
-        webView.NavigationStarting += (_, event_) =>
+        webView.NavigationStarting += (_, args) =>
         {
             // Non-absolute and about: navigations are ignored without being counted. Any other
             // destination outside the fixture path is recorded and cancelled, so the final
             // blockedRequests.Count == 0 check fails if the page tries to leave.
-            if (!Uri.TryCreate(event_.Uri, UriKind.Absolute, out Uri? destination) ||
+            if (!Uri.TryCreate(args.Uri, UriKind.Absolute, out Uri? destination) ||
                 destination.Scheme == "about")
                 return;
             if (destination.GetLeftPart(UriPartial.Path) != fixtureLiveView.GetLeftPart(UriPartial.Path))
             {
-                blockedRequests.Add($"navigation:{event_.Uri}");
-                event_.Cancel = true;
+                blockedRequests.Add($"navigation:{args.Uri}");
+                args.Cancel = true;
                 return;
             }
             navigationCount++;
@@ -167,7 +167,7 @@ public sealed partial class ResizeSmokeWindow : Window
 
             await WaitSidebarAsync(webView, "ready");
             nint viewerWindow = WindowNative.GetWindowHandle(viewer);
-            double dpi = content.XamlRoot.RasterizationScale;
+            double scale = content.XamlRoot.RasterizationScale;
             foreach ((string size, int clientWidth, int clientHeight) in new[]
             {
                 ("minimum", 262, 440),
@@ -177,7 +177,7 @@ public sealed partial class ResizeSmokeWindow : Window
             {
                 // Client sizes are given in logical pixels and scaled by the rasterization scale.
                 // For example, 402 wide at a scale of 1.5 becomes about 603 device pixels.
-                viewer.AppWindow.ResizeClient(SidebarClientSize(clientWidth, clientHeight, dpi));
+                viewer.AppWindow.ResizeClient(SidebarClientSize(clientWidth, clientHeight, scale));
                 // The fixed delay lets the resize settle before the sidebar is polled again.
                 await Task.Delay(800);
                 await WaitSidebarAsync(webView, "ready");
@@ -198,7 +198,7 @@ public sealed partial class ResizeSmokeWindow : Window
                     viewer, $"viewer-inline-sidebar-{size}.bmp", () => IsActive(viewerWindow), sidebarCaptures, webView);
             }
 
-            viewer.AppWindow.ResizeClient(SidebarClientSize(402, 720, dpi));
+            viewer.AppWindow.ResizeClient(SidebarClientSize(402, 720, scale));
             await Task.Delay(800);
             await WaitSidebarAsync(webView, "ready");
             await ClickSidebarSelectorAsync(viewer, content, webView, "#offline-phone");

@@ -397,9 +397,9 @@ public sealed partial class ResizeSmokeWindow : Window
                 "关闭未执行，请稍后再试。" : "暂时无法确认关闭结果，窗口已保留。";
             var beforeCalls = fixture.StopCalls;
             dialog = await SubmitCloseAsync(fixture);
-            var stopOnlyDialog = FindVisual<Button>(dialog, "PrimaryButton");
+            var primaryButton = FindVisual<Button>(dialog, "PrimaryButton");
             await ClickNativeElementAsync(
-                fixture.Window, (FrameworkElement)fixture.Window.Content, stopOnlyDialog);
+                fixture.Window, (FrameworkElement)fixture.Window.Content, primaryButton);
             var feedback = FindVisual<TextBlock>(
                 dialog, "CloudPhoneCloseFeedback");
             await WaitUntilAsync(() => Task.FromResult(
