@@ -288,7 +288,7 @@ public sealed partial class ResizeSmokeWindow : Window
         // The device is placed in a busy restart state before close is submitted, so the
         // confirmation must open with its stop button disabled. The null-coalescing throw stops
         // the test early if the device refuses to enter that state.
-        var activationToken = fixture.Device.BeginPowerAction("restart")
+        var powerActionToken = fixture.Device.BeginPowerAction("restart")
             ?? throw new InvalidOperationException("Offline close fixture could not enter a synthetic busy state.");
         var busyDialog = await SubmitCloseAsync(fixture);
         var busyFeedback = FindVisual<TextBlock>(
@@ -299,7 +299,7 @@ public sealed partial class ResizeSmokeWindow : Window
             "Busy close confirmation was not initially disabled.");
         // Ending the unrelated power action must re-enable the already open dialog on its own,
         // without a new submission.
-        fixture.Device.EndPowerAction(activationToken);
+        fixture.Device.EndPowerAction(powerActionToken);
         await WaitUntilAsync(() => Task.FromResult(
             busyDialog.IsPrimaryButtonEnabled &&
             busyFeedback.Visibility == Visibility.Collapsed),
