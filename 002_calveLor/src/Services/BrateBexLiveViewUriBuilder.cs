@@ -29,7 +29,7 @@ internal static class BrateBexLiveViewUriBuilder
     public static Uri BuildDetachedUri(Uri sourceUri, int phoneContentWidth)
     {
         var requestedWidth = Math.Max(
-            DetachedResizeDebounceMilliseconds, Math.Min(720, phoneContentWidth));
+            220, Math.Min(720, phoneContentWidth));
         return RebuildUri(sourceUri, requestedWidth);
     }
 
