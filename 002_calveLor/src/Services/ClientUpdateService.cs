@@ -213,13 +213,12 @@ internal sealed class ClientUpdateService
                 return PrepareUpdaterExecutable(packagePath, updateRoot, applicationDirectory);
             }, operationToken);
             operationToken.ThrowIfCancellationRequested();
-            var handoff = await startUpdaterAndWait(
+            candidateHandoff = await startUpdaterAndWait(
                 updaterPath,
                 packagePath,
                 applicationDirectory,
                 string.IsNullOrWhiteSpace(updateInfo.DisplayVersion) ? updateInfo.Version : updateInfo.DisplayVersion,
                 operationToken);
-            candidateHandoff = handoff;
             lock (handoffGate) { preparedHandoff = candidateHandoff; automaticHandoffPrepared = true; }
             // After the handoff, only the caller's own token can revoke it. The five-minute
             // operation timeout no longer applies once the updater is ready.
@@ -384,8 +383,8 @@ internal sealed class ClientUpdateService
         ClientUpdateInfo updateInfo,
         CancellationToken cancellationToken)
     {
-        var fileExists = File.Exists(path) && new FileInfo(path).Length == updateInfo.PackageSize;
-        return fileExists && await MatchesHashAsync(path, updateInfo.PackageSha256, cancellationToken);
+        var hasExpectedSize = File.Exists(path) && new FileInfo(path).Length == updateInfo.PackageSize;
+        return hasExpectedSize && await MatchesHashAsync(path, updateInfo.PackageSha256, cancellationToken);
     }
 
     private async Task DownloadVerifiedPackageAsync(
