@@ -270,12 +270,12 @@ public sealed class DeviceOrderStore
             Compact();
         }
         var known = new HashSet<string>(numbers.Keys, StringComparer.Ordinal);
-        var last = numbers.Count > 0 ? numbers.Values.Max() + 1 : 1;
+        var nextNumber = numbers.Count > 0 ? numbers.Values.Max() + 1 : 1;
         // New devices are appended after the current highest number in name order, so existing
         // positions are not disturbed.
         foreach (var device in devices.Where(d => !known.Contains(d.Id)).OrderBy(d => d.Name, StringComparer.CurrentCultureIgnoreCase))
         {
-            numbers[device.Id] = last++;
+            numbers[device.Id] = nextNumber++;
             known.Add(device.Id);
         }
 
@@ -369,10 +369,10 @@ internal static class DevicePowerRequestResponse
             var root = document.RootElement;
             if (root.ValueKind != JsonValueKind.Object) throw Unconfirmed();
             var status = Text(root, "status");
-            var successStatus = (int)httpStatus;
+            var statusNumber = (int)httpStatus;
             // Any 2xx with status "ok" counts as accepted, and nothing else in the body is
             // examined.
-            if (successStatus is >= 200 and < 300 && status == "ok") return;
+            if (statusNumber is >= 200 and < 300 && status == "ok") return;
 
             var code = Text(root, "code");
             // A rejection is trusted only when the code, the HTTP status and, for some codes, the
