@@ -27,7 +27,7 @@ public partial class App : Microsoft.UI.Xaml.Application
     internal ClientUpdateCoordinator UpdateCoordinator =>
         clientUpdateCoordinator ??= new ClientUpdateCoordinator(
             new ClientUpdateService(),
-            "v0.1.105-preview-zh-cn",
+            WindowsClientVersion.DisplayVersion,
             () => ExitWorkspaceSafely());
 
     internal static bool HasUpdateVisualPreview { get; private set; }
@@ -320,10 +320,10 @@ public partial class App : Microsoft.UI.Xaml.Application
     {
         if (!string.IsNullOrWhiteSpace(arguments))
         {
-            var parsedArguments = FindArgumentValue(SplitArguments(arguments), token);
-            if (!string.IsNullOrWhiteSpace(parsedArguments))
+            var value = FindArgumentValue(SplitArguments(arguments), token);
+            if (!string.IsNullOrWhiteSpace(value))
             {
-                return parsedArguments;
+                return value;
             }
         }
 
@@ -361,10 +361,10 @@ public partial class App : Microsoft.UI.Xaml.Application
         try
         {
             var root = Path.GetFullPath(Path.Combine(Path.GetTempPath(), "CalveLorUpdater")) + Path.DirectorySeparatorChar;
-            var fullRoot = Path.GetFullPath(markerPath);
-            if (!fullRoot.StartsWith(root, StringComparison.OrdinalIgnoreCase)) return;
-            Directory.CreateDirectory(Path.GetDirectoryName(fullRoot)!);
-            File.WriteAllText(fullRoot, DateTimeOffset.UtcNow.ToString("O"));
+            var fullPath = Path.GetFullPath(markerPath);
+            if (!fullPath.StartsWith(root, StringComparison.OrdinalIgnoreCase)) return;
+            Directory.CreateDirectory(Path.GetDirectoryName(fullPath)!);
+            File.WriteAllText(fullPath, DateTimeOffset.UtcNow.ToString("O"));
         }
         catch { }
     }

@@ -29,7 +29,7 @@ public sealed partial class LoginPage : Page
         Unloaded += OnInlineUpdateUnloaded;
     }
 
-    public string DisplayVersion => "v0.1.105-preview-zh-cn";
+    public string DisplayVersion => WindowsClientVersion.DisplayVersion;
 
     private void OnBrandImageOpened(object sender, RoutedEventArgs e) => BrandAssetImageEvents.OnOpened(sender, e);
 
@@ -140,7 +140,6 @@ public sealed partial class LoginPage : Page
         // Only the visual preview runs without checks of its own; a normal login page passes
         // periodicChecks true, so it checks now and every fifteen minutes and reports what it
         // finds, while installing stays available through the panel's button.
-        var passive = !App.IsWorkspaceVisualPreview;
         inlineUpdateBinding = new InlineUpdateBinding(
             app.UpdateCoordinator,
             this,
@@ -149,7 +148,7 @@ public sealed partial class LoginPage : Page
             InlineUpdateLabel,
             InlineUpdateDetail,
             InlineUpdateProgress,
-            periodicChecks: passive);
+            periodicChecks: !App.IsWorkspaceVisualPreview);
     }
 
     private async void OnInlineUpdateClick(object sender, RoutedEventArgs e)
