@@ -132,11 +132,11 @@ public partial class App : Microsoft.UI.Xaml.Application
         }
         // The value is parsed before the presence check because the flag alone is enough to enter
         // this mode. A missing value is passed through as null.
-        var resizeSmoke = ParseArgument(e.Arguments, "--resize-smoke");
+        var resizeSmokeOutput = ParseArgument(e.Arguments, "--resize-smoke");
         if (SplitArguments(e.Arguments ?? string.Empty).Concat(Environment.GetCommandLineArgs())
             .Any(argument => string.Equals(argument, "--resize-smoke", StringComparison.OrdinalIgnoreCase)))
         {
-            window = new ResizeSmokeWindow(resizeSmoke);
+            window = new ResizeSmokeWindow(resizeSmokeOutput);
             window.Activate();
             return;
         }
