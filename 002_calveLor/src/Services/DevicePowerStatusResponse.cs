@@ -45,7 +45,7 @@ internal static class DevicePowerStatusResponse
             // On error statuses a known machine code takes priority over the HTTP status itself.
             if ((int)statusCode < 200 || (int)statusCode >= 300)
             {
-                var machine = code switch
+                var knownCodeError = code switch
                 {
                     "DEVICE_NOT_FOUND" => new DevicePowerStatusException(code, "该设备不存在或不属于当前账号，请刷新设备列表。"),
                     "USER_NOT_FOUND" or "USER_FROZEN" or "USER_DELETED" or "CUSTOMER_AUTH_REQUIRED" or "CUSTOMER_ACCOUNT_MISMATCH" or "CUSTOMER_SESSION_INVALID" => new DevicePowerStatusException(code, "当前账号无法查询该设备，请重新登录或联系管理员。"),
@@ -54,7 +54,7 @@ internal static class DevicePowerStatusResponse
                     "DEVICE_POWER_STATUS_UNCONFIRMED" => Unconfirmed(),
                     _ => null,
                 };
-                if (machine != null) throw machine;
+                if (knownCodeError != null) throw knownCodeError;
                 // This is reached only when no known code matched. 404 and 405 are read as a
                 // missing endpoint and mapped to Unsupported.
                 if (statusCode is HttpStatusCode.NotFound or HttpStatusCode.MethodNotAllowed) throw Unsupported();
