@@ -7,7 +7,7 @@ using calveLor.Stubs;
 namespace calveLor.Tests;
 
 /// <summary>
-/// The client's update check and install (J19) against the feed and package host stand-in, in
+/// The client's update check and install against the feed and package host stand-in, in
 /// temporary cache and application folders.
 /// </summary>
 public sealed class ClientUpdateTests : IDisposable

@@ -2,7 +2,7 @@ using calveLor.Services;
 
 namespace calveLor.Tests;
 
-/// <summary>The iPhone connect, takeover and resume rules (J10-J12).</summary>
+/// <summary>The iPhone connect, takeover and resume rules.</summary>
 public sealed class IOSConnectionStateTests
 {
     private static DeviceSessionResult Answer(string? owner, string? session, string? requestId, long? generation = null) =>

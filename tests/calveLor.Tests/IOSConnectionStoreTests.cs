@@ -3,7 +3,7 @@ using calveLor.Services;
 
 namespace calveLor.Tests;
 
-/// <summary>The iPhone connection records as MainViewModel opens them (J12) and clears them at logout (J28).</summary>
+/// <summary>The iPhone connection records as MainViewModel opens them and clears them at logout.</summary>
 public sealed class IOSConnectionStoreTests : IDisposable
 {
     private const string Account = "https://api.service.example/\nUSER-A";

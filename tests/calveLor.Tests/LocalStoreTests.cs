@@ -6,8 +6,8 @@ using calveLor.Services;
 namespace calveLor.Tests;
 
 /// <summary>
-/// The local stores as MainViewModel and the pages use them: groups (J24), device numbers (J20),
-/// the saved account (J1/E7) and the view mode (J4), each in a temporary folder.
+/// The local stores as MainViewModel and the pages use them: groups, device numbers,
+/// the saved account and the view mode, each in a temporary folder.
 /// </summary>
 public sealed class LocalStoreTests : IDisposable
 {
