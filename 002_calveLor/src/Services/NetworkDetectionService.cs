@@ -260,7 +260,7 @@ public sealed class NetworkDetectionService
             var average = readings.Average();
             // This is the population standard deviation of the successful samples. For example,
             // 100 and 140 give an average of 120 and a jitter of 20.
-            var variance = readings.Count > 1
+            var jitter = readings.Count > 1
                 ? Math.Sqrt(readings.Sum(value => Math.Pow(value - average, 2)) / readings.Count)
                 : 0;
             // The best grade needs both an average under 120 ms and every sample succeeding; any
@@ -272,7 +272,7 @@ public sealed class NetworkDetectionService
                 SuccessCount = readings.Count,
                 TotalCount = samples,
                 AverageMs = average,
-                JitterMs = variance,
+                JitterMs = jitter,
                 Grade = grade
             };
         }
