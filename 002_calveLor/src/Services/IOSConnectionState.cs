@@ -44,8 +44,8 @@ namespace calveLor.Services
                     // At most one of a connect and a resume request may be pending; a snapshot
                     // holding both is treated as unreadable.
                     if (snapshot.Version != 1 ||
-                        !Hex(snapshot.OwnerToken, 64) || !Hex(snapshot.ViewerOwner, 32) ||
-                        (snapshot.SessionId is not null && !Session(snapshot.SessionId)) ||
+                        !IsLowerHex(snapshot.OwnerToken, 64) || !IsLowerHex(snapshot.ViewerOwner, 32) ||
+                        (snapshot.SessionId is not null && !IsSessionId(snapshot.SessionId)) ||
                         snapshot.ViewerDocument is < 0 or > 9_000_000 ||
                         snapshot.ResumeGeneration is < 0 or >= MaximumGeneration ||
                         (snapshot.Pending is not null && snapshot.PendingResume is not null))
@@ -56,7 +56,7 @@ namespace calveLor.Services
                     // session, so replaying it after restart asks for the same thing.
                     if (snapshot.Pending is { } storedRequest &&
                         (storedRequest.OwnerToken != snapshot.OwnerToken ||
-                         !Hex(storedRequest.RequestId, 32) ||
+                         !IsLowerHex(storedRequest.RequestId, 32) ||
                          storedRequest.ExpectedSessionId != snapshot.SessionId))
                     {
                         throw new InvalidOperationException();
@@ -65,11 +65,11 @@ namespace calveLor.Services
                     // since BeginResume only ever produces pre-incremented values.
                     if (snapshot.PendingResume is { } storedResume &&
                         (storedResume.OwnerToken != snapshot.OwnerToken ||
-                         !Hex(storedResume.RequestId, 32) ||
+                         !IsLowerHex(storedResume.RequestId, 32) ||
                          storedResume.ExpectedSessionId != snapshot.SessionId ||
                          storedResume.ResumeGeneration != snapshot.ResumeGeneration ||
                          storedResume.ResumeGeneration < 1 ||
-                         !Session(storedResume.ExpectedSessionId)))
+                         !IsSessionId(storedResume.ExpectedSessionId)))
                     {
                         throw new InvalidOperationException();
                     }
@@ -112,8 +112,8 @@ namespace calveLor.Services
 
         private static string RandomHex(int bytes) =>
             Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(bytes)).ToLowerInvariant();
-        private static bool Hex(string? value, int size) => value?.Length == size && value.All(c => c is >= '0' and <= '9' or >= 'a' and <= 'f');
-        private static bool Session(string? value) => value is not null && Regex.IsMatch(value, "^ios_session_[A-Za-z0-9_-]{1,80}$");
+        private static bool IsLowerHex(string? value, int size) => value?.Length == size && value.All(c => c is >= '0' and <= '9' or >= 'a' and <= 'f');
+        private static bool IsSessionId(string? value) => value is not null && Regex.IsMatch(value, "^ios_session_[A-Za-z0-9_-]{1,80}$");
         private void RequireAvailable()
         {
             if (unavailable)
@@ -273,7 +273,7 @@ namespace calveLor.Services
             {
                 if (connection.OwnerToken != request.OwnerToken ||
                     connection.RequestId != request.RequestId ||
-                    !Session(connection.SessionId))
+                    !IsSessionId(connection.SessionId))
                 {
                     throw DevicePowerRequestResponse.Unconfirmed();
                 }
