@@ -115,11 +115,11 @@ namespace calveLor.Services
                 var root = document.RootElement;
                 if (root.ValueKind != JsonValueKind.Object ||
                     !root.TryGetProperty("type", out var type) || type.GetString() != "raltevel:viewer-identity" ||
-                    !root.TryGetProperty("nonce", out var item))
+                    !root.TryGetProperty("nonce", out var nonceElement))
                 {
                     return null;
                 }
-                var value = item.GetString();
+                var value = nonceElement.GetString();
                 // The nonce must equal the one injected into the current document; a parse failure
                 // or a missing nonce JSON ends in null.
                 if (currentDocumentNonceJson is null || value != JsonSerializer.Deserialize<string>(currentDocumentNonceJson))
