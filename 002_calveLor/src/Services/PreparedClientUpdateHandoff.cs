@@ -16,7 +16,7 @@ internal sealed class PreparedClientUpdateHandoff
 
     private readonly Action release;
 
-    private System.Threading.CancellationTokenRegistration cancellationRegistration;
+    private CancellationTokenRegistration cancellationRegistration;
 
     private bool confirmed;
 
