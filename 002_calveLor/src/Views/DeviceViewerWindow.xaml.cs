@@ -178,7 +178,7 @@ public sealed partial class DeviceViewerWindow : Window
     /// Whether this window's close only stopped the session it hosted, so the tile may take the
     /// device back; false once the close powered the phone off.
     /// </summary>
-    public bool StopHostedExecutor { get; private set; } = true;
+    public bool RestoreTileOnClose { get; private set; } = true;
 
     public event EventHandler? BrowserSessionReleasedEvent;
 
@@ -642,7 +642,7 @@ public sealed partial class DeviceViewerWindow : Window
         switch (outcome)
         {
             case ViewerPowerOutcome.Completed:
-                StopHostedExecutor = false;
+                RestoreTileOnClose = false;
                 CloseViewer();
                 return;
             case ViewerPowerOutcome.Superseded:

@@ -572,7 +572,7 @@ public sealed partial class MainPage : Page
             {
                 viewerWindow.ReconnectRequested -= reconnectHandler;
                 detachedViewerWindows.Remove(device.SystemDeviceId);
-                ViewModel.EndDetachedViewer(device, leaseToken, viewerWindow.StopHostedExecutor);
+                ViewModel.EndDetachedViewer(device, leaseToken, viewerWindow.RestoreTileOnClose);
             };
             detachedViewerWindows[device.SystemDeviceId] = viewerWindow;
             viewerWindow.Activate();
